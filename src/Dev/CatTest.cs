@@ -34,7 +34,7 @@ public static class CatTest
             bool asleep = cat.GetComponentsInChildren<Transform>(false).Any(t => t.name.Contains("_sleep"));
             Shots.Take($"cat_{cat.Coat}_{(asleep ? "asleep" : "awake")}",
                 p + fwd * 1.1f + Vector3.up * 0.45f + cat.transform.right * 0.4f, p + Vector3.up * 0.22f,
-                w: 1000, h: 700, fov: 45f, smallScreen: true);
+                width: 1000, height: 700, fov: 45f, smallScreen: true);
             d.Note($"cat {cat.Coat}: {(asleep ? "asleep" : "awake")}, ghost shield here {TempleCats.Near(p + Vector3.right * 3f, 8f)}");
         }
         if (cats.Length == 0) yield break;

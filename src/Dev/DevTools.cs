@@ -4,11 +4,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using TrueFinalAscent;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Zorro.Core;
-using Zorro.Core.CLI;
 
 namespace SakuraSanctuary.Dev;
 

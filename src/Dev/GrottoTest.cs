@@ -1,6 +1,6 @@
 using Photon.Pun;
 using SakuraSanctuary.Game;
-using SakuraSanctuary.Game.GrottoLife;
+using static SakuraSanctuary.Game.GrottoLife;
 using SakuraSanctuary.Gen;
 using System;
 using System.Collections;

@@ -1,9 +1,8 @@
 using System.Collections;
 using System.Linq;
-using SakuraSanctuary.Components.Assets;
 using SakuraSanctuary.Gen;
 using SakuraSanctuary.Game;
-using SakuraSanctuary.Game.GhostNight;
+using static SakuraSanctuary.Game.GhostNight;
 using UnityEngine;
 using Object = UnityEngine.Object;
 

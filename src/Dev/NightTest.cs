@@ -1,7 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using SakuraSanctuary.Components.Assets;
-using SakuraSanctuary.Configuration;
 using SakuraSanctuary.Game;
 using SakuraSanctuary.Gen;
 using UnityEngine;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Globalization;
 using System.Linq;
 using System.Text;
@@ -86,5 +87,56 @@ public static class PerfRun
                 return parent.StartsWith("sakura_") ? "tree_blossom" : "plant_cards";
         if (parent.StartsWith("sakura_")) return "tree_wood";
         return "other_models";
+    }
+    /// <summary>
+    /// Mode perf: at each of the layout's views, the frame rate and the engine's counters; unless
+    /// SkipKinds, the frame rate again with each kind of renderer (ql) hidden in turn.
+    /// </summary>
+    public static IEnumerator Run(AutoDriver d)
+    {
+        var s = SanctuaryRuntime.Current;
+        if (s == null) { d.Note("perf: no sanctuary"); yield break; }
+        var slot = SanctuaryRuntime.SlotSegment;
+        MapHandler.JumpToSegment(slot);
+        yield return d.WaitFor(() => MapHandler.CurrentSegmentNumber == slot, 30f, "slot active");
+        d.Note("perf: " + Stats());
+        foreach (var (name, eye, look) in s.Layout.Views)
+        {
+            DevTools.WarpLocal(s.Frame.ToWorld(eye) + Vector3.down * 1.4f);
+            yield return new WaitForSecondsRealtime(2f);
+            var fps = new float[1];
+            yield return Fps(fps);
+            d.Note($"perf {name}: {F(fps[0])} fps; {Stats()}");
+            if (SkipKinds) continue;
+            var kinds = UnityEngine.Object.FindObjectsByType<Renderer>(FindObjectsSortMode.None)
+                .Where(r => r.enabled && r.transform.IsChildOf(s.Root.transform)).GroupBy(ql).ToList();
+            foreach (var kind in kinds)
+            {
+                foreach (var r in kind) r.enabled = false;
+                yield return Fps(fps);
+                foreach (var r in kind) if (r != null) r.enabled = true;
+                d.Note($"perf {name} without {kind.Key} ({kind.Count()}): {F(fps[0])} fps");
+            }
+        }
+    }
+
+    /// <summary>Mode gpu: what the render pipeline is set to, what the renderers are, and the counters.</summary>
+    public static IEnumerator GpuCheck(AutoDriver d)
+    {
+        var urp = GraphicsSettings.currentRenderPipeline as UnityEngine.Rendering.Universal.UniversalRenderPipelineAsset;
+        d.Note($"gpu: pipeline {(urp != null ? urp.name : "none")}, msaa {(urp != null ? urp.msaaSampleCount : 0)}, screen {Screen.width}x{Screen.height}, {Camera.allCamerasCount} camera(s)");
+        d.Note("gpu: " + Stats());
+        yield return new WaitForSecondsRealtime(1f);
+        var all = UnityEngine.Object.FindObjectsByType<Renderer>(FindObjectsSortMode.None);
+        d.Note("gpu renderers: " + string.Join(", ", all.GroupBy(ql).Select(g => $"{g.Key} {g.Count()}")));
+        d.Note("gpu: " + Stats());
+    }
+
+    static IEnumerator Fps(float[] result)
+    {
+        float t0 = Time.realtimeSinceStartup;
+        int f0 = Time.frameCount;
+        yield return new WaitForSecondsRealtime(2f);
+        result[0] = (Time.frameCount - f0) / Mathf.Max(1e-3f, Time.realtimeSinceStartup - t0);
     }
 }

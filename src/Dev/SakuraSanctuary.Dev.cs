@@ -5,9 +5,6 @@ using System.Globalization;
 using System.Text;
 using SakuraSanctuary.Game;
 using SakuraSanctuary.Gen;
-using SakuraSanctuary.Render;
-using SakuraSanctuary.Themes;
-using TFA;
 using UnityEngine;
 
 namespace SakuraSanctuary.Dev

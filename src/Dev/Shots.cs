@@ -1,5 +1,6 @@
 using System.Collections;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 
@@ -32,7 +33,8 @@ public static class Shots
     public static string ShotFolder => Path.Combine(Folder, "shots");
 
     /// <summary>Renders a picture from a separate camera at <paramref name="eye"/> looking at <paramref name="target"/> and writes it as a PNG.</summary>
-    public static string Take(string name, Vector3 eye, Vector3 target, int width = 1600, int height = 900, float fov = 60f, bool post = true)
+    public static string Take(string name, Vector3 eye, Vector3 target, int width = 1600, int height = 900, float fov = 60f, bool post = true,
+        bool hide = false, bool traits = false, bool smallScreen = false, bool leaveLoose = false)
     {
         Directory.CreateDirectory(ShotFolder);
         var path = Path.Combine(ShotFolder, name + ".png");
@@ -66,7 +68,12 @@ public static class Shots
             cam.depthTextureMode |= DepthTextureMode.Depth;
             rt = new RenderTexture(width, height, 24, RenderTextureFormat.ARGB32) { antiAliasing = 4 };
             cam.targetTexture = rt;
+            // hide: the local character's own renderers stay out of the picture.
+            var hidden = hide && Character.localCharacter != null
+                ? Character.localCharacter.GetComponentsInChildren<Renderer>().Where(r => r.enabled).ToArray() : new Renderer[0];
+            foreach (var r in hidden) r.enabled = false;
             cam.Render();
+            foreach (var r in hidden) r.enabled = true;
             // The active render texture is swapped only for ReadPixels and then put back, so other
             // rendering still draws to the right target.
             var prev = RenderTexture.active;

@@ -51,7 +51,7 @@ public sealed class BridgeWear : MonoBehaviour
         // the handlers.
         if (_registered) return;
         _registered = true;
-        Net.On(Net.Msg.LogCrossed, (d, sender) =>
+        Net.On(Net.Msg.Stepped, (d, sender) =>
         {
             var id = (int)d[1];
             if (!HostCounts.TryGetValue(id, out var crossed)) HostCounts[id] = crossed = new HashSet<int>();
@@ -62,9 +62,9 @@ public sealed class BridgeWear : MonoBehaviour
             if (bridge == null) return;
             // Breaks once distinct crossers exceed capacity; later crossers resend the break,
             // which Break ignores.
-            if (crossed.Count > bridge.Capacity) Net.ToAll(new object[] { (byte)Net.Msg.BridgeBroke, id });
+            if (crossed.Count > bridge.Capacity) Net.ToAll(new object[] { (byte)Net.Msg.Break, id });
         });
-        Net.On(Net.Msg.BridgeBroke, (d, sender) =>
+        Net.On(Net.Msg.Break, (d, sender) =>
         {
             var id = (int)d[1];
             if (id >= 0 && id < All.Count && All[id] != null) All[id].Break();
@@ -74,8 +74,8 @@ public sealed class BridgeWear : MonoBehaviour
     private void Update()
     {
         // Checks at most four times a second and stops after this bridge has been reported or
-        // broken.
-        if (_broken || _reported || Time.time < _nextCheck) return;
+        // broken; with the host's BridgeHazards off the bridge never wears.
+        if (_broken || _reported || Time.time < _nextCheck || SanctuaryRuntime.Current?.Rules?.BridgeHazards == false) return;
         _nextCheck = Time.time + .25f;
         var me = Character.localCharacter;
         if (me == null || !me.data.isGrounded) return;
@@ -92,7 +92,7 @@ public sealed class BridgeWear : MonoBehaviour
         {
             _reported = true;                 // reported once per bridge
             Creak(.6f);                       // the warning BEFORE the plank goes: hear it, turn back
-            Net.ToHost(new object[] { (byte)Net.Msg.LogCrossed, Id });
+            Net.ToHost(new object[] { (byte)Net.Msg.Stepped, Id });
         }
     }
 

@@ -36,7 +36,7 @@ public sealed class BruceMeanie : ItemAction
         Hook();
         // Message layout is [kind, x, y, z] with the eater's centre as floats; Show reads indices
         // 1 to 3, so both sides must change together.
-        Net.ToAll(new object[] { (byte)Net.Msg.BruceEaten, c.Center.x, c.Center.y, c.Center.z });
+        Net.ToAll(new object[] { (byte)Net.Msg.Meanie, c.Center.x, c.Center.y, c.Center.z });
         // The flop coroutine runs only on the eater's client, because it drives that character's
         // own physics; the other clients only see the broadcast effects.
         c.StartCoroutine(Yeet(c));
@@ -51,7 +51,7 @@ public sealed class BruceMeanie : ItemAction
         if (_hooked)
             return;
         _hooked = true;
-        Net.On(Net.Msg.BruceEaten, (d, _) =>
+        Net.On(Net.Msg.Meanie, (d, _) =>
         {
             Show(new Vector3((float)d[1], (float)d[2], (float)d[3]));
             return;

@@ -48,7 +48,7 @@ public sealed class Critter : MonoBehaviour
         if (_hooked)
             return;
         _hooked = true;
-        Net.On(Net.Msg.Crit, (d, _) =>
+        Net.On(Net.Msg.Critter, (d, _) =>
         {
             // Message layout is [kind, id, x, z, start time]; unknown ids are ignored, so a
             // message for a critter that was never built does nothing.
@@ -226,7 +226,7 @@ public sealed class Critter : MonoBehaviour
                     // maps it the same way.
                     var local = _s.ToLocal(world) - _s.ToLocal(at);
                     local.y = 0f;
-                    Net.ToAll(new object[] { (byte)Net.Msg.Crit, Id, local.x, local.z, Now });
+                    Net.ToAll(new object[] { (byte)Net.Msg.Critter, Id, local.x, local.z, Now });
                     break;
                 }
             }

@@ -559,7 +559,7 @@ namespace SakuraSanctuary.Game
             // static.
             if (_hooked) return;
             _hooked = true;
-            Net.On(Net.Msg.GhostState, (d, sender) =>
+            Net.On(Net.Msg.Ghost, (d, sender) =>
             {
                 Ghost g;
                 // Messages for an id not in this client's pool are dropped. d[0] is the message
@@ -643,7 +643,7 @@ namespace SakuraSanctuary.Game
         {
             // The host's network time travels with the message, so every client stamps the change
             // with the same moment.
-            Net.ToAll(new object[] { (byte)Net.Msg.GhostState, id, state, actor, Now });
+            Net.ToAll(new object[] { (byte)Net.Msg.Ghost, id, state, actor, Now });
         }
     }
 }

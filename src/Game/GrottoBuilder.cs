@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SakuraSanctuary.Core;
-using TFA.Traps.Items;
 using UnityEngine;
 using UnityEngine.Rendering;
 

@@ -135,7 +135,7 @@ namespace SakuraSanctuary.Game
             g.SetKeys(new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) },
                 new[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(0f, 1f) });
             col.color = g;
-            var sprite = Embedded.Texture("petal", hintMip: false, wrap: TextureWrapMode.Clamp);
+            var sprite = Embedded.Texture("petal", linear: false, wrap: TextureWrapMode.Clamp);
             var mat = sprite != null ? WaterBuilder.SpriteMaterial("Sakura_kokeshi_notes", sprite) : WaterBuilder.SprayMaterial();
             if (mat != null) notes.GetComponent<ParticleSystemRenderer>().sharedMaterial = mat;
 

@@ -98,10 +98,10 @@ namespace SakuraSanctuary.Game
                     new Vector3(0.22f, w * 0.5f + 0.4f, 0.22f), Quaternion.Euler(0f, 0f, 90f));
                 foreach (float side in new[] { -1f, 1f })
                 {
-                    Part(PrimitiveType.Cylinder, arm, rope, new Vector3(side * w * 0.35f, -1.3f, 0f),
+                    Part(PrimitiveType.Cylinder, arm.transform, rope, new Vector3(side * w * 0.35f, -1.3f, 0f),
                         new Vector3(0.05f, 1.3f, 0.05f), Quaternion.identity);
                 }
-                GameObject log = Part(PrimitiveType.Capsule, arm, wood,
+                GameObject log = Part(PrimitiveType.Capsule, arm.transform, wood,
                     new Vector3(0f, -2.75f, 0f), new Vector3(0.62f, w * 0.5f, 0.62f),
                     Quaternion.Euler(0f, 0f, 90f), true);
                 // The log goes on layer 0 instead of the map layer, so the game's character

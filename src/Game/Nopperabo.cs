@@ -113,7 +113,7 @@ namespace SakuraSanctuary.Game
                 _drone.rolloffMode = AudioRolloffMode.Linear;
                 _drone.dopplerLevel = 0f;
                 _drone.volume = 0f;
-                GameSounds.Route(_drone, loop: true);
+                GameSounds.Route(_drone, ambience: true);
             }
 
             _model.gameObject.SetActive(false);
@@ -233,7 +233,7 @@ namespace SakuraSanctuary.Game
             // again. The handler always reads the current _inst.
             if (_hooked) return;
             _hooked = true;
-            Net.On(Net.Msg.Nopper, (d, sender) =>
+            Net.On(Net.Msg.Noppera, (d, sender) =>
             {
                 if (_inst == null) return;
                 // 0 message, 1 state, 2 actor, 3..5 pos, 6 host seconds
@@ -242,7 +242,7 @@ namespace SakuraSanctuary.Game
         }
 
         static void Send(int state, int actor, Vector3 p, double at)
-            => Net.ToAll(new object[] { (byte)Net.Msg.Nopper, state, actor, p.x, p.y, p.z, at });
+            => Net.ToAll(new object[] { (byte)Net.Msg.Noppera, state, actor, p.x, p.y, p.z, at });
 
         static int Actor(Character c)
             => c != null && c.photonView != null && c.photonView.Owner != null ? c.photonView.Owner.ActorNumber : 0;

@@ -28,7 +28,7 @@ namespace SakuraSanctuary.Game
             if (!_hooked)
             {
                 _hooked = true;
-                Net.On(Net.Msg.Petals, (d, sender) =>
+                Net.On(Net.Msg.Face, (d, sender) =>
                 {
                     int who = (int)d[1]; float v = (float)d[2];
                     if (_current == null) return;
@@ -86,7 +86,7 @@ namespace SakuraSanctuary.Game
             if (!force && (Time.time < _nextSend || (Mathf.Abs(_amount - _sentAmount) < 0.08f && !(_amount == 0f && _sentAmount > 0f)))) return;
             _nextSend = Time.time + 0.4f; _sentAmount = _amount;
             if (Photon.Pun.PhotonNetwork.LocalPlayer == null) return;
-            Net.ToAll((byte)Net.Msg.Petals, Photon.Pun.PhotonNetwork.LocalPlayer.ActorNumber, _amount);
+            Net.ToAll((byte)Net.Msg.Face, Photon.Pun.PhotonNetwork.LocalPlayer.ActorNumber, _amount);
         }
 
         // ---- the clump on top of each covered player's head ----
@@ -184,7 +184,7 @@ namespace SakuraSanctuary.Game
         public void Interact(Character interactor)
         {
             // Tells everyone, including the covered player, whose own client then clears its view.
-            Net.ToAll((byte)Net.Msg.Petals, Actor, -1f);
+            Net.ToAll((byte)Net.Msg.Face, Actor, -1f);
             PetalFace.ForgetRemote(Actor);
             gameObject.SetActive(false);
         }

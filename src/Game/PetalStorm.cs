@@ -67,7 +67,7 @@ namespace SakuraSanctuary.Game
                 _hooked = true;
                 // Every client, the host included, starts the storm from this message: d[1] is the
                 // yaw in degrees and d[2] the blowing seconds after the warning.
-                Net.On(Net.Msg.Petals, delegate (object[] d, int sender)
+                Net.On(Net.Msg.Storm, delegate (object[] d, int sender)
                 { if (_current != null) { _current.Begin((float)d[1], (float)d[2]); } });
             }
             // The first storm can come no sooner than 30 s after Init.
@@ -83,7 +83,7 @@ namespace SakuraSanctuary.Game
         {
             if (_current != null)
             {
-                Net.ToAll(new object[] { (byte)Net.Msg.Petals, UnityEngine.Random.Range(0f, 360f), seconds });
+                Net.ToAll(new object[] { (byte)Net.Msg.Storm, UnityEngine.Random.Range(0f, 360f), seconds });
             }
         }
 
@@ -111,7 +111,7 @@ namespace SakuraSanctuary.Game
                 // The 6 s is the warning Begin adds ahead of the blowing, so the rest is counted
                 // from the storm's real end.
                 _next = Time.time + 6f + duration + recover;
-                Net.ToAll(new object[] { (byte)Net.Msg.Petals, UnityEngine.Random.Range(0f, 360f), duration });
+                Net.ToAll(new object[] { (byte)Net.Msg.Storm, UnityEngine.Random.Range(0f, 360f), duration });
             }
             Camera cam = Camera.main;
             bool blow = Time.time < _until && OnOurSegment();

@@ -236,6 +236,7 @@ namespace SakuraSanctuary.Game
             PropBuilder.ResetTemplates();
             BridgeWear.NewRun();
             Omikuji.NewRun();
+            Furin.NewRun();
             KoiSwim.Pool = L.Pool;
 
             var root = s.Root.transform;

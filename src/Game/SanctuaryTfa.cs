@@ -6,7 +6,6 @@ using System.IO.Compression;
 using HarmonyLib;
 using BepInEx;
 using SakuraSanctuary.Gen;
-using TrueFinalAscent;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Zorro.Core;

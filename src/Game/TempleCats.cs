@@ -340,7 +340,7 @@ namespace SakuraSanctuary.Game
         {
             if (_hooked) return;
             _hooked = true;
-            Net.On(Net.Msg.Candle, (d, sender) =>
+            Net.On(Net.Msg.Cat, (d, sender) =>
             {
                 int id = (int)d[1];
                 // Drops messages whose cat index is out of range, so a message naming a cat that
@@ -354,7 +354,7 @@ namespace SakuraSanctuary.Game
 
         internal static double Now => Photon.Pun.PhotonNetwork.InRoom ? Photon.Pun.PhotonNetwork.Time : Time.timeAsDouble;
         internal static void Send(int id, int kind, float a, float b)
-            => Net.ToAll(new object[] { (byte)Net.Msg.Candle, id, kind, a, b, Now });
+            => Net.ToAll(new object[] { (byte)Net.Msg.Cat, id, kind, a, b, Now });
 
         /// <summary>True if any cat is within r of the given point.</summary>
         public static bool Near(Vector3 world, float r)

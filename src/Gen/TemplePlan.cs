@@ -69,7 +69,7 @@ public static class TemplePlan
         float hallZ = E.z + 31f;
         Podium(L, Vf, E.x - 15f, E.x + 15f, hallZ - 12f, hallZ + 12f, ey + 1.1f, "hall_podium");
         L.Structures.Add(new StructPiece("steps", new V3(E.x, ey + 0.55f, z2 + 0.9f),
-            new V3(7f, 1.1f, 1.8f), "stone", blocksWalk: true) { Tag = "hall_steps" });
+            new V3(7f, 1.1f, 1.8f), "stone", collide: true) { Tag = "hall_steps" });
         L.Props.Add(new Placement("temple_hall", new V3(E.x, ey + 1.1f, hallZ), 0f));
 
         // --- The approach: through the north gate ---
@@ -88,8 +88,8 @@ public static class TemplePlan
         {
             // a small torii at each end of the south corridor, a lantern beside it
             L.Props.Add(new Placement("torii_small", new V3(E.x + s * 19.8f, ey, southZ),
-                s > 0 ? 90f : 270f, blocksWalk: false, layer: 1));
-            L.Props.Add(new Placement("lantern_stone", new V3(E.x + s * (19.8f - 2.2f), ey, southZ - 2.4f), 0f, 0.8f, layer: 1));
+                s > 0 ? 90f : 270f, collide: false, group: 1));
+            L.Props.Add(new Placement("lantern_stone", new V3(E.x + s * (19.8f - 2.2f), ey, southZ - 2.4f), 0f, 0.8f, group: 1));
         }
         // the courtyard side of a corridor run is open in ONE place per side
         float westDoor = r.Chance(0.5f) ? -1f : 1f;
@@ -122,7 +122,7 @@ public static class TemplePlan
             float s = i % 2 == 0 ? -1f : 1f;
             // Eight bushes, four per side, 3.6 m apart along z.
             float cz = gateZ + 4f + (i / 2) * Shift;
-            L.Props.Add(new Placement("bush_azalea", new V3(E.x + s * 16.6f, ey, cz), r.Range(0, 360f), r.Range(0.7f, 0.95f), blocksWalk: false, layer: 1));
+            L.Props.Add(new Placement("bush_azalea", new V3(E.x + s * 16.6f, ey, cz), r.Range(0, 360f), r.Range(0.7f, 0.95f), collide: false, group: 1));
         }
         L.Props.Add(new Placement("suzu_frame", new V3(E.x, ey, southZ + 4.2f), 0f));
         L.Props.Add(new Placement("omikuji_stand", new V3(E.x + 7.5f, ey, southZ - 3f), 270f));
@@ -185,7 +185,7 @@ public static class TemplePlan
             L.Stairs.Add(st);
             // a string of small torii along the path
             for (int i = 2; i < st.Points.Count - 1; i += 3)
-                L.Props.Add(new Placement("torii_small", st.Points[i], 0f, blocksWalk: false, layer: 1));
+                L.Props.Add(new Placement("torii_small", st.Points[i], 0f, collide: false, group: 1));
         }
 
         // --- The way up: cliff galleries on a steep face, a pilgrims' stair otherwise ---
@@ -321,8 +321,8 @@ public static class TemplePlan
         }
         L.Props.Add(new Placement("temple_pagoda", at, 180f));
         PagodaReward(L, at, 180f);
-        L.Props.Add(new Placement("lantern_stone", at + new V3(-4.6f, 0f, -4.8f), 0f, layer: 1));
-        L.Props.Add(new Placement("lantern_stone", at + new V3(4.6f, 0f, -4.8f), 0f, layer: 1));
+        L.Props.Add(new Placement("lantern_stone", at + new V3(-4.6f, 0f, -4.8f), 0f, group: 1));
+        L.Props.Add(new Placement("lantern_stone", at + new V3(4.6f, 0f, -4.8f), 0f, group: 1));
         L.Report.Add($"summit: front pagoda on a rock spur at {at} (seen from {score}/{eyes.Count} points below), {massives} rocks under its terrace");
     }
 
@@ -408,7 +408,7 @@ public static class TemplePlan
         res.Entry = new V3(cx, ty, z0 - 2f);
         res.Rests.Add(res.Entry);
         res.Rests.Add(new V3(cx, top, courtFront + 2f));
-        res.Links.Add((0, 1, LinkKind.Stair, 0f));
+        res.Links.Add((0, 1, LinkKind.Stairs, 0f));
         L.Props.Add(new Placement("torii_great", new V3(cx, ty, z0 + 1f), 0f, 0.8f));
         for (int i = 6; i < st.Points.Count - 2; i += 7)
         {
@@ -650,8 +650,8 @@ public static class TemplePlan
             // back corners.
             if (y < lo + 1f) break;
             L.Structures.Add(new StructPiece("beam", new V3((x0 + x1) / 2, y, z0 + 0.5f), new V3(x1 - x0, 0.55f, 0.95f), "wood") { Tag = "stage_beam" });
-            L.Structures.Add(new StructPiece("beam", new V3(x0 + 0.5f, y, (z0 + z1) / 2), new V3(0.6f, 0.5f, z1 - z0), "wood", blocksWalk: false));
-            L.Structures.Add(new StructPiece("beam", new V3(x1 - 0.5f, y, (z0 + z1) / 2), new V3(0.6f, 0.5f, z1 - z0), "wood", blocksWalk: false));
+            L.Structures.Add(new StructPiece("beam", new V3(x0 + 0.5f, y, (z0 + z1) / 2), new V3(0.6f, 0.5f, z1 - z0), "wood", collide: false));
+            L.Structures.Add(new StructPiece("beam", new V3(x1 - 0.5f, y, (z0 + z1) / 2), new V3(0.6f, 0.5f, z1 - z0), "wood", collide: false));
         }
     }
 
@@ -725,7 +725,7 @@ public static class TemplePlan
             new V3(x1 - x0 + 4f, 4f, podZ1 - podZ0), "stone") { Tag = "gallery_base" });
         res.Entry = new V3((x0 + x1) / 2f, podTop, podZ0 + 1.5f);
         res.Rests.Add(res.Entry);
-        L.Props.Add(new Placement("torii_small", new V3((x0 + x1) / 2f, podTop, podZ0 + 0.8f), 180f, 1.2f, blocksWalk: false));
+        L.Props.Add(new Placement("torii_small", new V3((x0 + x1) / 2f, podTop, podZ0 + 0.8f), 180f, 1.2f, collide: false));
 
         // one tier is broken; the tiers alternate sides
         int cg = r.Range(2, Math.Max(3, ntier - 1));
@@ -750,7 +750,7 @@ public static class TemplePlan
             // the tier's body fills from the previous floor up to this one
             L.Structures.Add(new StructPiece("tier", pc - new V3(0, 0.04f, 0), new V3(TierW, thick - 0.08f, zNearFace - zFar), "wood_dark") { Tag = "tier" + i, Broken = i == cg });
             L.Structures.Add(new StructPiece("deck", new V3(pc.x, tierY - 0.2f, pc.z - 0.33f), new V3(TierW + 0.6f, 0.4f, zNearFace - zFar + 0.54f), "wood") { Tag = "deck" + i });
-            L.Structures.Add(new StructPiece("eave", new V3(pc.x, tierY - 0.9f, zFar - 0.9f), new V3(TierW + 1.2f, 0.6f, 1.6f), "roof", blocksWalk: false));
+            L.Structures.Add(new StructPiece("eave", new V3(pc.x, tierY - 0.9f, zFar - 0.9f), new V3(TierW + 1.2f, 0.6f, 1.6f), "roof", collide: false));
             L.Structures.Add(new StructPiece("rail", new V3(pc.x, tierY + 0.45f, zFar + 0.05f), new V3(TierW, 0.9f, 0.2f), "wood_red"));
             // pilgrim route: zigzag sides, the top tier's rest in the middle
             float zRest = zFar + 1.8f;
@@ -760,7 +760,7 @@ public static class TemplePlan
             res.Rests.Add(new V3(xRest, tierY, zRest));
             // Each rest links to the one before, the first tier's to the entry; the climb height
             // is the tier's thickness.
-            res.Links.Add((res.Rests.Count - 2, res.Rests.Count - 1, LinkKind.Step, thick));
+            res.Links.Add((res.Rests.Count - 2, res.Rests.Count - 1, LinkKind.Structure, thick));
             firstLeft = !firstLeft;
             lastY = tierY;
         }
@@ -771,7 +771,7 @@ public static class TemplePlan
         float egZ = summit.z + 6f;
         // The last rest sits on the ground 6 m past the top tier, reached by a plain path.
         res.Rests.Add(new V3(summit.x, ext(summit.x, egZ), egZ));
-        res.Links.Add((res.Rests.Count - 2, res.Rests.Count - 1, LinkKind.Path, 0f));
+        res.Links.Add((res.Rests.Count - 2, res.Rests.Count - 1, LinkKind.Walk, 0f));
     }
 
 }

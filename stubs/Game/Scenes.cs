@@ -1,0 +1,341 @@
+// Stands in for the host game (PEAK's Assembly-CSharp): its scenes, built in code when the engine
+// stand-in loads them - the main menu, the airport with its check-in kiosk, and the islands Level_N
+// with their map, campfires, luggage, progress titles, day and night, fog and the local scout - and
+// GameStandIn.Install, which registers the game's assets and the scene builder.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Photon.Pun;
+using UnityEngine;
+using UnityEngine.Audio;
+using UnityEngine.SceneManagement;
+using Zorro.Core;
+
+/// <summary>The main menu: playing solo goes to the airport.</summary>
+public class MainMenu : MonoBehaviour
+{
+    public void PlaySoloClicked()
+    {
+        PhotonNetwork.OfflineMode = true;
+        LoadingScreenHandler.Load("Airport");
+    }
+}
+
+/// <summary>The airport's check-in kiosk: the master sends everyone to the island of the day.</summary>
+public class AirportCheckInKiosk : MonoBehaviourPun, IInteractibleConstant
+{
+    /// <summary>The island of the day, among the baked levels.</summary>
+    public static int DailyLevel()
+    {
+        int count = Math.Max(1, SingletonAsset<MapBaker>.Instance?.BiomeIDs.Count ?? 1);
+        return DateTime.UtcNow.DayOfYear % count;
+    }
+
+    public void LoadIslandMaster(int ascent, string serializedRunSettings)
+    {
+        if (!PhotonNetwork.IsMasterClient) return;
+        photonView.RPC("BeginIslandLoadRPC", RpcTarget.All, "Level_" + DailyLevel(), ascent, serializedRunSettings);
+    }
+
+    [PunRPC]
+    public void BeginIslandLoadRPC(string sceneName, int ascent, string serializedRunSettings)
+    {
+        Ascents.currentAscent = ascent;
+        RunSettings.ApplySerializedRunSettings(serializedRunSettings);
+        LoadingScreenHandler.Load(sceneName);
+    }
+
+    public bool IsInteractible(Character interactor) => interactor != null && interactor.IsLocal;
+    public void Interact(Character interactor) { }
+    public bool IsConstantlyInteractable(Character interactor) => IsInteractible(interactor);
+    public float GetInteractTime(Character interactor) => 0.5f;
+    public void Interact_CastFinished(Character interactor) => LoadIslandMaster(Ascents.currentAscent, RunSettings.GetSerializedRunSettings());
+    public void CancelCast(Character interactor) { }
+    public void ReleaseInteract(Character interactor) { }
+    public bool holdOnFinish => false;
+    public void HoverEnter() { }
+    public void HoverExit() { }
+    public Vector3 Center() => transform.position;
+    public Transform GetTransform() => transform;
+    public string GetInteractionText() => "CHECK IN";
+}
+
+/// <summary>The host game's start: its assets, and the builder of its scenes.</summary>
+public static class GameStandIn
+{
+    private static bool _installed;
+    private static AudioClip _silence;
+
+    /// <summary>The islands' segments in the game's order, with the biome each can have.</summary>
+    private static readonly Dictionary<char, Biome.BiomeType> Letters = new Dictionary<char, Biome.BiomeType>
+    {
+        ['S'] = Biome.BiomeType.Shore, ['T'] = Biome.BiomeType.Tropics, ['R'] = Biome.BiomeType.Roots,
+        ['A'] = Biome.BiomeType.Alpine, ['M'] = Biome.BiomeType.Mesa, ['V'] = Biome.BiomeType.Volcano,
+        ['P'] = Biome.BiomeType.Peak,
+    };
+
+    private static readonly string[] SegmentNames = { "Beach", "Tropics", "Alpine", "Caldera", "TheKiln", "Peak" };
+
+    private static int Terrain => LayerMask.NameToLayer("Terrain");
+
+    public static void Install()
+    {
+        if (_installed) return;
+        _installed = true;
+        _silence = AudioClip.Create("silence", 4410, 1, 44100, false);
+
+        var db = ScriptableObject.CreateInstance<ItemDatabase>();
+        db.name = "ItemDatabase";
+        Resources.Register("ItemDatabase", db);
+        BaseItems.Build(db);
+        foreach (var item in db.itemLookup.Values)
+            LocalizedText.mainTable["NAME_" + item.UIData.itemName] =
+                Enumerable.Repeat(item.gameObject.name, Enum.GetValues(typeof(LocalizedText.Language)).Length).ToList();
+
+        var baker = ScriptableObject.CreateInstance<MapBaker>();
+        baker.name = "MapBaker";
+        baker.BiomeIDs.AddRange(new[] { "STAVVP", "SRAVVP", "STMVVP", "SRMVVP" });
+        Resources.Register("MapBaker", baker);
+
+        var refs = ScriptableObject.CreateInstance<StaticReferences>();
+        refs.name = "StaticReferences";
+        refs.masterMixerGroup = new AudioMixerGroup("Master", null);
+        Resources.Register("StaticReferences", refs);
+
+        // The game's sound effects that the plug-in plays by name.
+        foreach (var n in new[] { "SFXI Jingle", "SFXI Airhorn", "SFXI BingBong 2", "SFXI BounceShroom", "SFXI Bridge Break 3" })
+        {
+            var sfx = ScriptableObject.CreateInstance<SFX_Instance>();
+            sfx.name = n;
+            sfx.clips = new[] { _silence };
+            Resources.Register("SFX/" + n, sfx);
+        }
+
+        SceneManager.ContentBuilder = Build;
+    }
+
+    private static void Build(string scene)
+    {
+        if (scene == "MainMenu" || scene == "Title")
+        {
+            Managers();
+            new GameObject("MainMenu").AddComponent<MainMenu>();
+            MainCamera(null);
+        }
+        else if (scene == "Airport")
+        {
+            Managers();
+            Box(null, "Floor", new Vector3(0f, -1f, 0f), Quaternion.identity, new Vector3(100f, 2f, 100f), Terrain);
+            var kiosk = new GameObject("AirportCheckInKiosk");
+            kiosk.transform.position = new Vector3(0f, 0f, 6f);
+            kiosk.AddComponent<BoxCollider>().size = new Vector3(1f, 2f, 1f);
+            kiosk.AddComponent<PhotonView>().sceneViewId = 10;
+            kiosk.AddComponent<AirportCheckInKiosk>();
+            SpawnCharacter(Vector3.zero, Quaternion.identity);
+        }
+        else if (scene.StartsWith("Level_") && int.TryParse(scene.Substring(6), out var level))
+        {
+            Managers();
+            Island(level);
+        }
+    }
+
+    private static void Managers()
+    {
+        var go = new GameObject("GameManagers");
+        go.AddComponent<GUIManager>();
+        go.AddComponent<GamefeelHandler>();
+        go.AddComponent<SFX_Player>().defaultMixerGroup = SingletonAsset<StaticReferences>.Instance.masterMixerGroup;
+    }
+
+    private static void MainCamera(Transform parent)
+    {
+        var cam = new GameObject("MainCamera") { tag = "MainCamera" };
+        if (parent != null) cam.transform.SetParent(parent, false);
+        cam.AddComponent<Camera>();
+    }
+
+    /// <summary>An island: its segments rise one after the other along +Z, each from the plateau of the
+    /// campfire before it up a ramp to its own campfire's plateau.</summary>
+    private static void Island(int level)
+    {
+        string ids = SingletonAsset<MapBaker>.Instance.BiomesOf(level);
+        var map = new GameObject("Map");
+        var misc = new GameObject("Misc");
+        Box(misc.transform, "EdgeWall_Left", new Vector3(-130f, 200f, 600f), Quaternion.identity, new Vector3(4f, 600f, 1800f), LayerMask.NameToLayer("Map"));
+        Box(misc.transform, "EdgeWall_Right", new Vector3(154f, 200f, 600f), Quaternion.identity, new Vector3(4f, 600f, 1800f), LayerMask.NameToLayer("Map"));
+
+        var mhGo = new GameObject("MapHandler");
+        var mh = mhGo.AddComponent<MapHandler>();
+        var progress = new GameObject("MountainProgressHandler").AddComponent<MountainProgressHandler>();
+        var segments = new List<MapHandler.MapSegment>();
+        var points = new List<MountainProgressHandler.ProgressPoint>();
+        var rng = new System.Random(level);
+        Vector3 prev = new Vector3(0f, 0f, -80f);
+        int viewId = 1000;
+        for (int i = 0; i < ids.Length; i++)
+        {
+            var biome = Letters[ids[i]];
+            var segment = (Segment)i;
+            bool last = i == ids.Length - 1;
+            var fire = new Vector3(i % 2 == 0 ? 0f : 16f, 70f * (i + 1), 260f * (i + 1));
+            var flat = new Vector3(fire.x - prev.x, 0f, fire.z - prev.z).normalized;
+
+            var parent = new GameObject(SegmentNames[i] + "_Segment");
+            parent.transform.SetParent(map.transform, false);
+            parent.transform.position = prev;
+            // The ramp from the edge of the plateau before to the edge of this one.
+            var a = prev + flat * 8f;
+            var b = fire - flat * 8f;
+            var rot = Quaternion.LookRotation(b - a, Vector3.up);
+            Box(parent.transform, "Ground", (a + b) * 0.5f - rot * Vector3.up * 1f, rot, new Vector3(60f, 2f, (b - a).magnitude + 0.5f), Terrain);
+            foreach (var (name, share, count) in new[] { ("LuggageSmall", 0.3f, 1), ("LuggageBig", 0.6f, 2) })
+            {
+                var lug = new GameObject(name);
+                lug.transform.SetParent(parent.transform, false);
+                lug.transform.position = Vector3.Lerp(a, b, share) + rot * new Vector3(-12f, 0f, 0f);
+                lug.transform.rotation = rot;
+                lug.AddComponent<BoxCollider>().size = new Vector3(0.8f, 0.5f, 0.5f);
+                lug.AddComponent<PhotonView>().sceneViewId = viewId++;
+                lug.AddComponent<Luggage>().spawnCount = count;
+            }
+            if (i > 0 && !last)
+            {
+                var statues = new GameObject("AmuletStatues");
+                statues.transform.SetParent(parent.transform, false);
+                statues.transform.position = Vector3.Lerp(a, b, 0.8f) + rot * new Vector3(10f, 0f, 0f);
+                statues.AddComponent<PropSpawner_AmuletStatues>();
+                var statue = new GameObject("AmuletStatue");
+                statue.transform.SetParent(statues.transform, false);
+                statue.AddComponent<RespawnChest>();
+                statue.AddComponent<BoxCollider>().size = new Vector3(1f, 2f, 1f);
+            }
+            Weather(map.transform, biome, i, (prev + fire) * 0.5f);
+
+            GameObject campRoot = null;
+            if (!last)
+            {
+                campRoot = new GameObject(SegmentNames[i] + "_Campfire");
+                campRoot.transform.SetParent(map.transform, false);
+                campRoot.transform.SetPositionAndRotation(fire, Quaternion.LookRotation(flat));
+                Box(campRoot.transform, "RockFinal", fire - Vector3.up * 1f, Quaternion.LookRotation(flat), new Vector3(16f, 2f, 16f), Terrain);
+                var fireGo = new GameObject("Campfire");
+                fireGo.transform.SetParent(campRoot.transform, false);
+                fireGo.AddComponent<SphereCollider>().radius = 0.6f;
+                fireGo.AddComponent<PhotonView>().sceneViewId = viewId++;
+                fireGo.AddComponent<Campfire>().advanceToSegment = (Segment)(i + 1);
+                var spawner = new GameObject("BackpackSpawner");
+                spawner.transform.SetParent(campRoot.transform, false);
+                spawner.transform.localPosition = new Vector3(2.5f, 0.2f, -1.5f);
+                spawner.AddComponent<SingleItemSpawner>().prefab = Resources.Load<GameObject>("0_Items/Backpack");
+            }
+
+            var sky = ScriptableObject.CreateInstance<DayNightProfile>();
+            sky.name = biome + " Profile";
+            segments.Add(new MapHandler.MapSegment
+            {
+                _biome = biome, _segmentParent = parent, _segmentCampfire = campRoot, _dayNightProfile = sky,
+                hasVariant = rng.Next(2) == 0, reconnectSpawnPos = campRoot != null ? campRoot.transform : null,
+            });
+            if (points.All(p => p.biome != biome))
+                points.Add(new MountainProgressHandler.ProgressPoint { biome = biome, segment = segment, title = biome.ToString().ToUpperInvariant(), clip = _silence });
+            prev = fire;
+        }
+        mh.segments = segments.ToArray();
+        mh.biomes = segments.Select(s => s.biome).Distinct().ToList();
+        for (int i = 1; i < mh.segments.Length; i++)
+        {
+            mh.segments[i - 1].wallNext = mh.segments[i].segmentParent;
+            mh.segments[i].wallPrevious = mh.segments[i - 1].segmentParent;
+        }
+        progress.progressPoints = points.ToArray();
+        progress.tombProgressPoint = new MountainProgressHandler.ProgressPoint { biome = Biome.BiomeType.Roots, title = "THE TOMB", clip = _silence };
+
+        var day = new GameObject("DayNightManager").AddComponent<DayNightManager>();
+        var sun = new GameObject("Sun");
+        sun.transform.SetParent(day.transform, false);
+        day.sun = sun.AddComponent<Light>();
+        new GameObject("OrbFog").AddComponent<OrbFogHandler>();
+        new GameObject("Ambience").AddComponent<AmbienceAudio>();
+
+        // The scout stands before the first campfire, looking up the island.
+        var first = mh.segments[0].segmentCampfire.transform;
+        SpawnCharacter(first.position - first.forward * 4f, first.rotation);
+    }
+
+    /// <summary>The weather over a stretch: rain over the jungles, a sandstorm over the mesa, wind chill up high.</summary>
+    private static void Weather(Transform map, Biome.BiomeType biome, int index, Vector3 at)
+    {
+        if (biome != Biome.BiomeType.Tropics && biome != Biome.BiomeType.Roots && biome != Biome.BiomeType.Mesa && biome != Biome.BiomeType.Alpine) return;
+        var go = new GameObject(SegmentNames[index] + "_Weather");
+        go.transform.SetParent(map, false);
+        go.transform.position = at;
+        if (biome == Biome.BiomeType.Alpine) { go.AddComponent<WindChillZone>().size = new Vector3(300f, 200f, 300f); return; }
+        var storm = go.AddComponent<StormVisual>();
+        storm.stormType = biome == Biome.BiomeType.Mesa ? StormVisual.StormType.Sandstorm : StormVisual.StormType.Rain;
+        var quad = new GameObject("Quad");
+        quad.transform.SetParent(go.transform, false);
+        quad.AddComponent<MeshFilter>();
+        storm.quadRend = quad.AddComponent<MeshRenderer>();
+    }
+
+    private static GameObject Box(Transform parent, string name, Vector3 center, Quaternion rotation, Vector3 size, int layer)
+    {
+        var go = new GameObject(name) { layer = layer };
+        if (parent != null) go.transform.SetParent(parent, false);
+        go.transform.SetPositionAndRotation(center, rotation);
+        go.AddComponent<BoxCollider>().size = size;
+        return go;
+    }
+
+    /// <summary>The local scout: its parts, body, slots and the camera at its head.</summary>
+    public static Character SpawnCharacter(Vector3 position, Quaternion rotation)
+    {
+        int layer = LayerMask.NameToLayer("Character");
+        var go = new GameObject("Character [" + PhotonNetwork.LocalPlayer.NickName + "]") { layer = layer };
+        go.SetActive(false);
+        go.transform.SetPositionAndRotation(position, rotation);
+        var view = go.AddComponent<PhotonView>();
+        view.OwnerActorNr = PhotonNetwork.LocalPlayer.ActorNumber;
+        view.ViewID = PhotonNetwork.LocalPlayer.ActorNumber * 1000 + 1;
+        go.AddComponent<CharacterAfflictions>();
+        go.AddComponent<CharacterMovement>();
+        go.AddComponent<CharacterClimbing>();
+        go.AddComponent<CharacterVineClimbing>();
+        go.AddComponent<CharacterItems>();
+        var ragdoll = go.AddComponent<CharacterRagdoll>();
+        var animations = go.AddComponent<CharacterAnimations>();
+        go.AddComponent<CharacterInput>();
+        go.AddComponent<Player>();
+        var character = go.AddComponent<Character>();
+        character.characterName = PhotonNetwork.LocalPlayer.NickName ?? "Scout";
+
+        foreach (var (type, local, radius) in new[]
+        {
+            (BodypartType.Hip, new Vector3(0f, 0.95f, 0f), 0.2f), (BodypartType.Torso, new Vector3(0f, 1.3f, 0f), 0.25f),
+            (BodypartType.Head, new Vector3(0f, 1.65f, 0f), 0.15f), (BodypartType.Arm_R, new Vector3(0.25f, 1.35f, 0f), 0.08f),
+            (BodypartType.Hand_L, new Vector3(-0.3f, 1f, 0.15f), 0.06f), (BodypartType.Hand_R, new Vector3(0.3f, 1f, 0.15f), 0.06f),
+            (BodypartType.Foot_L, new Vector3(-0.12f, 0.08f, 0.05f), 0.08f), (BodypartType.Foot_R, new Vector3(0.12f, 0.08f, 0.05f), 0.08f),
+        })
+        {
+            var part = new GameObject(type.ToString()) { layer = layer };
+            part.transform.SetParent(go.transform, false);
+            part.transform.localPosition = local;
+            part.AddComponent<SphereCollider>().radius = radius;
+            var rig = part.AddComponent<Rigidbody>();
+            rig.isKinematic = true;
+            var bp = part.AddComponent<Bodypart>();
+            bp.partType = type;
+            bp.Rig = rig;
+            ragdoll.partList.Add(bp);
+        }
+        var storm = new GameObject("StormAudio");
+        storm.transform.SetParent(go.transform, false);
+        animations.stormAudio = storm.AddComponent<StormAudio>();
+        animations.stormAudio.loopRainHeavy = storm.AddComponent<AudioSource>();
+        animations.stormAudio.loopRainSoft = storm.AddComponent<AudioSource>();
+        MainCamera(ragdoll.partList.First(p => p.partType == BodypartType.Head).transform);
+        go.SetActive(true);
+        return character;
+    }
+}

@@ -32,8 +32,7 @@ public static class ShaderDump
             }
             sb.AppendLine();
         }
-        // The file is overwritten on each run. Shots.Folder is not created here, so this write
-        // fails if no shot has run yet.
+        // The file is overwritten on each run.
         File.WriteAllText(Path.Combine(Shots.Folder, "shaderdump.txt"), sb.ToString());
         d.Note("shader dump written");
     }

@@ -29,7 +29,7 @@ public static class Shots
         Object.Destroy(tex);
         Plugin.Log.LogInfo($"Screen: {name}");
     }
-    public static string Folder => Path.Combine(BepInEx.Paths.BepInExRootPath, "SakuraSanctuary");
+    public static string Folder => Directory.CreateDirectory(Path.Combine(BepInEx.Paths.BepInExRootPath, "SakuraSanctuary")).FullName;
     public static string ShotFolder => Path.Combine(Folder, "shots");
 
     /// <summary>Renders a picture from a separate camera at <paramref name="eye"/> looking at <paramref name="target"/> and writes it as a PNG.</summary>

@@ -34,6 +34,12 @@ namespace SakuraSanctuary.Dev
             yield return new WaitForSecondsRealtime(3f);
 
             if (ItemsOnly) { yield return ItemTest(d, s); yield break; }
+            if (LookOnly) { yield return WaterShots(d, s); yield break; }
+            yield return ShrineWalk(d, s);
+            yield return WaterShots(d, s);
+            yield return PathWalk.Run(d, s);
+            yield return Perf(d, s);
+            yield return ItemTest(d, s);
         }
 
         /// <summary>

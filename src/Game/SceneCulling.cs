@@ -103,7 +103,6 @@ namespace SakuraSanctuary.Game
                     bin.Top = Mathf.Max(bin.Top, it.TopPoint.y);
                 }
             _bins.AddRange(bins.Values);
-            _s.Report.Add($"culling: {_all.Count} instances on {_bins.Count} cells of {Cell:F0} m");
         }
 
         private void Update()
@@ -215,7 +214,8 @@ namespace SakuraSanctuary.Game
             {
                 var p = Vector3.Lerp(a, b, d / len);
                 if (!g.Contains(p.x, p.z)) continue;
-                if (g.Sample(p.x, p.z) > p.y + 0.5f) return true;
+                // The grid as the terrain's colliders are triangulated.
+                if (g.SampleMesh(p.x, p.z) > p.y + 0.5f) return true;
             }
             return false;
         }

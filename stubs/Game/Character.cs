@@ -60,7 +60,7 @@ public class Character : MonoBehaviourPun
     /// <summary>The character the camera follows: the local one (the stand-in has no spectating).</summary>
     public static Character observedCharacter => localCharacter;
 
-    public const float WalkSpeed = 2.5f, SprintSpeed = 4.5f, JumpSpeed = 5.5f;
+    public const float WalkSpeed = 2.5f, SprintSpeed = 4.5f, JumpSpeed = 5.5f, StepHeight = 0.5f;
 
     public string characterName = "Scout";
     public bool isBot;
@@ -293,10 +293,17 @@ public class Character : MonoBehaviourPun
         if (!data.isGrounded) vel += Physics.gravity * dt;
         vel *= 1f - Mathf.Clamp01(refs.movement.drag * (data.isGrounded ? 8f : 0.1f) * dt);
 
-        var pos = transform.position + (walk + vel) * dt;
         int mask = ~LayerMask.GetMask("Character", "Item");
-        float reach = 0.6f + Mathf.Max(0f, -vel.y * dt);
-        if (vel.y <= 0.01f && Physics.Raycast(pos + Vector3.up * 0.6f, Vector3.down, out var hit, 0.6f + reach, mask, QueryTriggerInteraction.Ignore))
+        // A wall or a slope too steep to walk stops the walk: something a step's height above the feet, just ahead.
+        if (walk.sqrMagnitude > 0f && Physics.Raycast(transform.position + Vector3.up * StepHeight, walk.normalized,
+                walk.magnitude * dt + 0.3f, mask, QueryTriggerInteraction.Ignore))
+            walk = Vector3.zero;
+        var pos = transform.position + (walk + vel) * dt;
+        // The ground is looked for from a little above where the feet were, down past where they
+        // are now (at least a step's height), so a fast fall does not pass through it.
+        var from = new Vector3(pos.x, transform.position.y + 0.6f, pos.z);
+        float reach = 0.6f + Mathf.Max(0.6f, transform.position.y - pos.y + 0.05f);
+        if (vel.y <= 0.01f && Physics.Raycast(from, Vector3.down, out var hit, reach, mask, QueryTriggerInteraction.Ignore))
         {
             pos.y = hit.point.y;
             if (vel.y < 0f) vel.y = 0f;

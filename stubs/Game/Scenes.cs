@@ -76,6 +76,10 @@ public static class GameStandIn
 
     private static readonly string[] SegmentNames = { "Beach", "Tropics", "Alpine", "Caldera", "TheKiln", "Peak" };
 
+    private const float SegmentLength = 423f, SegmentRise = 279.7f;
+
+    private const float PlateauBehind = 10f, PlateauAhead = 30f;
+
     private static int Terrain => LayerMask.NameToLayer("Terrain");
 
     public static void Install()
@@ -162,8 +166,9 @@ public static class GameStandIn
         string ids = SingletonAsset<MapBaker>.Instance.BiomesOf(level);
         var map = new GameObject("Map");
         var misc = new GameObject("Misc");
-        Box(misc.transform, "EdgeWall_Left", new Vector3(-130f, 200f, 600f), Quaternion.identity, new Vector3(4f, 600f, 1800f), LayerMask.NameToLayer("Map"));
-        Box(misc.transform, "EdgeWall_Right", new Vector3(154f, 200f, 600f), Quaternion.identity, new Vector3(4f, 600f, 1800f), LayerMask.NameToLayer("Map"));
+        float extent = SegmentLength * (ids.Length + 1);
+        foreach (var (name, x) in new[] { ("EdgeWall_Left", -130f), ("EdgeWall_Right", 154f) })
+            Box(misc.transform, name, new Vector3(x, 0f, extent * 0.5f), Quaternion.identity, new Vector3(4f, SegmentRise * 20f, extent), LayerMask.NameToLayer("Map"));
 
         var mhGo = new GameObject("MapHandler");
         var mh = mhGo.AddComponent<MapHandler>();
@@ -178,15 +183,15 @@ public static class GameStandIn
             var biome = Letters[ids[i]];
             var segment = (Segment)i;
             bool last = i == ids.Length - 1;
-            var fire = new Vector3(i % 2 == 0 ? 0f : 16f, 70f * (i + 1), 260f * (i + 1));
+            var fire = new Vector3(i % 2 == 0 ? 0f : 16f, SegmentRise * (i + 1), SegmentLength * (i + 1));
             var flat = new Vector3(fire.x - prev.x, 0f, fire.z - prev.z).normalized;
 
             var parent = new GameObject(SegmentNames[i] + "_Segment");
             parent.transform.SetParent(map.transform, false);
             parent.transform.position = prev;
-            // The ramp from the edge of the plateau before to the edge of this one.
-            var a = prev + flat * 8f;
-            var b = fire - flat * 8f;
+            // The ramp from the far edge of the plateau before to the near edge of this one.
+            var a = prev + flat * PlateauAhead;
+            var b = fire - flat * PlateauBehind;
             var rot = Quaternion.LookRotation(b - a, Vector3.up);
             Box(parent.transform, "Ground", (a + b) * 0.5f - rot * Vector3.up * 1f, rot, new Vector3(60f, 2f, (b - a).magnitude + 0.5f), Terrain);
             foreach (var (name, share, count) in new[] { ("LuggageSmall", 0.3f, 1), ("LuggageBig", 0.6f, 2) })
@@ -218,7 +223,9 @@ public static class GameStandIn
                 campRoot = new GameObject(SegmentNames[i] + "_Campfire");
                 campRoot.transform.SetParent(map.transform, false);
                 campRoot.transform.SetPositionAndRotation(fire, Quaternion.LookRotation(flat));
-                Box(campRoot.transform, "RockFinal", fire - Vector3.up * 1f, Quaternion.LookRotation(flat), new Vector3(16f, 2f, 16f), Terrain);
+                // The fire's own rock: a plateau from a little behind it to well ahead, where the next stretch begins.
+                Box(campRoot.transform, "RockFinal", fire + flat * ((PlateauAhead - PlateauBehind) * 0.5f) - Vector3.up * 1f, Quaternion.LookRotation(flat),
+                    new Vector3(40f, 2f, PlateauAhead + PlateauBehind), Terrain);
                 var fireGo = new GameObject("Campfire");
                 fireGo.transform.SetParent(campRoot.transform, false);
                 fireGo.AddComponent<SphereCollider>().radius = 0.6f;
@@ -258,9 +265,9 @@ public static class GameStandIn
         new GameObject("OrbFog").AddComponent<OrbFogHandler>();
         new GameObject("Ambience").AddComponent<AmbienceAudio>();
 
-        // The scout stands before the first campfire, looking up the island.
+        // The scout stands beside the first campfire, looking up the island.
         var first = mh.segments[0].segmentCampfire.transform;
-        SpawnCharacter(first.position - first.forward * 4f, first.rotation);
+        SpawnCharacter(first.position - first.forward * 4f + first.right * 2f, first.rotation);
     }
 
     /// <summary>The weather over a stretch: rain over the jungles, a sandstorm over the mesa, wind chill up high.</summary>

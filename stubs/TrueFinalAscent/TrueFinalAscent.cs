@@ -23,6 +23,7 @@ namespace TrueFinalAscent
         private void Awake()
         {
             Log = Logger;
+            Api.TfaBiomes.Clear();
             Logger.LogInfo("True Final Ascent 2.10.0 loaded (biome API)");
         }
     }
@@ -70,6 +71,14 @@ namespace TrueFinalAscent.Api
         private static bool _hooked;
 
         public static bool IsFinalAscentRun { get; private set; }
+
+        /// <summary>A fresh load of the plug-in: no biomes, no run.</summary>
+        internal static void Clear()
+        {
+            Registered.Clear();
+            IsFinalAscentRun = false;
+            _placedOn = null;
+        }
 
         /// <summary>Accepts a biome with an id (not yet taken), a measurement and a build.</summary>
         public static bool Register(TfaBiome biome)

@@ -127,6 +127,7 @@ namespace UnityEngine
             Keyboard.current.ResetKeys();
             Time.s_Time = 0; Time.s_FixedTime = 0; Time.s_Real = 0; Time.s_Delta = 0f; Time.frameCount = 0;
             QuitRequested = false;
+            Random.InitState(0);
         }
 
         // ---- coroutines ----

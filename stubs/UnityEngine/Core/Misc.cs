@@ -8,7 +8,7 @@ namespace UnityEngine
     public static class Random
     {
         private static uint s0, s1, s2, s3;
-        static Random() { InitState(Environment.TickCount); }
+        static Random() { InitState(0); }
         public static void InitState(int seed)
         {
             s0 = (uint)seed; s1 = s0 * 1812433253u + 1u; s2 = s1 * 1812433253u + 1u; s3 = s2 * 1812433253u + 1u;
@@ -96,7 +96,7 @@ namespace UnityEngine
         private static void Write(LogType type, string msg, string trace)
         {
             var w = type == LogType.Log ? Console.Out : Console.Error;
-            w.WriteLine(msg);
+            w.WriteLine(type == LogType.Exception ? msg + "\n" + trace : msg);
             Application.Raise(msg, trace, type);
         }
         public static void Log(object message) => Write(LogType.Log, message?.ToString() ?? "Null", "");

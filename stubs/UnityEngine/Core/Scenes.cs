@@ -68,7 +68,7 @@ namespace UnityEngine.SceneManagement
         }
         internal static void Reset()
         {
-            s_Scenes.Clear(); s_Active = null; s_DontDestroy = null;
+            s_Scenes.Clear(); s_Active = null; s_DontDestroy = null; sceneLoaded = null;
         }
 
         public static Scene GetActiveScene() => new Scene(ActiveHandle);

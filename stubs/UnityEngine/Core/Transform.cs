@@ -20,7 +20,13 @@ namespace UnityEngine
         // greatest stamp along the parent chain is unchanged.
         internal static int s_Tick;
         internal int m_Stamp;
-        internal void Touch() => m_Stamp = ++s_Tick;
+        internal static readonly List<Transform> s_Touched = new List<Transform>();
+        internal bool m_InTouched;
+        internal void Touch()
+        {
+            m_Stamp = ++s_Tick;
+            if (!m_InTouched) { m_InTouched = true; s_Touched.Add(this); }
+        }
         internal int ChainStamp { get { int m = 0; for (var t = this; t != null; t = t.m_Parent) if (t.m_Stamp > m) m = t.m_Stamp; return m; } }
 
         public Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; Touch(); } }

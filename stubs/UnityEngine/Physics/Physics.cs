@@ -34,10 +34,11 @@ namespace UnityEngine
 
         private static readonly List<Collider> s_Colliders = new List<Collider>();
         private static readonly HashSet<Collider> s_Set = new HashSet<Collider>();
-        internal static void Add(Collider c) { if (s_Set.Add(c)) s_Colliders.Add(c); }
+        internal static void Add(Collider c) { if (s_Set.Add(c)) s_Colliders.Add(c); c.m_Registered = true; }
         private static int s_Removed;
         internal static void Remove(Collider c)
         {
+            ColliderGrid.Remove(c); c.m_Registered = false;
             if (s_Set.Remove(c) && ++s_Removed > 256 && s_Removed * 2 > s_Colliders.Count) { s_Colliders.RemoveAll(x => !s_Set.Contains(x)); s_Removed = 0; }
         }
 
@@ -49,10 +50,10 @@ namespace UnityEngine
         // Queries read the transforms directly, so there is nothing to sync.
         public static void SyncTransforms() { }
 
-        private static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q)
+        private static IEnumerable<Collider> Candidates(List<Collider> near, int mask, QueryTriggerInteraction q)
         {
             bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
-            foreach (var c in s_Colliders.ToArray())
+            foreach (var c in near)
             {
                 if (!c.Queryable || !s_Set.Contains(c)) continue;
                 if ((mask & (1 << c.m_GameObject.m_Layer)) == 0) continue;
@@ -67,7 +68,7 @@ namespace UnityEngine
             var dir = direction.normalized;
             if (dir == Vector3.zero) return hits;
             var ray = new Ray(origin, dir);
-            foreach (var c in Candidates(mask, q))
+            foreach (var c in Candidates(ColliderGrid.OnRay(origin, dir, max), mask, q))
             {
                 if (!c.bounds.IntersectRay(ray, out float entry) || entry > max) continue;
                 if (c.Cast(origin, dir, max, out float t, out var n)) hits.Add(new RaycastHit(c, origin + dir * t, n, t));
@@ -115,7 +116,7 @@ namespace UnityEngine
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             var r = new List<Collider>();
-            foreach (var c in Candidates(layerMask, queryTriggerInteraction))
+            foreach (var c in Candidates(ColliderGrid.InBox(new Bounds(position, Vector3.one * (2f * radius))), layerMask, queryTriggerInteraction))
                 if (c.bounds.SqrDistance(position) <= radius * radius && (c.Closest(position) - position).sqrMagnitude <= radius * radius) r.Add(c);
             return r.ToArray();
         }
@@ -136,7 +137,7 @@ namespace UnityEngine
             for (int i = 0; i < 8; i++)
                 qb.Encapsulate(center + orientation * new Vector3((i & 1) != 0 ? halfExtents.x : -halfExtents.x, (i & 2) != 0 ? halfExtents.y : -halfExtents.y, (i & 4) != 0 ? halfExtents.z : -halfExtents.z));
             var r = new List<Collider>();
-            foreach (var c in Candidates(layerMask, queryTriggerInteraction))
+            foreach (var c in Candidates(ColliderGrid.InBox(qb), layerMask, queryTriggerInteraction))
                 if (c.bounds.Intersects(qb) && Touches(BoxClosest, c, center, 0f)) r.Add(c);
             return r.ToArray();
         }
@@ -146,7 +147,7 @@ namespace UnityEngine
         {
             var qb = new Bounds(point0, Vector3.one * (2f * radius)); qb.Encapsulate(new Bounds(point1, Vector3.one * (2f * radius)));
             int n = 0;
-            foreach (var c in Candidates(layerMask, queryTriggerInteraction))
+            foreach (var c in Candidates(ColliderGrid.InBox(qb), layerMask, queryTriggerInteraction))
             {
                 if (n >= results.Length) break;
                 if (c.bounds.Intersects(qb) && Touches(p => Collider.ClosestOnSegment(point0, point1, p), c, (point0 + point1) * 0.5f, radius)) results[n++] = c;
@@ -175,19 +176,19 @@ namespace UnityEngine
 
         internal static void FixedStep()
         {
-            var live = s_Colliders.Where(c => c.Queryable && s_Set.Contains(c)).ToArray();
-            if (s_Touching.Count == 0 && !live.Any(c => c.isTrigger)) return;
-            var boxes = live.Select(c => c.bounds).ToArray();
+            var triggers = s_Colliders.Where(c => c.isTrigger && c.Queryable && s_Set.Contains(c)).ToList();
+            if (triggers.Count == 0 && s_Touching.Count == 0) return;
             var now = new HashSet<(Collider, Collider)>();
-            for (int i = 0; i < live.Length; i++)
+            foreach (var t in triggers)
             {
-                if (!live[i].isTrigger) continue;
-                for (int j = 0; j < live.Length; j++)
+                var tb = t.bounds;
+                bool body = t.attachedRigidbody != null;
+                foreach (var o in ColliderGrid.InBox(tb))
                 {
-                    if (i == j || (live[j].isTrigger && j < i)) continue;
-                    if (!boxes[i].Intersects(boxes[j])) continue;
-                    if (live[i].attachedRigidbody == null && live[j].attachedRigidbody == null) continue;
-                    now.Add((live[i], live[j]));
+                    if (o == t || !o.Queryable || !s_Set.Contains(o) || now.Contains((o, t))) continue;
+                    if (!tb.Intersects(o.bounds)) continue;
+                    if (!body && o.attachedRigidbody == null) continue;
+                    now.Add((t, o));
                 }
             }
             foreach (var p in now) Send(p, s_Touching.Contains(p) ? "OnTriggerStay" : "OnTriggerEnter");
@@ -210,6 +211,6 @@ namespace UnityEngine
                 foreach (var c in go.m_Components.ToArray())
                     if (c is MonoBehaviour mb && mb.isActiveAndEnabled && !mb.m_Destroyed && EngineLoop.Has(mb, message)) EngineLoop.Invoke(mb, message, other);
         }
-        internal static void Reset() { s_Set.RemoveWhere(c => c.m_Destroyed); s_Colliders.RemoveAll(c => !s_Set.Contains(c)); s_Removed = 0; s_Touching.Clear(); }
+        internal static void Reset() { s_Set.RemoveWhere(c => c.m_Destroyed); s_Colliders.RemoveAll(c => !s_Set.Contains(c)); s_Removed = 0; s_Touching.Clear(); ColliderGrid.Reset(); foreach (var c in s_Colliders) { c.m_Filed = false; ColliderGrid.Dirty(c); } }
     }
 }

@@ -195,7 +195,7 @@ namespace UnityEngine
         public int particleCount { get { Advance(); return St.particles.Count; } }
 
         IEnumerable<ParticleSystem> Family(bool withChildren) =>
-            withChildren ? GetComponentsInChildren<ParticleSystem>() : new[] { this };
+            withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
 
         public void Play() => Play(true);
         public void Play(bool withChildren)
@@ -203,8 +203,11 @@ namespace UnityEngine
             foreach (var ps in Family(withChildren))
             {
                 ps.Advance();
-                if (!ps._playing || !ps._emitting) { ps._time = 0f; ps._acc = 0f; }
+                bool fresh = !ps._playing || !ps._emitting;
+                if (fresh) { ps._time = 0f; ps._acc = 0f; }
                 ps._playing = ps._emitting = true; ps._paused = false; ps._last = Time.time;
+                // A prewarmed looping system starts as if it had already run one whole cycle.
+                if (fresh && ps.St.prewarm && ps.St.loop) ps.Simulate(ps.St.duration);
             }
         }
         public void Pause() => Pause(true);
@@ -270,7 +273,11 @@ namespace UnityEngine
             if (dt < -1f) _last = now;
             if (dt <= 0f) return;
             _last = now;
-            if (!_playing || _paused) return;
+            if (_playing && !_paused) Simulate(dt);
+        }
+
+        void Simulate(float dt)
+        {
             var s = St;
             Step(dt);
             if (_emitting && s.emissionEnabled)

@@ -1,0 +1,126 @@
+using System;
+using System.Linq;
+using SakuraSanctuary.Core;
+using SakuraSanctuary.Game;
+using UnityEngine;
+using Xunit;
+using Zorro.Core;
+using Object = UnityEngine.Object;
+
+public class ItemsTests
+{
+    // The program as the host starts it, on an island that gets the sanctuary.
+    private static SanctuaryState Island()
+    {
+        TestHost.Boot();
+        var s = TestHost.Island();
+        Assert.NotNull(s);
+        return s;
+    }
+
+    private static Character Unburdened()
+    {
+        var me = Character.localCharacter;
+        for (byte i = 0; i < me.player.itemSlots.Length; i++) me.player.EmptySlot(Optionable<byte>.Some(i), true);
+        return me;
+    }
+
+    private static int Carried(Character me, string item) =>
+        me.player.itemSlots.Count(s => !s.IsEmpty() && s.prefab.itemID == SakuraItems.IdOf(item));
+
+    [Fact]
+    public void Items_AreInTheDatabaseAndLuggageUnderTheSanctuaryGivesOne()
+    {
+        var s = Island();
+        var db = SingletonAsset<ItemDatabase>.Instance;
+        Assert.True(db.itemLookup.TryGetValue(SakuraItems.IdOf(SakuraItems.Dango), out var dango));
+        Assert.Equal(SakuraItems.Dango, dango.gameObject.name);
+
+        var luggage = new GameObject("LuggageSmall").AddComponent<Luggage>();
+        luggage.transform.SetParent(s.Root.transform, false);
+        bool ours = false;
+        for (int i = 0; i < 40 && !ours; i++)
+            ours = luggage.GetObjectsToSpawn().Any(o => o.name.StartsWith("Sakura"));
+        Assert.True(ours);
+    }
+
+    [Fact]
+    public void Items_EachStallHandsItsItemOnce()
+    {
+        Island();
+        var me = Unburdened();
+        var stalls = Object.FindObjectsByType<ShrineThing>(FindObjectsSortMode.None);
+        var wanted = new (Type, string)[]
+        {
+            (typeof(DangoPlate), SakuraItems.Dango), (typeof(MatchaStand), SakuraItems.Matcha),
+            (typeof(CharmStand), SakuraItems.Omamori), (typeof(FireflyJar), SakuraItems.Hotaru),
+            (typeof(UmbrellaRack), SakuraItems.Wagasa), (typeof(DarumaShrine), SakuraItems.Daruma),
+        };
+        foreach (var (type, item) in wanted)
+        {
+            var stall = stalls.First(x => x.GetType() == type);
+            Unburdened();
+            stall.Interact(me);
+            Assert.True(SakuraItems.Is(me.data.currentItem, item), $"{type.Name} gave {me.data.currentItem?.name}");
+            Unburdened();
+            stall.Interact(me);
+            Assert.Null(me.data.currentItem);
+        }
+        var daruma = stalls.OfType<DarumaShrine>().First();
+        Assert.All(daruma.transform.parent.GetComponentsInChildren<Renderer>(), r => Assert.False(r.enabled));
+    }
+
+    [Fact]
+    public void Items_TheTanukiTradesTheHeldItemOnce()
+    {
+        Island();
+        var me = Unburdened();
+        var tanuki = Object.FindAnyObjectByType<Tanuki>();
+        Assert.False(tanuki.Usable(me));                       // empty-handed: nothing to trade
+        ShrineItems.Give(me, SakuraItems.Omamori);
+        EngineLoop.Step();
+
+        tanuki.Interact(me);
+        EngineLoop.Step();
+        Assert.Equal(0, Carried(me, SakuraItems.Omamori));
+        Assert.StartsWith("Sakura", me.data.currentItem.name);
+        Assert.False(tanuki.Usable(me));
+        Assert.Equal("", tanuki.Text);
+    }
+
+    [Fact]
+    public void Items_WarajiInTheSlotsWearWhileWalking()
+    {
+        Island();
+        var me = Unburdened();
+        ShrineItems.Give(me, SakuraItems.Waraji);
+        me.refs.items.Equip(2);                                // pocketed, the hand empty
+        var slot = me.player.itemSlots.First(s => !s.IsEmpty());
+        me.WalkTo(me.transform.position + me.data.lookDirection_Flat * 30f);
+        EngineLoop.Run(4f);
+
+        Assert.True(slot.data.TryGetDataEntry(DataEntryKey.Durability, out FloatItemData wear));
+        Assert.InRange(wear.Value, 0.98f, 0.999f);
+    }
+
+    [Fact]
+    public void Items_ChimesHangUnderTheirHostsOnEveryRun()
+    {
+        Island();
+        // The placeholder art has no roofs: each host gets an underside at 2.5 m over its corners.
+        foreach (var host in Furin.Hosts)
+            SsmModel.Get(host).Positions = new[]
+            {
+                new Vector3(-2f, 0f, -2f), new Vector3(2f, 0f, 2f),
+                new Vector3(-1.6f, 2.5f, -1.6f), new Vector3(1.6f, 2.5f, -1.6f),
+                new Vector3(-1.6f, 2.5f, 1.6f), new Vector3(1.6f, 2.5f, 1.6f),
+            };
+        Island();
+        var first = Object.FindObjectsByType<Furin>(FindObjectsSortMode.None);
+        Assert.NotEmpty(first);
+        Assert.All(first, f => Assert.Contains(f.transform.parent.name, Furin.Hosts));
+
+        Island();                                              // a new run hangs them afresh
+        Assert.Equal(first.Length, Object.FindObjectsByType<Furin>(FindObjectsSortMode.None).Length);
+    }
+}

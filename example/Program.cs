@@ -21,12 +21,14 @@ var inv = CultureInfo.InvariantCulture;
 string game = null, dev = null;
 int level = 1;
 float seconds = 30f;
-bool tfa = false, realtime = false;
+bool tfa = false, realtime = false, levelGiven = false;
 var airport = new List<Action>();                                 // done in the airport, before the island
 var hosts = new List<Photon.Realtime.Player>();                   // who takes over as master there
 var events = new List<(float At, string What, Action Act)>();     // times count from the island's load
 List<Vector3> route = null;
 int routeNext = 0;
+Vector3 lastPos = Vector3.zero;
+float stuckCheck = 0f;
 
 void At(float at, string what, Action act) => events.Add((at, what, act));
 for (int i = 0; i < args.Length; i++)
@@ -47,7 +49,7 @@ for (int i = 0; i < args.Length; i++)
     switch (name)
     {
         case "--game": game = Value(); break;
-        case "--level": level = int.Parse(Value(), inv); break;
+        case "--level": level = int.Parse(Value(), inv); levelGiven = true; break;
         case "--seconds": seconds = float.Parse(Value(), inv); break;
         case "--tfa": tfa = true; break;
         case "--realtime": realtime = true; break;
@@ -72,6 +74,7 @@ for (int i = 0; i < args.Length; i++)
                 if (s?.Layout == null || s.Frame == null) { Console.WriteLine("[example] no sanctuary route"); return; }
                 route = s.Layout.RoutePath.Select(s.Frame.ToWorld).ToList();
                 routeNext = 0;
+                stuckCheck = 0f;
                 Character.localCharacter?.WalkTo(route[0]);
                 Console.WriteLine($"[example] route of {route.Count} points from {route.FirstOrDefault()}");
             });
@@ -119,18 +122,20 @@ var config = Path.Combine(game, "BepInEx", "config");
 Directory.CreateDirectory(config);
 if (dev != null)
 {
-    // The dev file: created if missing; its AutoTest names the mode ("" or "hotkeys" = dev tools only).
+    // The dev file (all in its [Dev] section): created if missing; AutoTest names the mode ("hotkeys" = ""
+    // = the dev tools only), and Level the island of the AutoTest when --level is given.
     var devFile = Path.Combine(config, "SakuraSanctuary.Dev.cfg");
-    var lines = File.Exists(devFile) ? File.ReadAllLines(devFile).Where(l => !l.TrimStart().StartsWith("AutoTest")).ToList() : new List<string> { "[Dev]" };
-    int section = Math.Max(0, lines.FindIndex(l => l.Trim() == "[Dev]"));
-    if (lines.Count == 0) lines.Add("[Dev]");
-    lines.Insert(section + 1, "AutoTest = " + (dev == "hotkeys" ? "" : dev));
-    File.WriteAllLines(devFile, lines);
+    var set = new List<string> { "[Dev]", "AutoTest = " + (dev == "hotkeys" ? "" : dev) };
+    if (levelGiven) set.Add("Level = " + level);
+    var kept = File.Exists(devFile) ? File.ReadAllLines(devFile) : new string[0];
+    File.WriteAllLines(devFile, set.Concat(kept.Where(l => l.Trim() != "[Dev]" && !set.Any(n => n.Contains(" = ")
+        && l.Split('=')[0].Trim() == n.Split('=')[0].Trim()))));
 }
 Console.WriteLine("[example] game folder " + game);
 
-// The engine, the game, the loader with the plug-ins.
+// The engine, the game (its player named as the platform would), the loader with the plug-ins.
 EngineLoop.GameFolder = game;
+if (string.IsNullOrEmpty(PhotonNetwork.LocalPlayer.NickName)) PhotonNetwork.LocalPlayer.NickName = "Scout";
 GameStandIn.Install();
 var plugins = new List<Type> { typeof(SakuraSanctuary.Plugin) };
 if (tfa) plugins.Add(typeof(TrueFinalAscent.TfaPlugin));
@@ -175,6 +180,18 @@ while (Time.time - start < seconds && !EngineLoop.QuitRequested)
         if (++routeNext < route.Count) me.WalkTo(route[routeNext]);
         else { Console.WriteLine($"[example] {now,6:F1}s route walked"); route = null; }
     }
+    if (route != null && me != null && now >= stuckCheck)
+    {
+        // Blocked (by a campfire, a wall): a step aside, as a player would, then on.
+        if (Vector3.Distance(Flat(me.transform.position), Flat(lastPos)) < 0.3f)
+        {
+            var dir = Flat(route[routeNext] - me.transform.position).normalized;
+            route.Insert(routeNext, me.transform.position + Vector3.Cross(Vector3.up, dir) * 1.5f);
+            me.WalkTo(route[routeNext]);
+        }
+        lastPos = me.transform.position;
+        stuckCheck = now + 1f;
+    }
     EngineLoop.Step();
     // Paced to the wall clock, as the game's frames are, so that work on other threads keeps up.
     double ahead = Time.time - start - clock.Elapsed.TotalSeconds;
@@ -185,4 +202,4 @@ Console.WriteLine($"[example] {Time.time - start:F1}s of game time run in {clock
 var fog = UnityEngine.Object.FindFirstObjectByType<OrbFogHandler>();
 if (MapHandler.ExistsAndInitialized) Console.WriteLine($"[example] segment {MapHandler.CurrentSegmentNumber}, fog speed {fog?.speed}");
 Console.WriteLine("[example] shown by OnGUI:");
-foreach (var line in GUI.Shown.Distinct()) Console.WriteLine("  " + line.Replace("\n", "\n  "));
+foreach (var line in GUI.Shown.SelectMany(t => t.Split('\n')).Distinct()) Console.WriteLine("  " + line);

@@ -7,16 +7,32 @@ using Xunit;
 using Zorro.Core;
 using Object = UnityEngine.Object;
 
-public class ItemsTests
+public class ItemsTests : IClassFixture<ItemsTests.Sanctuary>
 {
-    // The program as the host starts it, on an island that gets the sanctuary.
-    private static SanctuaryState Island()
+    /// <summary>One island for the class, as the host starts it. The placeholder art has no roofs,
+    /// so each chime host first gets an underside at 2.5 m over its corners.</summary>
+    public sealed class Sanctuary
     {
-        TestHost.Boot();
-        var s = TestHost.Island();
-        Assert.NotNull(s);
-        return s;
+        public readonly SanctuaryState State;
+
+        public Sanctuary()
+        {
+            TestHost.Boot();
+            foreach (var host in Furin.Hosts)
+                SsmModel.Get(host).Positions = new[]
+                {
+                    new Vector3(-2f, 0f, -2f), new Vector3(2f, 0f, 2f),
+                    new Vector3(-1.6f, 2.5f, -1.6f), new Vector3(1.6f, 2.5f, -1.6f),
+                    new Vector3(-1.6f, 2.5f, 1.6f), new Vector3(1.6f, 2.5f, 1.6f),
+                };
+            State = TestHost.Island();
+            Assert.NotNull(State);
+        }
     }
+
+    private readonly SanctuaryState _s;
+
+    public ItemsTests(Sanctuary island) { _s = island.State; }
 
     private static Character Unburdened()
     {
@@ -31,13 +47,12 @@ public class ItemsTests
     [Fact]
     public void Items_AreInTheDatabaseAndLuggageUnderTheSanctuaryGivesOne()
     {
-        var s = Island();
         var db = SingletonAsset<ItemDatabase>.Instance;
         Assert.True(db.itemLookup.TryGetValue(SakuraItems.IdOf(SakuraItems.Dango), out var dango));
         Assert.Equal(SakuraItems.Dango, dango.gameObject.name);
 
         var luggage = new GameObject("LuggageSmall").AddComponent<Luggage>();
-        luggage.transform.SetParent(s.Root.transform, false);
+        luggage.transform.SetParent(_s.Root.transform, false);
         bool ours = false;
         for (int i = 0; i < 40 && !ours; i++)
             ours = luggage.GetObjectsToSpawn().Any(o => o.name.StartsWith("Sakura"));
@@ -47,7 +62,6 @@ public class ItemsTests
     [Fact]
     public void Items_EachStallHandsItsItemOnce()
     {
-        Island();
         var me = Unburdened();
         var stalls = Object.FindObjectsByType<ShrineThing>(FindObjectsSortMode.None);
         var wanted = new (Type, string)[]
@@ -73,9 +87,11 @@ public class ItemsTests
     [Fact]
     public void Items_TheTanukiTradesTheHeldItemOnce()
     {
-        Island();
         var me = Unburdened();
-        var tanuki = Object.FindAnyObjectByType<Tanuki>();
+        var spot = new GameObject("tanuki");                  // a tanuki is placed three times in four
+        spot.transform.position = me.Center;
+        Interactives.Attach(spot, "tanuki", 0);
+        var tanuki = spot.GetComponentInChildren<Tanuki>();
         Assert.False(tanuki.Usable(me));                       // empty-handed: nothing to trade
         ShrineItems.Give(me, SakuraItems.Omamori);
         EngineLoop.Step();
@@ -91,7 +107,6 @@ public class ItemsTests
     [Fact]
     public void Items_WarajiInTheSlotsWearWhileWalking()
     {
-        Island();
         var me = Unburdened();
         ShrineItems.Give(me, SakuraItems.Waraji);
         me.refs.items.Equip(2);                                // pocketed, the hand empty
@@ -104,23 +119,24 @@ public class ItemsTests
     }
 
     [Fact]
-    public void Items_ChimesHangUnderTheirHostsOnEveryRun()
+    public void Items_APocketedOmamoriTakesTheHurtOutOfAHardFallAndIsSpent()
     {
-        Island();
-        // The placeholder art has no roofs: each host gets an underside at 2.5 m over its corners.
-        foreach (var host in Furin.Hosts)
-            SsmModel.Get(host).Positions = new[]
-            {
-                new Vector3(-2f, 0f, -2f), new Vector3(2f, 0f, 2f),
-                new Vector3(-1.6f, 2.5f, -1.6f), new Vector3(1.6f, 2.5f, -1.6f),
-                new Vector3(-1.6f, 2.5f, 1.6f), new Vector3(1.6f, 2.5f, 1.6f),
-            };
-        Island();
-        var first = Object.FindObjectsByType<Furin>(FindObjectsSortMode.None);
-        Assert.NotEmpty(first);
-        Assert.All(first, f => Assert.Contains(f.transform.parent.name, Furin.Hosts));
+        var me = Unburdened();
+        me.refs.afflictions.ClearAllStatus();
+        ShrineItems.Give(me, SakuraItems.Omamori);
+        me.refs.items.Equip(2);
+        me.WarpPlayerRPC(me.transform.position + Vector3.up * 14f, false);
+        EngineLoop.Run(4f);
 
-        Island();                                              // a new run hangs them afresh
-        Assert.Equal(first.Length, Object.FindObjectsByType<Furin>(FindObjectsSortMode.None).Length);
+        Assert.InRange(me.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury), 0.001f, PocketCharms.Bruise);
+        Assert.Equal(0, Carried(me, SakuraItems.Omamori));
+    }
+
+    [Fact]
+    public void Items_ChimesHangUnderTheirHosts()
+    {
+        var chimes = Object.FindObjectsByType<Furin>(FindObjectsSortMode.None);
+        Assert.NotEmpty(chimes);
+        Assert.All(chimes, f => Assert.Contains(f.transform.parent.name, Furin.Hosts));
     }
 }

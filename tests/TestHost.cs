@@ -15,13 +15,16 @@ static class TestHost
 
     /// <summary>Starts from nothing: an empty game folder (default settings, or the given .cfg text),
     /// a reset engine, an offline room, the plug-in (and the given plug-ins) loaded.</summary>
-    public static void Boot(string settings = null, bool devFile = false, params Type[] others)
+    public static void Boot(string settings = null, bool devFile = false, params Type[] others) => Boot(settings, devFile ? "" : null, others);
+
+    /// <summary>The same, with the dev file holding the given text (no dev file when null).</summary>
+    public static void Boot(string settings, string dev, params Type[] others)
     {
         Folder = Path.Combine(Path.GetTempPath(), "sakura-tests");
         if (Directory.Exists(Folder)) Directory.Delete(Folder, true);
         Directory.CreateDirectory(Path.Combine(Folder, "BepInEx", "config"));
         if (settings != null) File.WriteAllText(Path.Combine(Folder, "BepInEx", "config", Plugin.Id + ".cfg"), settings);
-        if (devFile) File.WriteAllText(Path.Combine(Folder, "BepInEx", "config", "SakuraSanctuary.Dev.cfg"), "");
+        if (dev != null) File.WriteAllText(Path.Combine(Folder, "BepInEx", "config", "SakuraSanctuary.Dev.cfg"), dev);
         // A fresh engine forgets the plug-in's scene hook; its patches are taken off so that its
         // Awake patches the game once, as in a new process.
         new HarmonyLib.Harmony(Plugin.Id).UnpatchAll(Plugin.Id);

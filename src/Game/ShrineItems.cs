@@ -52,7 +52,7 @@ public static class ShrineItems
     /// The stall sits on a child of the prop with a box of the model's size, at most 1.2 m on a
     /// side and no higher than the counter, so a large prop such as the chaya is not walled in.
     /// </summary>
-    private static T Stall<T>(GameObject go, string model) where T : ShrineThing
+    private static void Stall<T>(GameObject go, string model) where T : ShrineThing
     {
         var spot = new GameObject("stall_" + model) { layer = go.layer };
         spot.transform.SetParent(go.transform, false);
@@ -60,7 +60,7 @@ public static class ShrineItems
         var size = Vector3.Min(Vector3.Max(b.size, Vector3.one * 0.3f), Vector3.one * 1.2f);
         spot.transform.localPosition = new Vector3(b.center.x, Mathf.Min(b.center.y, 1f), b.center.z);
         spot.AddComponent<BoxCollider>().size = size;
-        return spot.AddComponent<T>();
+        spot.AddComponent<T>();
     }
 
     /// <summary>Puts a Sakura item into the character's hand; false when the item was never registered.</summary>

@@ -340,7 +340,7 @@ public class VineShooter : MonoBehaviour
     public GameObject vinePrefab;
 }
 
-/// <summary>A lantern: pressing it lights or puts it out; lit, it burns its fuel.</summary>
+/// <summary>A lantern: using it lights or puts it out; lit, it burns its fuel.</summary>
 public class Lantern : ItemAction
 {
     public Light lanternLight;
@@ -523,7 +523,7 @@ public static class BaseItems
             Part(frame, "Lantern"); Part(frame, "Glass");
             Part(frame, "test-vfx-fire (2)", false).gameObject.AddComponent<ParticleSystem>();
             Part(frame, "FakeLight", false).gameObject.AddComponent<ParticleSystem>();
-            var lantern = Add<Lantern>(go, pressed: true);
+            var lantern = Add<Lantern>(go, cast: true);
             lantern.startingFuel = fuel; lantern.lightIntensity = intensity;
             lantern.lanternLight = Part(frame, "Light", false).gameObject.AddComponent<Light>();
             if (name == "Lantern_Faerie") Part(go.transform, "Field", false).gameObject.AddComponent<StatusField>();

@@ -107,13 +107,23 @@ public static class GameStandIn
         Resources.Register("StaticReferences", refs);
 
         // The game's sound effects that the plug-in plays by name.
-        foreach (var n in new[] { "SFXI Jingle", "SFXI Airhorn", "SFXI BingBong 2", "SFXI BounceShroom", "SFXI Bridge Break 3" })
+        foreach (var n in new[] { "SFXI Jingle", "SFXI Airhorn", "SFXI BingBong 2", "SFXI BounceShroom", "SFXI Bridge Break 3",
+            "SFXI BounceShroom Spawn 1", "SFXI SporeShroom 1", "SFXI Drink 1", "SFX_Splash", "SFX_Splash_Frog", "SFXI Thorn 1",
+            "SFXI Break Coconut 3", "SFXI Climb Rope Move 2", "SFXI Ghost FadeIn", "SFXI Ghost FadeOut", "SFXI Ghost Splode" })
         {
             var sfx = ScriptableObject.CreateInstance<SFX_Instance>();
             sfx.name = n;
             sfx.clips = new[] { _silence };
             Resources.Register("SFX/" + n, sfx);
         }
+        // The game's own recordings that the plug-in plays by name: silent clips of their own.
+        foreach (var n in new[] { "Au_Ambience_WindMedium", "Au_Ambience_WindRough", "Au_Ambience_Cavern", "Au_Waterfall_Middle", "Au_Waterfall_End", "AU_Ghost_Bell_Drone" })
+            Resources.Register("Audio/" + n, AudioClip.Create(n, 44100 * 4, 1, 44100, false));
+        // The game's materials that the plug-in clones by name, on the render pipeline's own shaders.
+        foreach (var n in new[] { "M_Rock", "M_Forest_rock", "M_Petrified_Stone", "M_temple_stone_Dagger", "M_temple_tiles", "M_GiantTree",
+            "M_Wood", "M_PeakBridge", "M_HappyGrass", "M_Gold", "Flag Checkpoint", "M_FoliagePack WillowFlower", "M_FoliagePack TreeLeaves 1",
+            "M_Foliage_Bush 2", "M_leaves", "Wildflowers", "M_WaterTest", "M_Water_Onsen", "M_Water_swamp", "Waterfall_Spline", "M_LunchboxGlow" })
+            Resources.Register("Materials/" + n, new Material(Shader.Find(n == "M_LunchboxGlow" ? "Universal Render Pipeline/Unlit" : "Universal Render Pipeline/Lit")) { name = n });
 
         SceneManager.ContentBuilder = Build;
     }
@@ -330,7 +340,7 @@ public static class GameStandIn
             part.transform.localPosition = local;
             part.AddComponent<SphereCollider>().radius = radius;
             var rig = part.AddComponent<Rigidbody>();
-            rig.isKinematic = true;
+            rig.mass = 50f;   // a dynamic ragdoll part; the one-body stand-in shares its velocity with the others
             var bp = part.AddComponent<Bodypart>();
             bp.partType = type;
             bp.Rig = rig;

@@ -5,6 +5,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx;
 using BepInEx.Logging;
 using Photon.Pun;
@@ -24,8 +25,24 @@ namespace TrueFinalAscent
         {
             Log = Logger;
             Api.TfaBiomes.Clear();
+            if (!_hooked) SceneManager.sceneLoaded += (scene, mode) => { if (FinalAscentSetupWindow.Confirmed && !Api.TfaBiomes.IsFinalAscentRun) Api.TfaBiomes.StartFinalAscentRun(); };
+            _hooked = true;
             Logger.LogInfo("True Final Ascent 2.10.0 loaded (biome API)");
         }
+        private static bool _hooked;
+    }
+
+    /// <summary>The run's setup, as its window leaves it: the next island loaded starts a final ascent once confirmed.</summary>
+    public static class FinalAscentSetupWindow { public static bool Confirmed, DailyRun; }
+    public static class FinalAscentDifficulty { public static int Chosen; }
+    public static class FinalAscentSetup
+    {
+        public static bool ChainOn, RandomVariants;
+        public static int ChosenSeed;
+        /// <summary>Vanilla stage name to the biome id that takes its place.</summary>
+        private static readonly Dictionary<string, string> Swaps = new Dictionary<string, string>();
+        public static void SetSwap(string stage, string biomeId) => Swaps[stage] = biomeId;
+        public static string SerializeSwaps() => string.Join(";", Swaps.Select(kv => kv.Key + "=" + kv.Value));
     }
 }
 

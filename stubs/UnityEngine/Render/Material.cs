@@ -21,13 +21,7 @@ namespace UnityEngine
         static readonly (string, ShaderPropertyType)[] UrpSurface =
             { ("_Surface", F), ("_Blend", F), ("_SrcBlend", F), ("_DstBlend", F), ("_ZWrite", F), ("_Cull", F), ("_AlphaClip", F), ("_Cutoff", R), ("_QueueOffset", F) };
         static readonly (string, ShaderPropertyType)[] UrpBase = { ("_BaseMap", T), ("_BaseColor", C), ("_MainTex", T), ("_Color", C) };
-        static readonly (string, ShaderPropertyType)[] WSurface =
-        {
-            ("_BaseColor", C), ("_Tint", C), ("_BaseTexture", T), ("_BaseTexAmount", R), ("_BaseSmooth", R), ("_Color1", C), ("_Color2", C),
-            ("_Color21", C), ("_VertexColorAmount", R), ("_VertexAOAmount", R), ("_VertexOffsetMaskAmount", R), ("_Cull", F),
-        };
-
-        // The shaders this stand-in knows: URP's own, the built-in sprite and skybox shaders, and the host game's "W/" family.
+        // The shaders this stand-in knows: URP's own and the built-in sprite and skybox shaders.
         static readonly Dictionary<string, (string, ShaderPropertyType)[]> Known = new Dictionary<string, (string, ShaderPropertyType)[]>
         {
             ["Universal Render Pipeline/Lit"] = UrpBase.Concat(UrpSurface).Concat(new[] { ("_Smoothness", R), ("_Metallic", R), ("_BumpMap", T), ("_OcclusionMap", T), ("_EmissionColor", C), ("_EmissionMap", T), ("_SpecColor", C) }).ToArray(),
@@ -38,14 +32,6 @@ namespace UnityEngine
             ["Universal Render Pipeline/Particles/Lit"] = UrpBase.Concat(UrpSurface).Concat(new[] { ("_Smoothness", R), ("_Metallic", R), ("_EmissionColor", C) }).ToArray(),
             ["Sprites/Default"] = new[] { ("_MainTex", T), ("_Color", C) },
             ["Skybox/Procedural"] = new[] { ("_SkyTint", C), ("_GroundColor", C), ("_Exposure", R), ("_SunSize", R), ("_AtmosphereThickness", R) },
-            ["W/Standard"] = WSurface.Concat(new[] { ("_TopColor", C), ("_TopColor1", C), ("_TopColor2", C), ("_TopColorAmount", R), ("_TopColorTexInfuence", R),
-                ("_TopColorTexScale", F), ("_TopColorRemap", V), ("_TopRemap1", V), ("_TopRemap2", V), ("_TopTex", T), ("_TopTex2", T), ("_TopUV1", F), ("_TopUV2", F),
-                ("_TopHueStr", R), ("_TextureInfluence", R), ("_Smoothness", R), ("_Texture", T) }).ToArray(),
-            ["W/Foliage"] = WSurface.Concat(new[] { ("_Shape", T), ("_AlphaClip", R), ("_VertexWindAmount", C), ("_Translucency", R), ("_SSS", R), ("_Shadow", R),
-                ("_TopColor", C), ("_TopColorAmount", R) }).ToArray(),
-            ["W/Water"] = new[] { ("_BaseColor", C), ("_Color1", C), ("_Color2", C), ("_Depth", F), ("_FoamDepth", F), ("_FoamTexture", T), ("_VertexOffset", R),
-                ("_UseRadialMask", F), ("_CloudIntensity", R), ("_SpecularIntensity", R), ("_VertexOffsetMaskAmount", R) },
-            ["W/Unlit"] = new[] { ("_Color", C), ("_Texture", T), ("_UseAlpha", F), ("_Cull", F) },
         };
 
         Shader() { }

@@ -73,8 +73,6 @@ public class Character : MonoBehaviourPun
     private Vector3? _walkTarget;
     private float _unlockAt;
     private Vector3 _lastPos;
-    private bool _dbgOnce, _dbgWarped;
-    private float _dbgNext;
 
     public bool IsLocal => photonView == null || photonView.IsMine;
     public bool IsRegisteredToPlayer => player != null && photonView != null && photonView.Owner != null;
@@ -232,7 +230,6 @@ public class Character : MonoBehaviourPun
         if (dt <= 0f) return;
         if (statusesLocked && Time.time >= _unlockAt) statusesLocked = false;
         if (IsLocal) input.Sample(!data.dead);
-        if (Environment.GetEnvironmentVariable("CRE_DEBUG2") != null && Time.time > _dbgNext) { _dbgNext = Time.time + 1f; var crs = FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None).Where(m => m.GetType().Name == "Critter" || m.GetType().Name == "KoiSwim").ToList(); foreach (var m in crs) Console.WriteLine($"CREDBG2 t={Time.time:F0} {m.GetType().FullName} {m.name} {m.transform.position} act {m.gameObject.activeInHierarchy} scout {transform.position}"); var cr0 = crs.FirstOrDefault(m => m.GetType().Name == "Critter"); if (cr0 != null && Time.time > 40f && !_dbgWarped) { _dbgWarped = true; WarpPlayerRPC(cr0.transform.position + Vector3.right * 3f + Vector3.up * 1f, false); } }
 
         var aff = refs.afflictions;
         if (aff.statusSum >= 1f) data.passedOut = true;
@@ -298,9 +295,9 @@ public class Character : MonoBehaviourPun
 
         int mask = ~LayerMask.GetMask("Character", "Item");
         // A wall or a slope too steep to walk stops the walk: something a step's height above the feet, just ahead.
-        if (walk.sqrMagnitude > 0f && Physics.Raycast(transform.position + Vector3.up * StepHeight, walk.normalized, out var CREDBG,
+        if (walk.sqrMagnitude > 0f && Physics.Raycast(transform.position + Vector3.up * StepHeight, walk.normalized,
                 walk.magnitude * dt + 0.3f, mask, QueryTriggerInteraction.Ignore))
-            { if (Environment.GetEnvironmentVariable("CRE_DEBUG") != null) { Physics.Raycast(transform.position + Vector3.up * 5f, Vector3.down, out var g2, 20f, mask, QueryTriggerInteraction.Ignore); Console.WriteLine($"CREDBG blocked by {CREDBG.collider?.name} at {transform.position} hit {CREDBG.point} n {CREDBG.normal} dist {CREDBG.distance} ground {g2.point} n {g2.normal} dir {walk.normalized} t={Time.time}"); if (!_dbgOnce) { _dbgOnce = true; foreach (var cgo in FindObjectsByType<Transform>(FindObjectsSortMode.None)) if (cgo.name.StartsWith("cat_")) { Console.WriteLine($"CREDBG {cgo.name} {cgo.position} fwd {cgo.forward}"); foreach (var hh in Physics.RaycastAll(cgo.position + Vector3.up * 30f, Vector3.down, 60f)) Console.WriteLine($"CREDBG   under {hh.collider.name} y {hh.point.y:F2} n {hh.normal} layer {hh.collider.gameObject.layer} trig {hh.collider.isTrigger}"); } for (float q = 0; q < 6f; q += 0.25f) { var at = transform.position + walk.normalized * q + Vector3.up * 10f; Physics.Raycast(at, Vector3.down, out var g3, 30f, mask, QueryTriggerInteraction.Ignore); Console.WriteLine($"CREDBG prof {q:F2} y {g3.point.y:F2} n {g3.normal} {g3.collider?.name}"); } } } walk = Vector3.zero; }
+            walk = Vector3.zero;
         var pos = transform.position + (walk + vel) * dt;
         // The ground is looked for from a little above where the feet were, down past where they
         // are now (at least a step's height), so a fast fall does not pass through it.

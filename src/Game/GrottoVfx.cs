@@ -208,7 +208,7 @@ namespace SakuraSanctuary.Game
         /// A stopped particle system under the parent, drawn with the material, no shadows. It plays
         /// on waking unless told otherwise, as the grotto is built while the sanctuary sleeps.
         /// </summary>
-        private static ParticleSystem Make(string name, Transform parent, Vector3 local, Material mat, int max,
+        internal static ParticleSystem Make(string name, Transform parent, Vector3 local, Material mat, int max,
             ParticleSystemSimulationSpace space)
         {
             var go = new GameObject(name);
@@ -227,7 +227,7 @@ namespace SakuraSanctuary.Game
         }
 
         /// <summary>Fades each particle in over the first part of its life and out to the end.</summary>
-        private static void Fade(ParticleSystem ps, float inBy)
+        internal static void Fade(ParticleSystem ps, float inBy)
         {
             var col = ps.colorOverLifetime;
             col.enabled = true;

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Zorro.Core;
 
 namespace SakuraSanctuary.Game;
 
@@ -57,14 +56,8 @@ public sealed class PocketCharms : MonoBehaviour
 
     private static void Spend(Character c)
     {
-        int slot = Slot(c, SakuraItems.Omamori);
-        if (slot < 0) return;
-        // The charm in hand is consumed; one carried in another slot is emptied from it.
-        var held = c.data.currentItem;
-        if (SakuraItems.Is(held, SakuraItems.Omamori) && c.refs.items.currentSelectedSlot.IsSome && c.refs.items.currentSelectedSlot.Value == slot)
-            held.StartCoroutine(held.ConsumeDelayed(true));
-        else
-            c.player.EmptySlot(Optionable<byte>.Some((byte)slot), true);
-        Plugin.Log.LogInfo("omamori: took the hurt out of a fall, and is spent");
+        // The charm in hand is consumed first, else a pocketed one.
+        if (CarryRunner.TakeOne(c, SakuraItems.Omamori))
+            Plugin.Log.LogInfo("omamori: took the hurt out of a fall, and is spent");
     }
 }

@@ -160,15 +160,17 @@ namespace SakuraSanctuary.Game
                    z >= p.Center.z - p.HalfLength - 4f && z <= p.Center.z + p.HalfLength + 1f;
         }
 
-        private static void Piece(Transform parent, string name, MeshBuilder mb, Material mat, int layer)
+        /// <summary>The builder's mesh as an unshadowed object under the parent; null when it is empty.</summary>
+        private static GameObject Piece(Transform parent, string name, MeshBuilder mb, Material mat, int layer)
         {
-            if (mb.VertexCount == 0) return;
+            if (mb.VertexCount == 0) return null;
             var go = new GameObject(name) { layer = layer };
             go.transform.SetParent(parent, false);
             go.AddComponent<MeshFilter>().sharedMesh = mb.ToMesh(name);
             var r = go.AddComponent<MeshRenderer>();
             r.sharedMaterial = mat;
             r.shadowCastingMode = ShadowCastingMode.Off;
+            return go;
         }
 
         // ------------------------------------------------------------------ the falls
@@ -231,29 +233,19 @@ namespace SakuraSanctuary.Game
                     }
                 }
             }
-            var cascade = new GameObject("waterfall_cascade") { layer = layer };
-            cascade.transform.SetParent(go.transform, false);
-            var mesh = mb.ToMesh("waterfall_cascade");
-            cascade.AddComponent<MeshFilter>().sharedMesh = mesh;
-            var mr = cascade.AddComponent<MeshRenderer>();
-            mr.sharedMaterial = mats.Get("waterfall");
-            mr.shadowCastingMode = ShadowCastingMode.Off;
-            cascade.AddComponent<FallFlow>().Init(mesh, mb.UV, Cols, Rows, drop);
+            var cascade = Piece(go.transform, "waterfall_cascade", mb, mats.Get("waterfall"), layer);
+            cascade.AddComponent<FallFlow>().Init(cascade.GetComponent<MeshFilter>().sharedMesh, mb.UV, Cols, Rows, drop);
 
-            Spray(go.transform, f, width, drop, layer);
+            Spray(go.transform, f, width, drop);
             return go;
         }
 
         /// <summary>White water thrown up where the fall lands.</summary>
-        private static void Spray(Transform fall, Vector3 foot, float width, float drop, int layer)
+        private static void Spray(Transform fall, Vector3 foot, float width, float drop)
         {
             var mat = SprayMaterial();
             if (mat == null) return;
-            var go = new GameObject("waterfall_spray") { layer = layer };
-            go.transform.SetParent(fall, false);
-            go.transform.localPosition = foot + Vector3.up * 0.2f;
-            var ps = go.AddComponent<ParticleSystem>();
-            ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
+            var ps = GrottoVfx.Make("waterfall_spray", fall, foot + Vector3.up * 0.2f, mat, 80, ParticleSystemSimulationSpace.Local);
             var main = ps.main;
             main.loop = true;
             main.prewarm = true;
@@ -262,24 +254,14 @@ namespace SakuraSanctuary.Game
             main.startSize = new ParticleSystem.MinMaxCurve(0.8f, 1.8f);
             main.startColor = new Color(0.95f, 0.98f, 1f, 0.35f);
             main.gravityModifier = 0.05f;
-            main.maxParticles = 80;
-            main.simulationSpace = ParticleSystemSimulationSpace.Local;
             var em = ps.emission;
             // Taller falls throw more: 12 a second from a 3 m fall, 30 from a 20 m one.
             em.rateOverTime = Mathf.Lerp(12f, 30f, Mathf.InverseLerp(3f, 20f, drop));
             var shape = ps.shape;
             shape.shapeType = ParticleSystemShapeType.Box;
             shape.scale = new Vector3(width * 0.8f, 0.2f, 1f);
-            var col = ps.colorOverLifetime;
-            col.enabled = true;
-            var g = new Gradient();
-            g.SetKeys(new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) },
-                      new[] { new GradientAlphaKey(0f, 0f), new GradientAlphaKey(1f, 0.15f), new GradientAlphaKey(0f, 1f) });
-            col.color = g;
-            var r = go.GetComponent<ParticleSystemRenderer>();
-            r.sharedMaterial = mat;
-            r.renderMode = ParticleSystemRenderMode.Billboard;
-            r.shadowCastingMode = ShadowCastingMode.Off;
+            GrottoVfx.Fade(ps, 0.15f);
+            ps.GetComponent<ParticleSystemRenderer>().renderMode = ParticleSystemRenderMode.Billboard;
             ps.Play();
         }
     }

@@ -28,6 +28,9 @@ static class TestHost
         // A fresh engine forgets the plug-in's scene hook; its patches are taken off so that its
         // Awake patches the game once, as in a new process.
         new HarmonyLib.Harmony(Plugin.Id).UnpatchAll(Plugin.Id);
+        // Its Awake sets these only when it finds the other plug-ins; a new process starts without.
+        Plugin.TfaLinked = false;
+        Plugin.ConflictingPlugin = null;
         EngineLoop.Reset();
         EngineLoop.GameFolder = Folder;
         PhotonNetwork.OfflineMode = true;

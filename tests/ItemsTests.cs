@@ -85,6 +85,24 @@ public class ItemsTests : IClassFixture<ItemsTests.Sanctuary>
     }
 
     [Fact]
+    public void Items_AStallGivesNothingToAFullPocketAndWaits()
+    {
+        var me = Unburdened();
+        var spot = new GameObject("firefly_jar");
+        Interactives.Attach(spot, "firefly_jar", 0);
+        var jar = spot.GetComponentInChildren<FireflyJar>();
+        foreach (var _ in me.player.itemSlots) ShrineItems.Give(me, SakuraItems.Dango);
+        var held = me.data.currentItem;
+
+        jar.Interact(me);
+        Assert.Same(held, me.data.currentItem);
+        Assert.Equal(0, Carried(me, SakuraItems.Hotaru));
+        me.player.EmptySlot(me.refs.items.currentSelectedSlot, true);
+        jar.Interact(me);
+        Assert.True(SakuraItems.Is(me.data.currentItem, SakuraItems.Hotaru));
+    }
+
+    [Fact]
     public void Items_TheTanukiTradesTheHeldItemOnce()
     {
         var me = Unburdened();
@@ -137,6 +155,7 @@ public class ItemsTests : IClassFixture<ItemsTests.Sanctuary>
     {
         var chimes = Object.FindObjectsByType<Furin>(FindObjectsSortMode.None);
         Assert.NotEmpty(chimes);
-        Assert.All(chimes, f => Assert.Contains(f.transform.parent.name, Furin.Hosts));
+        Assert.All(chimes, f => Assert.True(Furin.Hosts.Contains(f.transform.parent.name)
+            || f.transform.parent.name.StartsWith("temple_corridor"), f.transform.parent.name));
     }
 }

@@ -44,7 +44,7 @@ public static class ShrineItems
             case "daruma": Stall<DarumaShrine>(go, model); break;
             case "tanuki": Stall<Tanuki>(go, model); break;
         }
-        if (Furin.Hosts.Contains(model) && _mats != null)
+        if ((Furin.Hosts.Contains(model) || model.StartsWith("temple_corridor")) && _mats != null)
             Furin.HangUnder(go, model, index, _mats, _layer, _templates);
     }
 
@@ -63,12 +63,14 @@ public static class ShrineItems
         spot.AddComponent<T>();
     }
 
-    /// <summary>Puts a Sakura item into the character's hand; false when the item was never registered.</summary>
+    /// <summary>Puts a Sakura item into the character's hand; false when the item was never
+    /// registered or the hand took nothing (all slots full).</summary>
     public static bool Give(Character c, string itemName)
     {
         if (c == null || !SakuraItems.Ready(itemName)) return false;
+        var held = c.data.currentItem;
         c.refs.items.SpawnItemInHand(itemName);
-        return true;
+        return c.data.currentItem != held;
     }
 
     /// <summary>The local climber holds an open wagasa.</summary>

@@ -1,8 +1,8 @@
 // Stands in for the host game (PEAK's Assembly-CSharp): the scout (Character) and its parts - data,
 // afflictions, stamina, movement, climbing, vine climbing, items and slots, ragdoll, input - and the
 // game's Player with its item slots. There is no physics simulation in the engine stand-in, so the
-// character moves itself: it walks at walking pace, falls under gravity, and stands on the ground
-// that physics raycasts find under it.
+// character moves itself: it walks at walking pace, falls under gravity, stands on the ground
+// that physics raycasts find under it, and touches the colliders that physics overlaps find at its body.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -73,6 +73,7 @@ public class Character : MonoBehaviourPun
     private Vector3? _walkTarget;
     private float _unlockAt;
     private Vector3 _lastPos;
+    private readonly Collider[] _touching = new Collider[16];
 
     public bool IsLocal => photonView == null || photonView.IsMine;
     public bool IsRegisteredToPlayer => player != null && photonView != null && photonView.Owner != null;
@@ -314,6 +315,16 @@ public class Character : MonoBehaviourPun
         data.sinceGrounded = data.isGrounded ? 0f : data.sinceGrounded + dt;
         foreach (var p in parts) p.Rig.linearVelocity = vel;
         transform.position = pos;
+
+        // The body touches what it walked or fell onto, or what swept into it: a collider with a
+        // CollisionModifier gets its Collide (which keeps its own cooldown), with the nearest body part.
+        int n = Physics.OverlapCapsuleNonAlloc(pos + Vector3.up * 0.3f, pos + Vector3.up * 1.5f, 0.35f, _touching, mask, QueryTriggerInteraction.Ignore);
+        for (int i = 0; i < n; i++)
+        {
+            var col = _touching[i];
+            var cm = col.GetComponent<CollisionModifier>();
+            if (cm != null) cm.Collide(this, col, parts.OrderBy(p => (col.ClosestPoint(p.transform.position) - p.transform.position).sqrMagnitude).First());
+        }
     }
 
     private static Vector3 LookDirection(Vector2 look)

@@ -369,11 +369,13 @@ public class Lantern : ItemAction
     }
 }
 
-/// <summary>A parasol: pressing it opens or closes it.</summary>
+/// <summary>A parasol: pressing it opens or closes it; open, it slows its holder's fall.</summary>
 public class Parasol : ItemAction
 {
     public bool isOpen;
     public GameObject openModel, closedModel;
+
+    private const float SinkSpeed = 3f;
 
     public override void RunAction() => ToggleOpen();
 
@@ -382,6 +384,17 @@ public class Parasol : ItemAction
         isOpen = !isOpen;
         if (openModel != null) openModel.SetActive(isOpen);
         if (closedModel != null) closedModel.SetActive(!isOpen);
+    }
+
+    // Open over a falling holder: the body sinks no faster than SinkSpeed (m/s), and as a slow sink is
+    // no fall from a height, the fall's top follows the holder down.
+    private void Update()
+    {
+        var holder = item != null ? item.holderCharacter : null;
+        if (!isOpen || holder == null || holder.data.isGrounded) return;
+        foreach (var p in holder.refs.ragdoll.partList)
+            if (p.Rig.linearVelocity.y < -SinkSpeed) p.Rig.linearVelocity = new Vector3(p.Rig.linearVelocity.x, -SinkSpeed, p.Rig.linearVelocity.z);
+        holder.refs.movement.ResetFall();
     }
 }
 

@@ -418,21 +418,6 @@ public class CollisionModifier : MonoBehaviour
         }
         if (bounceSFX != null) bounceSFX.Play(transform.position);
     }
-
-    // The engine does no collisions: a scout whose centre comes within half a metre of a collider touches it.
-    private void Update()
-    {
-        foreach (var c in Character.AllCharacters)
-        {
-            if (c == null) continue;
-            foreach (var col in GetComponents<Collider>())
-                if (col.enabled && (col.ClosestPoint(c.Center) - c.Center).sqrMagnitude < 0.25f)
-                {
-                    Collide(c, col, c.GetBodypart(BodypartType.Hip));
-                    break;
-                }
-        }
-    }
 }
 
 /// <summary>Changes how fast and how costly climbing is on its collider.</summary>

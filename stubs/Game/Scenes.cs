@@ -80,6 +80,9 @@ public static class GameStandIn
 
     private const float PlateauBehind = 10f, PlateauAhead = 30f;
 
+    /// <summary>On even levels each campfire's rock ends in a steep face this high, with a terrace this deep at its foot.</summary>
+    private const float FaceDrop = 70f, FootDepth = 10f;
+
     private static int Terrain => LayerMask.NameToLayer("Terrain");
 
     public static void Install()
@@ -170,7 +173,8 @@ public static class GameStandIn
     }
 
     /// <summary>An island: its segments rise one after the other along +Z, each from the plateau of the
-    /// campfire before it up a ramp to its own campfire's plateau.</summary>
+    /// campfire before it up a ramp to its own campfire's plateau (on even levels, to the foot of the
+    /// steep face under it).</summary>
     private static void Island(int level)
     {
         string ids = SingletonAsset<MapBaker>.Instance.BiomesOf(level);
@@ -192,16 +196,16 @@ public static class GameStandIn
         {
             var biome = Letters[ids[i]];
             var segment = (Segment)i;
-            bool last = i == ids.Length - 1;
+            bool last = i == ids.Length - 1, steep = level % 2 == 0 && !last;
             var fire = new Vector3(i % 2 == 0 ? 0f : 16f, SegmentRise * (i + 1), SegmentLength * (i + 1));
             var flat = new Vector3(fire.x - prev.x, 0f, fire.z - prev.z).normalized;
 
             var parent = new GameObject(SegmentNames[i] + "_Segment");
             parent.transform.SetParent(map.transform, false);
             parent.transform.position = prev;
-            // The ramp from the far edge of the plateau before to the near edge of this one.
+            // The ramp from the far edge of the plateau before to the near edge of this one (or of the terrace at its foot).
             var a = prev + flat * PlateauAhead;
-            var b = fire - flat * PlateauBehind;
+            var b = fire - flat * PlateauBehind - (steep ? flat * FootDepth + Vector3.up * FaceDrop : Vector3.zero);
             var rot = Quaternion.LookRotation(b - a, Vector3.up);
             Box(parent.transform, "Ground", (a + b) * 0.5f - rot * Vector3.up * 1f, rot, new Vector3(60f, 2f, (b - a).magnitude + 0.5f), Terrain);
             foreach (var (name, share, count) in new[] { ("LuggageSmall", 0.3f, 1), ("LuggageBig", 0.6f, 2) })
@@ -233,9 +237,14 @@ public static class GameStandIn
                 campRoot = new GameObject(SegmentNames[i] + "_Campfire");
                 campRoot.transform.SetParent(map.transform, false);
                 campRoot.transform.SetPositionAndRotation(fire, Quaternion.LookRotation(flat));
-                // The fire's own rock: a plateau from a little behind it to well ahead, where the next stretch begins.
-                Box(campRoot.transform, "RockFinal", fire + flat * ((PlateauAhead - PlateauBehind) * 0.5f) - Vector3.up * 1f, Quaternion.LookRotation(flat),
-                    new Vector3(40f, 2f, PlateauAhead + PlateauBehind), Terrain);
+                // The fire's own rock: a plateau from a little behind it to well ahead, where the next stretch begins;
+                // where it is steep, a block whose near side is a sheer face down to a terrace at its foot.
+                float rock = steep ? FaceDrop : 2f;
+                Box(campRoot.transform, "RockFinal", fire + flat * ((PlateauAhead - PlateauBehind) * 0.5f) - Vector3.up * (rock * 0.5f), Quaternion.LookRotation(flat),
+                    new Vector3(40f, rock, PlateauAhead + PlateauBehind), Terrain);
+                if (steep)
+                    Box(campRoot.transform, "WallFoot", fire - flat * (PlateauBehind + FootDepth * 0.5f) - Vector3.up * (FaceDrop + 1f), Quaternion.LookRotation(flat),
+                        new Vector3(40f, 2f, FootDepth), Terrain);
                 var fireGo = new GameObject("Campfire");
                 fireGo.transform.SetParent(campRoot.transform, false);
                 fireGo.AddComponent<SphereCollider>().radius = 0.6f;

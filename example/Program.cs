@@ -2,9 +2,9 @@
 // BepInEx/config, installs the engine and the host-game stand-in, loads the plug-in through the stand-in
 // loader (and True Final Ascent when asked), opens the main menu and, as the player would, goes through
 // the airport to island Level_N (unless the dev file names an AutoTest mode: then the plug-in drives the
-// menu itself). It runs frames for the given game time, presses keys, walks, interacts, uses the held
-// item, lets other players into the room and starts a final-ascent run at the given times, then prints
-// the lines that OnGUI showed. The log goes to the console through the loader's log.
+// menu itself). It runs frames for the given game time, presses keys, walks (or is put where a climb
+// would take it), interacts, uses the held item, lets other players into the room and starts a
+// final-ascent run at the given times, then prints the lines that OnGUI showed. The log goes to the console through the loader's log.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -61,10 +61,17 @@ for (int i = 0; i < args.Length; i++)
             break;
         }
         case "--walk":
+        case "--warp":
         {
             var p = Value().Split(',').Select(s => float.Parse(s, inv)).ToArray();
             var target = new Vector3(p[0], p[1], p[2]);
-            At(at ?? 0f, "walk to " + target, () => { route = null; Character.localCharacter?.WalkTo(target); });
+            bool warp = name == "--warp";
+            At(at ?? 0f, name.Substring(2) + " to " + target, () =>
+            {
+                route = null;
+                if (warp) Character.localCharacter?.WarpPlayerRPC(target, false);
+                else Character.localCharacter?.WalkTo(target);
+            });
             break;
         }
         case "--walk-route":

@@ -157,5 +157,6 @@ public class ItemsTests : IClassFixture<ItemsTests.Sanctuary>
         Assert.NotEmpty(chimes);
         Assert.All(chimes, f => Assert.True(Furin.Hosts.Contains(f.transform.parent.name)
             || f.transform.parent.name.StartsWith("temple_corridor"), f.transform.parent.name));
+        Assert.Contains(chimes, f => f.transform.parent.name.StartsWith("temple_corridor"));
     }
 }

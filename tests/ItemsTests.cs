@@ -137,7 +137,7 @@ public class ItemsTests : IClassFixture<ItemsTests.Sanctuary>
     }
 
     [Fact]
-    public void Items_APocketedOmamoriTakesTheHurtOutOfAHardFallAndIsSpent()
+    public void Items_APocketedOmamoriTakesTheHurtOutOfAHardFallAndIsSpent_ButNotUnderAnOpenWagasa()
     {
         var me = Unburdened();
         me.refs.afflictions.ClearAllStatus();
@@ -148,6 +148,19 @@ public class ItemsTests : IClassFixture<ItemsTests.Sanctuary>
 
         Assert.InRange(me.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury), 0.001f, PocketCharms.Bruise);
         Assert.Equal(0, Carried(me, SakuraItems.Omamori));
+
+        // The same drop under an open wagasa is a slow sink, not a hard fall: the charm stays.
+        Unburdened();
+        ShrineItems.Give(me, SakuraItems.Omamori);
+        me.refs.items.Equip(2);
+        ShrineItems.Give(me, SakuraItems.Wagasa);
+        var parasol = me.data.currentItem.GetComponent<Parasol>();
+        parasol.ToggleOpen();
+        me.WarpPlayerRPC(me.transform.position + Vector3.up * 14f, false);
+        EngineLoop.Run(7f);
+        parasol.ToggleOpen();
+
+        Assert.Equal(1, Carried(me, SakuraItems.Omamori));
     }
 
     [Fact]

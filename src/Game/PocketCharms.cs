@@ -24,10 +24,10 @@ public sealed class PocketCharms : MonoBehaviour
         WarajiGrip.Walk(c, Time.deltaTime);
 
         float y = c.Center.y;
-        if (c.data.isGrounded || c.data.isClimbing)
+        if (c.data.isGrounded || c.data.isClimbing || ShrineItems.UmbrellaUp)
         {
-            // A landing under the charm spends it; a fall caught on a hold costs nothing.
-            if (_warded && c.data.isGrounded) Spend(c);
+            // A landing under the charm spends it; a fall caught on a hold or an open wagasa costs nothing.
+            if (_warded && c.data.isGrounded && !ShrineItems.UmbrellaUp) Spend(c);
             _warded = false;
             _top = y;
             return;

@@ -45,7 +45,7 @@ public class DevToolsTests
     }
 
     [Fact]
-    public void AutoTest_SurveyRunsFromTheMainMenuToItsEnd_AndWritesItsFiles()
+    public void AutoTest_SurveyRunsFromTheMainMenuToItsEnd_AndWritesItsFiles_EvenWhenAWaitTimesOut()
     {
         TestHost.Boot(null, "[Dev]\nAutoTest = survey\n");
         SceneManager.LoadScene("Title");
@@ -56,5 +56,11 @@ public class DevToolsTests
         Assert.DoesNotContain("FAILED", log);
         Assert.True(File.Exists(Path.Combine(Shots.Folder, "slot2_heightmap.csv")));
         Assert.True(File.Exists(Path.Combine(Shots.ShotFolder, "survey_slot2_top.png")));
+
+        // With no main menu the first wait times out: the run still ends, logs it and quits.
+        TestHost.Boot(null, "[Dev]\nAutoTest = survey\n");
+        for (int i = 0; i < 30 * 200 && !EngineLoop.QuitRequested; i++) EngineLoop.Step();
+        Assert.True(EngineLoop.QuitRequested);
+        Assert.Contains("FAILED: System.TimeoutException: main menu", File.ReadAllText(Path.Combine(Shots.Folder, "autotest.txt")));
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Text;
 using Photon.Pun;
 using UnityEngine;
@@ -48,19 +49,21 @@ public sealed class AutoDriver : MonoBehaviour
 
     private IEnumerator Run()
     {
-        var body = Body();
-        while (true)
+        var stack = new Stack<IEnumerator>();
+        stack.Push(Body());
+        while (stack.Count > 0)
         {
+            var body = stack.Peek();
             bool more;
             // A C# iterator cannot yield inside a try that has a catch, so Body is stepped by hand
             // here: only MoveNext is guarded, and any exception, including a WaitFor timeout, ends
             // the run with a FAILED note instead of killing the coroutine silently.
             try { more = body.MoveNext(); }
             catch (Exception e) { Note("FAILED: " + e); break; }
-            if (!more) break;
-            // Returning Body's own yielded value lets Unity run nested enumerators such as WaitFor
-            // as sub-coroutines. An exception thrown inside one of those runs in Unity's
-            // scheduler, outside this try.
+            if (!more) { stack.Pop(); continue; }
+            // Nested enumerators such as WaitFor are stepped here too, so an exception thrown
+            // inside one of those is caught by this try as well.
+            if (body.Current is IEnumerator nested) { stack.Push(nested); continue; }
             yield return body.Current;
         }
         // Runs on success, failure and unknown mode alike, so the log is always written and the

@@ -220,6 +220,7 @@ namespace SakuraSanctuary.Dev
                         // The seventh failed attempt ends the walk. Retries are never reset by a
                         // success, so failures add up over the whole route.
                         if (retries > 6) { result = $"climb failed repeatedly near {s.Frame.ToLocal(W[wall])}"; Shots.Take("49_walk_climb_failed", Camera.main.transform.position, Camera.main.transform.position + dir * 6f + Vector3.up * 2f, 1600, 900, 60, traits: true); break; }
+                        lastProgressT = Time.realtimeSinceStartup;
                         continue;
                     }
                     // No wall in sight, but no progress either after a while: sidestep

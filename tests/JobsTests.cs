@@ -72,6 +72,28 @@ public class JobsTests
     }
 
     [Fact]
+    public void Nopperabo_CatchesItsTargetAndHuntsAgainAfterItsCooldown()
+    {
+        TestHost.Boot();
+        var s = TestHost.Island();
+        var me = Character.localCharacter;
+        MapHandler.JumpToSegment(SanctuaryRuntime.SlotSegment);
+        me.WarpPlayerRPC(s.Frame.ToWorld(s.Layout.RoutePath[s.Layout.RoutePath.Count / 2] + Vector3.up), false);
+        EngineLoop.Run(2f);
+        int caught = Nopperabo.Caught;
+        Assert.True(Nopperabo.DevHunt(me));
+        while (Nopperabo.Hunting) EngineLoop.Step();
+        Assert.Equal(caught + 1, Nopperabo.Caught);
+        Assert.True(me.data.passedOut);
+
+        // Awake again, the lone scout is hunted anew within the longest cooldown, 240 s x 1.6.
+        EngineLoop.Run(8f);
+        me.refs.afflictions.ClearAllStatus();
+        for (float until = Time.time + 400f; !Nopperabo.Hunting; EngineLoop.Step())
+            Assert.True(Time.time < until, "no hunt after the catch");
+    }
+
+    [Fact]
     public void TempleCats_PettingACatGivesItsStaminaBonusOnce()
     {
         var cat = TestHost.Shared().Root.GetComponentsInChildren<TempleCats.Cat>().First();

@@ -287,6 +287,7 @@ namespace SakuraSanctuary.Game
                 if (_puff != null) _puff.Emit(40);
                 GameSounds.Play(state == 2 ? "SFXI Ghost Splode" : "SFXI Ghost FadeOut", _pos + Vector3.up);
                 if (state == 2) Caught++;
+                if (state == 2 && Host) _nextHunt = Time.time + UnityEngine.Random.Range(150f, 240f) * Spacing();
                 Plugin.Log.LogInfo(state == 2 ? $"nopperabo: caught actor {actor}" : "nopperabo: gone");
                 _target = -1;
             }

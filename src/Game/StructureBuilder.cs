@@ -281,7 +281,7 @@ namespace SakuraSanctuary.Game
             // tile ridges: thin boxes along the slope
             for (float x = mn.x + 0.15f; x < mx.x; x += 0.3f)
                 mb.Box("roof", new Vector3(x, mx.y - depth * 0.5f + 0.06f, (mn.z + mx.z) * 0.5f),
-                    new Vector3(0.12f, 0.1f, (Vector3.Distance(up, gA))), Quaternion.Euler(Mathf.Atan2(depth, P.Size.z) * Mathf.Rad2Deg, 0, 0), MeshBuilder.Gray(0.8f), true, false);
+                    new Vector3(0.12f, 0.1f, (Vector3.Distance(up, gA))), Quaternion.Euler(-Mathf.Atan2(depth, P.Size.z) * Mathf.Rad2Deg, 0, 0), MeshBuilder.Gray(0.8f), true, false);
             // bargeboard under the front
             mb.Box("roof", new Vector3(P.Center.x, mx.y - depth - 0.05f, mn.z), new Vector3(P.Size.x + 0.2f, 0.16f, 0.22f),
                 Quaternion.identity, MeshBuilder.Gray(0.75f), true, true);

@@ -314,7 +314,7 @@ public static class TerrainBuilder
         // A dip of 3.5 m or more on flat ground takes 0.26 off ao.
         float ao = 1f - Mathf.Clamp(dip, 0f, 3.5f) * 0.075f * Mathf.Lerp(0.35f, 1f, flat);
         // Petal cover darkens a little.
-        ao *= 1f - L.Petals[i, j] * 0.12f;
+        if (L.Petals != null) ao *= 1f - L.Petals[i, j] * 0.12f;
         // 1 = lit; never darker than 0.55.
         float bloom = Mathf.Lerp(0.55f, 1f, ao);
         float uy = 1f - flat;

@@ -1026,15 +1026,17 @@ namespace SakuraSanctuary.Gen
 
             // The river's chasm, its floor falling in steps.
             var chasm = new Cut { Half = 6.5f, Wall = 1.5f, River = true };
-            float zt = from;
+            float zt = zn.V1 + 10;
             float pit = 0;
+            // The steps draw from their own stream, so the shared massif stream stays as it was.
+            var steps = Rng.For(c.Seed, "chasm");
             // The chasm floor starts 14 m below the profile and drops 2.6 to 5.5 m every 10 to 18
             // m going downstream. It is never less than 10 m below the profile.
             float floor = Profile(c, zn.V1 + 10) - 14;
             for (float z = zn.V1 + 10; z >= from; z -= 2)
             {
                 chasm.Line.Add(new Vector2(RiverX(c, z), z));
-                if (zt - z > pit) { floor -= rng.Range(2.6f, 5.5f); pit = rng.Range(10f, 18f); zt = z; }
+                if (zt - z > pit) { floor -= steps.Range(2.6f, 5.5f); pit = steps.Range(10f, 18f); zt = z; }
                 chasm.Floor.Add(Mathf.Min(floor, Profile(c, z) - 10));
             }
             t2.Cuts.Add(chasm);

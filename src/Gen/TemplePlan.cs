@@ -397,10 +397,11 @@ public static class TemplePlan
         {
             z += 1f;
             // Each metre climbs at most tan 30 degrees, about 0.58 m, and never goes down.
-            y = Mathf.Min(Mathf.Max(ext(cx, z), y + 0f), y + gain);
+            float ny = Mathf.Min(Mathf.Max(ext(cx, z), y + 0f), y + gain);
             // Climbs at full gain once the remaining distance is too short to reach the top
             // otherwise.
-            if (courtFront - z < (top - y) / gain) y = Mathf.Min(top, y + gain);
+            if (courtFront - z < (top - ny) / gain) ny = Mathf.Min(top, y + gain);
+            y = ny;
             st.Points.Add(new V3(cx, y, z));
         }
         st.Points.Add(new V3(cx, top, courtFront + 1f));   // the courtyard's own edge

@@ -123,12 +123,12 @@ namespace SakuraSanctuary.Core
             {
                 float a0 = (float)i / sides * Mathf.PI * 2f, a1 = (float)(i + 1) / sides * Mathf.PI * 2f;
                 var p0 = up * Mathf.Cos(a0) + right * Mathf.Sin(a0);
-                var p1d = up * Mathf.Cos(a1) + right * Mathf.Sin(a1);
+                var p1 = up * Mathf.Cos(a1) + right * Mathf.Sin(a1);
                 int r0i = Vert(a + p0 * r0, -dir, Vector2.zero, col);
-                int r0j = Vert(a + p1d * r0, -dir, Vector2.zero, col);
+                int r0j = Vert(a + p1 * r0, -dir, Vector2.zero, col);
                 Tri(slot, ca, r0i, r0j);
                 int r1i = Vert(b + p0 * r1, dir, Vector2.zero, col);
-                int r1j = Vert(b + p1d * r1, dir, Vector2.zero, col);
+                int r1j = Vert(b + p1 * r1, dir, Vector2.zero, col);
                 Tri(slot, cb, r1j, r1i);
             }
         }

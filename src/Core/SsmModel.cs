@@ -117,10 +117,10 @@ namespace SakuraSanctuary.Core
         {
             bool wide = r.ReadByte() != 0;
 
-            var iplo = new Vector2(r.ReadSingle(), r.ReadSingle());
-            var iphi = new Vector2(r.ReadSingle(), r.ReadSingle());
+            var uvLo = new Vector2(r.ReadSingle(), r.ReadSingle());
+            var uvHi = new Vector2(r.ReadSingle(), r.ReadSingle());
             // Q16 decode is lo + q * (hi - lo) / 65535, so q 0 gives lo and q 65535 gives hi.
-            var uvStep = (iphi - iplo) / 65535f;
+            var uvStep = (uvHi - uvLo) / 65535f;
 
             // Seven planes of vc 16-bit values: position x, y, z, normal x, y, then U and V. Four
             // byte planes for r, g, b, a follow.
@@ -150,7 +150,7 @@ namespace SakuraSanctuary.Core
                     nx = ox;
                 }
                 nrm.Add(new Vector3(nx, ny, nz).normalized);
-                uv.Add(new Vector2(iplo.x + q[5][i] * uvStep.x, iplo.y + q[6][i] * uvStep.y));
+                uv.Add(new Vector2(uvLo.x + q[5][i] * uvStep.x, uvLo.y + q[6][i] * uvStep.y));
                 col.Add(new Color32(cb[0][i], cb[1][i], cb[2][i], cb[3][i]));
             }
 

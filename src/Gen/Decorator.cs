@@ -226,9 +226,9 @@ public static class Decorator
         {
             // The sag grows with the horizontal span at 0.055 per metre, clamped to 0.25–1.6 m. A
             // 10 m span gives 0.55 m.
-            float span = Mathf.Clamp(
+            float sag = Mathf.Clamp(
                 new Vector2(b.To.x - b.From.x, b.To.z - b.From.z).magnitude * 0.055f, 0.25f, 1.6f);
-            float dip = b.Style == "rope" ? span : 0f;
+            float dip = b.Style == "rope" ? sag : 0f;
             // 4·t·(1−t) is a parabola that is 1 at mid-span and 0 at the ends, so a rope deck sags
             // by the full dip at its middle. An arch rises 1.2 m along a sine at mid-span.
             return Vector3.Lerp(b.From, b.To, t) - Vector3.up * (dip * 4f * t * (1f - t))
@@ -253,25 +253,25 @@ public static class Decorator
             }
             return false;
         }
-        var distinct = d.L.Bridges;
+        var bridges = d.L.Bridges;
         int dropped = 0;
         // The loop walks backwards so RemoveAt(i) does not shift the indices still to visit.
-        for (int i = distinct.Count - 1; i >= 0; i--)
+        for (int i = bridges.Count - 1; i >= 0; i--)
         {
             // Only non-main rope bridges can be dropped; main and stone bridges always stay.
-            if (distinct[i].Style != "rope" || distinct[i].Main) continue;
-            for (int j = 0; j < distinct.Count; j++)
+            if (bridges[i].Style != "rope" || bridges[i].Main) continue;
+            for (int j = 0; j < bridges.Count; j++)
             {
                 if (j == i) continue;
                 // A later rope bridge is skipped because it has not yet been tested itself. The
                 // one that comes later drops, not both.
-                if (distinct[j].Style == "rope" && j > i) continue;
-                if (!Tangled(distinct[i], distinct[j])) continue;
-                d.L.Report.Add($"  untangle: rope {distinct[i].From}->{distinct[i].To} " +
-                    $"(span {Vector3.Distance(distinct[i].From, distinct[i].To):F1}) vs " +
-                    $"{distinct[j].Style} {distinct[j].From}->{distinct[j].To} " +
-                    $"(span {Vector3.Distance(distinct[j].From, distinct[j].To):F1})");
-                distinct.RemoveAt(i);
+                if (bridges[j].Style == "rope" && j > i) continue;
+                if (!Tangled(bridges[i], bridges[j])) continue;
+                d.L.Report.Add($"  untangle: rope {bridges[i].From}->{bridges[i].To} " +
+                    $"(span {Vector3.Distance(bridges[i].From, bridges[i].To):F1}) vs " +
+                    $"{bridges[j].Style} {bridges[j].From}->{bridges[j].To} " +
+                    $"(span {Vector3.Distance(bridges[j].From, bridges[j].To):F1})");
+                bridges.RemoveAt(i);
                 dropped++;
                 break;
             }
@@ -290,7 +290,7 @@ public static class Decorator
                 // The vine is modelled as sagging from 2.5 m above the straight line down to 1 m
                 // below it at its middle: 2.5 − 1.5 · 4t(1−t) is −1 at t = 0.5.
                 var p = Vector3.Lerp(rootV, tailV, t) + Vector3.up * (2.5f - 4f * t * (1f - t) * 1.5f);
-                foreach (var b in distinct)
+                foreach (var b in bridges)
                 {
                     for (int j = 0; j <= 20 && !clash; j++)
                     {
@@ -361,7 +361,7 @@ public static class Decorator
             float len = f.magnitude;
             if (len < 0.5f) continue;
             f /= len;
-            var onThe = new Vector3(f.z, 0f, -f.x);
+            var across = new Vector3(f.z, 0f, -f.x);
             // Without a passage, the torii goes at the first main node past z 60 that is below −42
             // m, or past z 66 on a lifted forest. The && binds tighter than ||.
             if (!torii && b.z > 60f && (b.y < -42f || L.ForestLifted && b.z > 66f))
@@ -377,14 +377,14 @@ public static class Decorator
             if (walked > 13f && b.z < L.ZValley + 20f)
             {
                 walked = 0f;
-                var p = b + onThe * (2.6f * side);
+                var p = b + across * (2.6f * side);
                 // The side flips even when the spot is rejected, so the alternation follows the
                 // attempts, not the lanterns placed.
                 side = -side;
                 if (Free(d, p.x, p.z, 1f) && SlopeAt(d, p.x, p.z) < 30f && !IsWater(d, p.x, p.z)
                     && OnOurTerrain(d, p.x, p.z))
                     Put(d, b.z < L.ZForest ? "lantern_stone" : d.R.Chance(0.5f) ? "lantern_moss" : "lantern_post",
-                        p.x, p.z, Mathf.Atan2(-onThe.x * side, -onThe.z * side) * Mathf.Rad2Deg, 1f, true, 0, 1f);
+                        p.x, p.z, Mathf.Atan2(-across.x * side, -across.z * side) * Mathf.Rad2Deg, 1f, true, 0, 1f);
             }
         }
         L.Report.Add(torii ? "forest torii placed" : "forest torii: route never reached the floor?");
@@ -568,9 +568,9 @@ public static class Decorator
             // Props standing on the neighbouring heightfield keep their place.
             if (!float.IsNaN(ext) && ext > mesh - 0.5f)
                 continue;
-            float mine = p.Pos.y - mesh;
+            float aboveMesh = p.Pos.y - mesh;
             // Props staged well above or below the ground keep their own height.
-            if (mine < -1.2f || mine > 0.3f) continue;
+            if (aboveMesh < -1.2f || aboveMesh > 0.3f) continue;
             // The prop is moved by the gap between the built mesh and the grid sample, so its own
             // sink is kept.
             float want = d.G.SampleMesh(p.Pos.x, p.Pos.z) - mesh;
@@ -655,12 +655,12 @@ public static class Decorator
             // Nobody on a drop steeper than this: a sapling on a cliff is a fantasy.
             if (SlopeAt(d, x, z) > 32f) continue;
             // Zone zero is planted at full density; every higher zone at 55%.
-            float density = (byte)zone == 0 ? 1f : 0.55f;
+            float density = zone == Zone.Threshold ? 1f : 0.55f;
             if (d.R.Value() > density) continue;
             float v = d.R.Value();
             string arch;
             float need;
-            if ((byte)zone == 0)
+            if (zone == Zone.Threshold)
             {
                 if (v < 0.58f) { arch = "classic"; need = 6.5f; }
                 else if (v < 0.78f) { arch = "young"; need = 3.2f; }
@@ -803,7 +803,7 @@ public static class Decorator
             float y = Ground(d, x, z);
             var zone = d.L.ZoneAt(z, y);
             // High up the brink trees are mostly windswept
-            string arch = (byte)zone >= 3 && d.R.Chance(0.6f) ? "windswept"
+            string arch = zone >= Zone.Gardens && d.R.Chance(0.6f) ? "windswept"
                 : d.R.Chance(0.25f) ? "rock" : "cliff";
 
             // Trees only ever go on clear cells: the outer test also lets 30% of the other cells
@@ -994,7 +994,7 @@ public static class Decorator
             float yaw = lip ? Mathf.Atan2(outward.x, outward.z) * Mathf.Rad2Deg
                 : d.R.Range(0f, 360f);
             var zone = d.L.ZoneAt(z, y);
-            bool high = (byte)zone >= 3;
+            bool high = zone >= Zone.Gardens;
             string arch = lip
                 ? (high && d.R.Chance(0.5f) ? "windswept" : d.R.Chance(0.5f) ? "cliff" : "weeping")
                 : (d.R.Chance(0.45f) ? "classic" : d.R.Chance(0.5f) ? "twin" : "weeping");
@@ -1147,7 +1147,7 @@ public static class Decorator
             if (link.Kind != LinkKind.Climb || !link.Main) continue;
             var a = d.L.Nodes[link.From].Pos;
             // Only climbs whose lower node is in zone 3 or higher get wind.
-            if ((byte)d.L.ZoneAt(a.z, a.y) < 3) continue;
+            if (d.L.ZoneAt(a.z, a.y) < Zone.Gardens) continue;
             var b = d.L.Nodes[link.To].Pos;
             var f = new Vector3(a.x - b.x, 0f, a.z - b.z);
             // The wind runs from the top node toward the bottom. A link with no horizontal extent
@@ -1165,7 +1165,7 @@ public static class Decorator
     {
         var L = d.L;
         var rFloor = Rng.For(L.Seed, "forest-floor");
-        var sus = new Noise2(Hash.Mix(L.Seed, "forest-floor-clusters"));
+        var clusters = new Noise2(Hash.Mix(L.Seed, "forest-floor-clusters"));
         float zEnd = L.EndPoint.z - 60f;
         int trees = 0, logs = 0, stumps = 0, paving = 0, mounds = 0, hokoras = 0;
 
@@ -1211,7 +1211,7 @@ public static class Decorator
                 if (!IsClear(d, px, pz)) { sums[2]++; continue; }
                 float slope = SlopeAt(d, px, pz);
                 if (slope > 34f) { sums[3]++; continue; }
-                float cluster = 0.5f + 0.5f * sus.Sample(px * 0.045f, pz * 0.045f);
+                float cluster = 0.5f + 0.5f * clusters.Sample(px * 0.045f, pz * 0.045f);
                 // The keep chance runs from 8% where the clusters are empty to 40% at their
                 // densest.
                 if (rFloor.Value() > 0.08f + 0.32f * cluster * cluster) { sums[4]++; continue; }
@@ -1329,18 +1329,18 @@ public static class Decorator
             if (!Ok(gx, gz, 18f, 11f)) continue;
             float near = NearWay(gx, gz);
             if (near < 13f || near > 70f) continue;
-            float here = Ground(d, gx, gz), drop = 0f; int open = 0;
+            float here = Ground(d, gx, gz), ringSum = 0f; int samples = 0;
             for (int k = 0; k < 12; k++)
             {
                 // 0.5236 is about π/6: twelve samples on a 22 m ring.
                 float a = k * 0.5236f;
                 float x = gx + Mathf.Cos(a) * 22f, z = gz + Mathf.Sin(a) * 22f;
                 if (!d.G.Contains(x, z)) continue;
-                drop += Ground(d, x, z); open++;
+                ringSum += Ground(d, x, z); samples++;
             }
             // At least half the ring must be on the grid for the mean to count.
-            if (open < 6) continue;
-            float delta = here - drop / open;
+            if (samples < 6) continue;
+            float delta = here - ringSum / samples;
             if (delta < 1f) continue;
             // The rise over the ring scores the spot, plus up to 3 m of jitter, with a small pull
             // toward the ways.
@@ -1687,7 +1687,7 @@ public static class Decorator
             L.Kusari.Add((new Vector3(wall.x, footY, wall.y), outw, lo.y));
         }
         int arches = r.Chance(0.5f) ? 2 : 1, placedArch = 0;
-        var severed = new List<Vector3>();
+        var archSpots = new List<Vector3>();
         // Arch spots along the main way and the alternates.
         var lines = new List<List<Vector3>> { L.RoutePath };
         lines.AddRange(L.AltRoutes);
@@ -1708,7 +1708,7 @@ public static class Decorator
                 // Each variant has its own foot spacing and height. Both are read again below from
                 // the stored variant.
                 float span = variant == 0 ? 7f : 9f;
-                float half = variant == 0 ? 10f : 12.5f;
+                float archHeight = variant == 0 ? 10f : 12.5f;
                 // Both feet need free, dry ground near the way's height, off the ways.
                 bool ok = true;
                 float got = 0f;
@@ -1736,7 +1736,7 @@ public static class Decorator
                     for (float along = -4f; along <= 4f && ok; along += 4f)
                     {
                         var q = t + side * across + fwd * along;
-                        if (d.G.Contains(q.x, q.z) && Ground(d, q.x, q.z) > t.y + half + 1f) ok = false;
+                        if (d.G.Contains(q.x, q.z) && Ground(d, q.x, q.z) > t.y + archHeight + 1f) ok = false;
                     }
                 if (!ok) continue;
                 cands.Add((r.Range(0f, 4f) - got, t, fwd, variant));
@@ -1747,21 +1747,20 @@ public static class Decorator
         {
             if (placedArch >= arches) break;
             bool near = false;
-            foreach (var q in severed)
+            foreach (var q in archSpots)
                 if ((q - t).sqrMagnitude < 90f * 90f) { near = true; break; }
             if (near) continue;
-            // This is the foot offset (7 or 9 m), the same value as span above, not the arch's
-            // height.
-            float half = variant == 0 ? 7f : 9f;
-            var fwdH = new Vector3(fwd.z, 0f, -fwd.x);
-            if (!Free(d, t.x + fwdH.x * half, t.z + fwdH.z * half, 2.5f)
-                || !Free(d, t.x - fwdH.x * half, t.z - fwdH.z * half, 2.5f)) continue;
+            // The foot offset (7 or 9 m), the same value as span above.
+            float footOffset = variant == 0 ? 7f : 9f;
+            var across = new Vector3(fwd.z, 0f, -fwd.x);
+            if (!Free(d, t.x + across.x * footOffset, t.z + across.z * footOffset, 2.5f)
+                || !Free(d, t.x - across.x * footOffset, t.z - across.z * footOffset, 2.5f)) continue;
             // The arch spans the way, aligned with it.
             Put(d, $"rock_arch_{variant}", t.x, t.z,
                 Mathf.Atan2(fwd.x, fwd.z) * Mathf.Rad2Deg, 1f, true, 0, 0f, 0f, 0.3f);
-            Occupy(d, t.x + fwdH.x * half, t.z + fwdH.z * half, 3.2f);
-            Occupy(d, t.x - fwdH.x * half, t.z - fwdH.z * half, 3.2f);
-            severed.Add(t);
+            Occupy(d, t.x + across.x * footOffset, t.z + across.z * footOffset, 3.2f);
+            Occupy(d, t.x - across.x * footOffset, t.z - across.z * footOffset, 3.2f);
+            archSpots.Add(t);
             placedArch++;
         }
         L.Report.Add($"kusari and arches: {L.Kusari.Count} pilgrim chains on the climbs, " +
@@ -1827,13 +1826,13 @@ public static class Decorator
             foreach (var q in used)
                 if ((q - mid).sqrMagnitude < 50f * 50f) { dupMid = true; break; }
             if (dupMid) continue;
-            float gy = 0f, gw = 0f; int gg = 0;
+            float sinceGate = 0f, tunnelLen = 0f; int tunnelGates = 0;
             const float tunstep = 0.25f;
             // The count before the gates, so a failed tunnel can be undone.
-            int dropped = L.Props.Count;
+            int propsBefore = L.Props.Count;
             Vector3 gFrom = Vector3.zero, gTo = Vector3.zero;
             Vector3 gOut = Vector3.forward, gOutTo = Vector3.forward;
-            for (int i = ia + 1; i <= ib && gw < 14f; i++)
+            for (int i = ia + 1; i <= ib && tunnelLen < 14f; i++)
             {
                 var pa = pts[i - 1];
                 var pb = pts[i];
@@ -1842,9 +1841,9 @@ public static class Decorator
                 // is shared across segments.
                 for (float t = 0f; t < len; t += tunstep)    // a gate every 2 m, over at most 14 m
                 {
-                    gy += tunstep; gw += tunstep;
-                    if (gy < 2f) continue;
-                    gy = 0f;
+                    sinceGate += tunstep; tunnelLen += tunstep;
+                    if (sinceGate < 2f) continue;
+                    sinceGate = 0f;
                     var p = Vector3.Lerp(pa, pb, t / Math.Max(len, 0.01f));
                     var back = pts[Math.Max(ia, i - 3)];
                     var ahead = pts[Math.Min(ib, i + 2)];
@@ -1861,14 +1860,14 @@ public static class Decorator
                     L.Props.Add(new Placement("senbon_torii",
                         new Vector3(p.x, Mathf.Min(gyL, gyR) - 0.05f, p.z),
                         Mathf.Atan2(fwd.x, fwd.z) * Mathf.Rad2Deg, r.Range(0.97f, 1.03f), true, 1, 0f));
-                    if (gg == 0) { gFrom = p; gOut = fwd; }
+                    if (tunnelGates == 0) { gFrom = p; gOut = fwd; }
                     gTo = p; gOutTo = fwd;
-                    gg++;
+                    tunnelGates++;
                     gates++;
                 }
             }
             // Tunnels with fewer than four gates are taken back out and the next run is tried.
-            if (gg < 4) { L.Props.RemoveRange(dropped, L.Props.Count - dropped); gates -= gg; continue; }
+            if (tunnelGates < 4) { L.Props.RemoveRange(propsBefore, L.Props.Count - propsBefore); gates -= tunnelGates; continue; }
             gateways++;
             used.Add(mid);
             // Fox statues flanking the entry, stone lanterns flanking the exit
@@ -1948,12 +1947,12 @@ public static class Decorator
             bool stone = r.Chance(0.6f);
             Put(d, stone ? "hokora_stone" : "jizo_group", at.x, at.z, face + 180f,
                 stone ? 0.9f : 0.75f, true, 1, 1.4f, sink: 0.06f);
-            var onThe = new Vector3(f.z, 0f, -f.x);
-            var spot = tip - f * 0.4f + onThe * 1.1f;
+            var across = new Vector3(f.z, 0f, -f.x);
+            var spot = tip - f * 0.4f + across * 1.1f;
             L.LootSpots.Add(new Vector3(spot.x, Ground(d, spot.x, spot.z) + 0.05f, spot.z));
             for (int k = 0; k < 3; k++)
             {
-                var p2 = tip + onThe * r.Range(-1.5f, 1.5f) - f * r.Range(0.5f, 1.5f);
+                var p2 = tip + across * r.Range(-1.5f, 1.5f) - f * r.Range(0.5f, 1.5f);
                 L.Forage.Add((new Vector3(p2.x, Ground(d, p2.x, p2.z) + 0.12f, p2.z),
                     r.Chance(0.5f) ? "Napberry" : "Mushroom Normie"));
             }
@@ -2575,7 +2574,7 @@ public static class Decorator
             float dist = f.magnitude;
             if (dist < 0.5f) continue;
             f /= dist;
-            var onThe = new Vector3(f.z, 0f, -f.x);
+            var across = new Vector3(f.z, 0f, -f.x);
             float yaw = Mathf.Atan2(f.x, f.z) * Mathf.Rad2Deg;
             // A stepping stone at the link's end where the ground is level.
             if (link.Kind != LinkKind.Logs && Vector3.Distance(b, lastStrew) > 3f
@@ -2609,31 +2608,31 @@ public static class Decorator
             {
                 for (int side = -1; side <= 1 && shrines == 0; side += 2)
                 {
-                    var p = b + onThe * (side * 6.5f);
+                    var p = b + across * (side * 6.5f);
                     if (!Free(d, p.x, p.z, 5f) || !Footprint(p.x, p.z, 2.5f, true, 0.8f)) continue;
                     bool okp = true;
-                    float z2 = b.y;
+                    float prevY = b.y;
                     for (float at = 1f; at <= 6f; at += 0.5f)
                     {
-                        var op = b + onThe * (side * at);
+                        var op = b + across * (side * at);
                         if (!OnOurTerrain(d, op.x, op.z) || IsWater(d, op.x, op.z)) { okp = false; break; }
                         float gy = Ground(d, op.x, op.z);
                         // Each half-metre step may change by up to 0.45 m, so the path can climb
                         // gently.
-                        if (Math.Abs(gy - z2) > 0.45f) { okp = false; break; }
-                        z2 = gy;
+                        if (Math.Abs(gy - prevY) > 0.45f) { okp = false; break; }
+                        prevY = gy;
                     }
                     if (!okp) continue;
                     float faceYaw = Mathf.Atan2(b.x - p.x, b.z - p.z) * Mathf.Rad2Deg;
                     Put(d, "shrine_small", p.x, p.z, faceYaw + 180f, 1.2f, true, 0, 5f);
-                    var far = p + f * 1.9f - onThe * side * 1.5f;
+                    var far = p + f * 1.9f - across * side * 1.5f;
                     Put(d, "lantern_moss", far.x, far.z, faceYaw, 1.1f, false, 0, 0f);
                     var deep = p - f * 2f;
                     Put(d, "fern_clump", deep.x, deep.z, yaw, 1.5f, false, 1, 0f);
                     // A stone path from the way out to the shrine.
-                    for (float hall = 1f; hall < 6f; hall++)
+                    for (float reach = 1f; reach < 6f; reach++)
                     {
-                        var q = b + onThe * (side * hall);
+                        var q = b + across * (side * reach);
                         Occupy(d, q.x, q.z, 1.8f);
                         if (SlopeAt(d, q.x, q.z) < 20f)
                             Put(d, "rock_river_2", q.x, q.z, yaw, 0.6f, false, 0, 0f, 0f, 0.03f);
@@ -2652,13 +2651,13 @@ public static class Decorator
             {
                 for (int side = -1; side <= 1; side += 2)
                 {
-                    var c = b + onThe * (side * rPlace.Range(10f, 15f));
+                    var c = b + across * (side * rPlace.Range(10f, 15f));
                     if (!Free(d, c.x, c.z, 6f) || !Footprint(c.x, c.z, 5f, true, 10f)) continue;
                     Put(d, $"rock_boulder_{rocks % 4}", c.x, c.z, rPlace.Range(0f, 360f), 1.8f, true, 0, 6f,
                         rPlace.Range(-8f, 8f), 1.1f);
                     rocks++;
                     lastRock = b;
-                    var foot = c - onThe * side * 3.2f;
+                    var foot = c - across * side * 3.2f;
                     Put(d, "fern_clump", foot.x, foot.z, yaw, 1.5f, false, 1, 0f);
                     Put(d, "bush_azalea", foot.x + f.x, foot.z + f.z, yaw, 1.2f, false, 1, 0f);
                     if (rocks == 2)

@@ -15,7 +15,7 @@ public static class GrottoPlanner{
    // A radius that covers every corner of the shape's bounds whatever the yaw, used to size the
    // cell window that Try scans.
    float rad=Mathf.Sqrt(Math.Max(bb.xMin*bb.xMin,bb.xMax*bb.xMax)+Math.Max(bb.yMin*bb.yMin,bb.yMax*bb.yMax));
-   float minClear=7.6f;
+   float maxClimb=7.6f;
    float upCos=Mathf.Cos(38*Mathf.Deg2Rad);
    List<Vector3> route=L.RoutePath; if(route.Count==0)return null;
    var blk=new List<(Vector2,Vector2,float)>();
@@ -91,7 +91,7 @@ public static class GrottoPlanner{
      // Reachable is costly, so only the twelve best-scoring spots are tried.
      if(++looked>12)break;
      // Among the best twelve, take the first whose entrance the player can walk to.
-     if(!Reachable(L,fit.ToSlot(new Vector3(0,0,-3.5f)),minClear)){continue;}
+     if(!Reachable(L,fit.ToSlot(new Vector3(0,0,-3.5f)),maxClimb)){continue;}
      // Only the chosen plan marks keepClear; rejected candidates leave it untouched.
      Mark(L,fit,keepClear);
      L.Report.Add("grotto: chimney "+(float.IsNaN(fit.ChimneyTop)?"plugged: ":"")+fit.ChimneyWhy);
@@ -172,7 +172,7 @@ public static class GrottoPlanner{
    bool[] keepClear,bool[] water,Func<float,float,float> routeDist,Func<float,float,bool> blocked){
    var g=L.Terrain;
    var ch=plan.ToSlot(GrottoShape.Chimney);
-   float r=2.1f;
+   float r=GrottoShape.ChimneyR;
    if(!g.Contains(ch.x,ch.z)){plan.ChimneyWhy="off grid";return;}
    // Sample two rings around the shaft: the ground there must be clear of water, the route,
    // buildings and vanilla rock.
@@ -190,13 +190,13 @@ public static class GrottoPlanner{
        if(!float.IsNaN(inp.External(x,z))){plan.ChimneyWhy="vanilla";return;}
      }
    }
-   float floorY=plan.Pos.y+15f;
+   float roofY=plan.Pos.y+15f;
    // When all the ground around the shaft lies below the roof level, the shaft opens at the roof
    // and no terrain is cut.
-   if(maxT<floorY-.5f){plan.ChimneyTop=floorY;plan.ChimneyWhy="opens in the outcrop's top";return;}
+   if(maxT<roofY-.5f){plan.ChimneyTop=roofY;plan.ChimneyWhy="opens in the outcrop's top";return;}
    // Ground more than three metres under the roof counts as three; a spread of more than
    // twelve metres around the shaft is too steep to open it.
-   minT=Math.Max(minT,floorY-3f);
+   minT=Math.Max(minT,roofY-3f);
    if(maxT-minT>12f){plan.ChimneyWhy=$"steep {maxT-minT:F1} m";return;}
    plan.ChimneyTop=maxT+0.25f;plan.ChimneyLow=minT;
    // Cut every terrain quad within the shaft's radius, sampled at half a cell.
@@ -230,7 +230,7 @@ public static class GrottoPlanner{
      var w=q.Pos;
      if(Inside(p,w))return true;
      // Nothing stands over an open shaft; large pieces are kept further away.
-     if(!float.IsNaN(p.ChimneyTop)&&new Vector2(w.x-ch.x,w.z-ch.z).magnitude<2.1f+(IsMassive(q.Model)?6:2.5f))return true;
+     if(!float.IsNaN(p.ChimneyTop)&&new Vector2(w.x-ch.x,w.z-ch.z).magnitude<GrottoShape.ChimneyR+(IsMassive(q.Model)?6:2.5f))return true;
      // The mesh can reach out past its anchor: probe around it, at the anchor and, for large
      // pieces, three metres below, and drop the piece if its footprint enters the shell.
      float rr=IsMassive(q.Model)?9*Mathf.Max(1,q.Scale):4;
@@ -276,12 +276,12 @@ public static class GrottoPlanner{
    var s0=GrottoShape.Shrine;
    var to=GrottoShape.Spring - s0;
    var yb=Mathf.Atan2(to.x,to.z)*Mathf.Rad2Deg; // yaw is measured from +z, so atan2(x,z)
-   var f2=(Quaternion.Euler(0,yb,0)*Vector3.right).normalized;                        // across the line to the spring
-   var rgt=(Quaternion.Euler(0,yb,0)*Vector3.forward).normalized;                     // toward the spring
-   L.Props.Add(new Placement("jizo_group", p.ToSlot(s0+f2*1.9f+rgt*0.3f), Ry(yb,ref p),0.75f,true));
-   L.Props.Add(new Placement("offering_box", p.ToSlot(s0-f2*1.6f+rgt*0.3f), Ry(yb,ref p),0.8f,true));
-   L.Props.Add(new Placement("torii_small", p.ToSlot(s0+rgt*2.4f), Ry(yb,ref p),0.95f,true));
-   foreach(float side in new[]{-1f,1f}) L.Props.Add(new Placement("lantern_stone", p.ToSlot(s0+rgt*1.5f+f2*(1.55f*side)), Ry(yb,ref p),0.85f,true));
+   var across=(Quaternion.Euler(0,yb,0)*Vector3.right).normalized;                        // across the line to the spring
+   var toward=(Quaternion.Euler(0,yb,0)*Vector3.forward).normalized;                     // toward the spring
+   L.Props.Add(new Placement("jizo_group", p.ToSlot(s0+across*1.9f+toward*0.3f), Ry(yb,ref p),0.75f,true));
+   L.Props.Add(new Placement("offering_box", p.ToSlot(s0-across*1.6f+toward*0.3f), Ry(yb,ref p),0.8f,true));
+   L.Props.Add(new Placement("torii_small", p.ToSlot(s0+toward*2.4f), Ry(yb,ref p),0.95f,true));
+   foreach(float side in new[]{-1f,1f}) L.Props.Add(new Placement("lantern_stone", p.ToSlot(s0+toward*1.5f+across*(1.55f*side)), Ry(yb,ref p),0.85f,true));
 
    // A ring of ferns and moss around the first room.
    var room=GrottoShape.Rooms[0];
@@ -354,8 +354,8 @@ public static class GrottoPlanner{
   int W=x1-x0+1,H=z1-z0+1;
   var best=new float[W*H];for(int k=0;k<best.Length;k++)best[k]=float.PositiveInfinity;
   var open=new SortedSet<(float cost,int cell)>();
-  foreach(var z in L.RoutePath){
-    int x=g.Ix(z.x),zz=g.Jz(z.z);
+  foreach(var pt in L.RoutePath){
+    int x=g.Ix(pt.x),zz=g.Jz(pt.z);
     if(x<x0||x>x1||zz<z0||zz>z1)continue;
     int k=(zz-z0)*W+(x-x0);
     // Every route cell in the window starts at cost zero; a cell already seeded is skipped so it

@@ -41,8 +41,8 @@ namespace SakuraSanctuary.Gen
             float off = ((h >> 32) & 0xFFFF) / 65535f - 0.5f;
             // The two 8-bit fields give a small extra tilt of at most ±0.05 per axis, so columns
             // on flat ground are not perfectly level.
-            float jf = (((h >> 48) & 0xFF) / 255f - 0.5f) * 0.1f;
-            float jz2 = (((h >> 56) & 0xFF) / 255f - 0.5f) * 0.1f;
+            float tiltX = (((h >> 48) & 0xFF) / 255f - 0.5f) * 0.1f;
+            float tiltZ = (((h >> 56) & 0xFF) / 255f - 0.5f) * 0.1f;
             var seed = new Vector2((cx + 0.5f + jx) * f.Size, (cz + 0.5f + jz) * f.Size);
             float at = Raw(c, seed.x, seed.y) + off * 1.2f;
             // Central differences over ±1.5 m, so the divisor is the 3 m baseline and the result
@@ -51,7 +51,7 @@ namespace SakuraSanctuary.Gen
             // Clamping the gradient keeps a column top from tilting as steeply as a cliff face
             // under it; the fine field caps it at 0.9.
             if (grad.magnitude > f.MaxGradient) grad = grad.normalized * f.MaxGradient;
-            cell = (seed, at, grad * f.Follow + new Vector2(jf, jz2));
+            cell = (seed, at, grad * f.Follow + new Vector2(tiltX, tiltZ));
             f.Cells[key] = cell;
             return cell;
         }
@@ -460,8 +460,8 @@ namespace SakuraSanctuary.Gen
                 float t2 = Mathf.InverseLerp(-50, yA, yy);
                 // The gap range grows with height along a square-root curve: from 2.8 to 4.4 m at
                 // the bottom up to 5.8 m to the limit near the approach.
-                float near = Mathf.Lerp(2.8f, 5.8f, Mathf.Sqrt(t2)), far = Mathf.Lerp(4.4f, limit, Mathf.Sqrt(t2));
-                yy += rng.Range(near, far);
+                float minGap = Mathf.Lerp(2.8f, 5.8f, Mathf.Sqrt(t2)), maxGap = Mathf.Lerp(4.4f, limit, Mathf.Sqrt(t2));
+                yy += rng.Range(minGap, maxGap);
             }
             c.Levels = levels.ToArray();
 
@@ -719,8 +719,8 @@ namespace SakuraSanctuary.Gen
             float baseY = y;
             if (z <= front) y = Mathf.Max(y, floor + 0.35f * c.N3.Sample(x * 0.2f, z * 0.2f));
             // The trench starts 1.1 m past the rim and fades out between 16 and 34 m behind it.
-            float raise = Smooth(front, front + 1.1f, z) * (1 - Smooth(front + 16, front + 34, z));
-            y = Mathf.Lerp(y, Mathf.Min(y, floor - DropDepth), raise);
+            float trench = Smooth(front, front + 1.1f, z) * (1 - Smooth(front + 16, front + 34, z));
+            y = Mathf.Lerp(y, Mathf.Min(y, floor - DropDepth), trench);
             return Mathf.Lerp(baseY, y, inward);
         }
 
@@ -731,16 +731,16 @@ namespace SakuraSanctuary.Gen
         static float FrameWalls(Ctx c, float x, float z, float y)
         {
             if (NoEdgeFix) return y;
-            float inward = Mathf.Max(c.In.WallXMin - x, x - c.In.WallXMax);
-            if (inward < 4) return y;
+            float beyond = Mathf.Max(c.In.WallXMin - x, x - c.In.WallXMax);
+            if (beyond < 4) return y;
             float side = x < 0 ? -1f : 1;
             float lip = c.N2.Sample(z * 0.035f + side * 17, 3.1f);
-            float shelf = c.N3.Sample(z * 0.11f - side * 5, inward * 0.08f);
+            float shelf = c.N3.Sample(z * 0.11f - side * 5, beyond * 0.08f);
             float groundBelow = Profile(c, Mathf.Clamp(z, c.ProfZ[0], c.Zn.End));
-            float drop = Mathf.Max(groundBelow, y) + 47 + 8 * lip + 2.5f * shelf;
-            float face = Smooth(5 + 1.2f * lip, 14 + 1.2f * lip, inward);
+            float wallTop = Mathf.Max(groundBelow, y) + 47 + 8 * lip + 2.5f * shelf;
+            float face = Smooth(5 + 1.2f * lip, 14 + 1.2f * lip, beyond);
             // Points are only ever raised here, never lowered.
-            float lifted = Mathf.Max(y, Mathf.Lerp(y, drop, face));
+            float lifted = Mathf.Max(y, Mathf.Lerp(y, wallTop, face));
             float bulge = side < 0 ? x - GX0 : GX1 - x;
             // Within 15 m of the grid's x edge the frame drops toward 90 m below the profile,
             // blending fully by 2 m.
@@ -806,7 +806,7 @@ namespace SakuraSanctuary.Gen
             var river = c.L.Water;
             var zn = c.Zn;
             var orig = (float[])g.Y.Clone();
-            float sr(float x, float z)
+            float origAt(float x, float z)
             {
                 float gx = (x - g.X0) / g.Cell, gz = (z - g.Z0) / g.Cell;
                 // The indices are clamped so that ix + 1 and iz + 1 stay inside the grid. Beyond
@@ -818,12 +818,12 @@ namespace SakuraSanctuary.Gen
             }
             // True when 8 samples around the circle differ by less than 1.2 m, meaning the ground
             // is level enough for a pool.
-            bool sensitive(float x, float z, float r)
+            bool isLevel(float x, float z, float r)
             {
                 float mn = float.MaxValue, mx = float.MinValue;
                 for (float k = 0; k < 6.28f; k += 0.785f)
                 {
-                    float y = sr(x + Mathf.Cos(k) * r, z + Mathf.Sin(k) * r);
+                    float y = origAt(x + Mathf.Cos(k) * r, z + Mathf.Sin(k) * r);
                     mn = Math.Min(mn, y); mx = Math.Max(mx, y);
                 }
                 return mx - mn < 1.2f;
@@ -836,7 +836,7 @@ namespace SakuraSanctuary.Gen
             for (float z = zTop; z >= 64; z -= 1.5f)
             {
                 float x = RiverX(c, z);
-                float ground = sr(x, z);
+                float ground = origAt(x, z);
                 // Stops the river at the log pool and resets prev, so no fall is recorded across
                 // the pool.
                 if (pool != null && Math.Abs(z - pool.Center.z) < pool.HalfLength + 2) { prev = null; continue; }
@@ -851,7 +851,7 @@ namespace SakuraSanctuary.Gen
                 {
                     river.Falls.Add((new Vector3(prev.Value.x, prevY, prev.Value.z), new Vector3(x, y, z), radius * 0.9f));
                     // A plunge pool under the fall, where the ground around it is level enough.
-                    if (sensitive(x, z - 2.5f, radius * 0.9f + 1.5f))
+                    if (isLevel(x, z - 2.5f, radius * 0.9f + 1.5f))
                     {
                         river.Pools.Add((new Vector3(x, y, z - 2.5f), radius * 0.9f + 1.5f));
                         c.WaterBodies.Add(new Vector4(x, z - 2.5f, radius * 0.9f + 4f, y));
@@ -876,7 +876,7 @@ namespace SakuraSanctuary.Gen
                 c.WaterBodies.Add(new Vector4(end.x, end.z - 6, 12, end.y));
                 MarkWater(c, end.x, end.z - 6, 9);
             }
-            if (pool != null) ShapePool(c, pool, sr);
+            if (pool != null) ShapePool(c, pool, origAt);
             c.L.Report.Add($"river: {river.River.Count} points, {river.Falls.Count} waterfalls");
         }
 
@@ -949,10 +949,10 @@ namespace SakuraSanctuary.Gen
             t2.CapY0 = Profile(c, poolZ) - Depth(c, poolZ) - 6;
             // The rise per metre that reaches the approach height from the cap start. The length
             // is at least 40 m.
-            float ground = (zn.ApproachY - t2.CapY0) / Mathf.Max(40, zn.End - 16 - (t2.Z0 - 6));
+            float groundRise = (zn.ApproachY - t2.CapY0) / Mathf.Max(40, zn.End - 16 - (t2.Z0 - 6));
             // The cap rises at least 0.85 m per metre and 8% faster than the ground, so the route
             // crest stays climbable yet ahead of the terrain.
-            t2.CapRate = Mathf.Max(0.85f, ground * 1.08f);
+            t2.CapRate = Mathf.Max(0.85f, groundRise * 1.08f);
 
             var route = new Massif { Name = "route", Flank = rng.Range(1.8f, 2.6f), Seed = rng.Range(0f, 100f) };
             float p0 = rng.Range(0f, 6.28f), p1 = rng.Range(0.45f, 0.65f);
@@ -1189,8 +1189,8 @@ namespace SakuraSanctuary.Gen
                 return maxH + 1.6f * (1 - f * f) + 0.05f * ((x - on.x) * Mathf.Sin(m.Seed)) + rough * (1 - 0.5f * f * f);
             }
             // The flank fall-off varies between 0.8 and 1.2 times the massif's Flank rate.
-            float have = m.Flank * (0.8f + 0.4f * (0.5f + 0.5f * c.N1.Sample(x * 0.02f - m.Seed, z * 0.02f)));
-            return maxH + rough * 0.5f - (dist - halfW) * have;
+            float fallRate = m.Flank * (0.8f + 0.4f * (0.5f + 0.5f * c.N1.Sample(x * 0.02f - m.Seed, z * 0.02f)));
+            return maxH + rough * 0.5f - (dist - halfW) * fallRate;
         }
 
         static float CutHeight(Cut cut, float x, float z)
@@ -1361,15 +1361,15 @@ namespace SakuraSanctuary.Gen
             // Anything under 5 m is too short to need a rib.
             if (span < 5) return;
             dir /= span;
-            float water = pool.Far.y;
+            float ledgeY = pool.Far.y;
             float over = g.Sample(spine.x, spine.y);
             // The rib slope is held to -0.2..0.8.
-            float slope = Mathf.Clamp((over - water) / span, -0.2f, 0.8f);
+            float slope = Mathf.Clamp((over - ledgeY) / span, -0.2f, 0.8f);
             int n = 0;
             for (float d = 0; d <= span; d += g.Cell * 0.5f)
             {
                 var q = far + dir * d;
-                float want = water + slope * d;
+                float want = ledgeY + slope * d;
                 for (float o = -4.5f; o <= 4.5f; o += g.Cell * 0.5f)
                 {
                     var r = q + new Vector2(dir.y, -dir.x) * o;
@@ -1383,8 +1383,8 @@ namespace SakuraSanctuary.Gen
                     if (Math.Abs(g[x, z] - h) > 0.05f) { g[x, z] = h; n++; }
                 }
             }
-            c.L.Report.Add($"terrain 2.0: crest cap from {t2.CapY0:F1} rising {t2.CapRate:F2} (ledge {water:F1})");
-            c.L.Report.Add($"terrain 2.0: pool exit rib {span:F0} m from the ledge ({water:F1}) to the route massif ({over:F1}), slope {slope:F2}, {n} cells");
+            c.L.Report.Add($"terrain 2.0: crest cap from {t2.CapY0:F1} rising {t2.CapRate:F2} (ledge {ledgeY:F1})");
+            c.L.Report.Add($"terrain 2.0: pool exit rib {span:F0} m from the ledge ({ledgeY:F1}) to the route massif ({over:F1}), slope {slope:F2}, {n} cells");
         }
 
         /// <summary>
@@ -1394,7 +1394,7 @@ namespace SakuraSanctuary.Gen
         public static HeightGrid NewGrid(float length, float fill)
         {
             // 297 columns span GX0 to GX1: 370 m / 1.25 m = 296 cells.
-            int W = (int)Math.Round(296.0) + 1, H = (int)Math.Round((double)((GZ1(length) - GZ0) / Cell)) + 1;
+            int W = 297, H = (int)Math.Round((GZ1(length) - GZ0) / Cell) + 1;
             return new HeightGrid(GX0, GZ0, Cell, W, H, fill);
         }
 
@@ -1454,7 +1454,7 @@ namespace SakuraSanctuary.Gen
             FlankCliffs(c);
             // Snapshot after the shaping passes; cells that nothing changes afterwards count as
             // terraced.
-            var ring = (float[])c.G.Y.Clone();
+            var shaped = (float[])c.G.Y.Clone();
 
             // Clamping under the external rock comes before the stair and rivers, so those can
             // still dig below it.
@@ -1487,11 +1487,11 @@ namespace SakuraSanctuary.Gen
             FillWater(c);
             Views(c);
 
-            c.L.Terraced = new bool[ring.Length];
+            c.L.Terraced = new bool[shaped.Length];
             // A cell is terraced only if it has stayed within 5 cm of the snapshot and has a riser
             // or a column snap.
-            for (int i = 0; i < ring.Length; i++)
-                c.L.Terraced[i] = Math.Abs(ring[i] - c.G.Y[i]) < 0.05f
+            for (int i = 0; i < shaped.Length; i++)
+                c.L.Terraced[i] = Math.Abs(shaped[i] - c.G.Y[i]) < 0.05f
                     && (c.L.TerraceRiser[i] > 0 || c.L.ColumnSnap[i] != Vector2.zero);
             return c.L;
         }
@@ -1946,23 +1946,23 @@ namespace SakuraSanctuary.Gen
             P.BankY = bankY;
             P.Side = rng.Sign();
             float side = P.Side;
-            float cleftRng = rng.Range(-6f, 6f);
+            float glenX = rng.Range(-6f, 6f);
             var start = new Body
             {
-                C = new Vector2(cleftRng, startZ + 15), Half = new Vector2(rng.Range(12f, 14f), 10.5f),
+                C = new Vector2(glenX, startZ + 15), Half = new Vector2(rng.Range(12f, 14f), 10.5f),
                 Round = 5, Top = bump + 0.2f, Bevel = 0.2f, Wobble = 1.2f, NoiseSeed = rng.Range(0f, 50f),
                 Rough = 0.25f, Sheer = 1.6f, Path = true, Name = "glen",
             };
             start.SetYaw(rng.Range(-0.15f, 0.15f));
             P.Bodies.Add(start);
-            var at = new Vector3(cleftRng, bump + 0.2f, startZ + 15);
-            var mouthGate = Body.Segment(new Vector3(cleftRng * 0.4f, bump, P.Z0 - 8), new Vector3(cleftRng, bump + 0.2f, startZ + 10), 7, 1, "glen mouth");
+            var at = new Vector3(glenX, bump + 0.2f, startZ + 15);
+            var mouthGate = Body.Segment(new Vector3(glenX * 0.4f, bump, P.Z0 - 8), new Vector3(glenX, bump + 0.2f, startZ + 10), 7, 1, "glen mouth");
             mouthGate.Bevel = 0.2f; mouthGate.Rough = 0.2f; mouthGate.Sheer = 1.4f; mouthGate.Wobble = 1.2f; mouthGate.NoiseSeed = rng.Range(0f, 50f);
             P.Bodies.Add(mouthGate);
             P.Places.Add((at, "glen"));
             L.PassagePlaces.Clear();
             L.PassagePlaces.Add((at, "glen", Vector2.up, start.Half, Vector2.zero));
-            P.PathPts.Add(new Vector3(cleftRng * 0.5f, bump, startZ + 2));
+            P.PathPts.Add(new Vector3(glenX * 0.5f, bump, startZ + 2));
             P.PathPts.Add(at);
 
             // The glen's two flanking shoulders.
@@ -1970,7 +1970,7 @@ namespace SakuraSanctuary.Gen
             {
                 var flank = new Body
                 {
-                    C = new Vector2(cleftRng + s * rng.Range(25f, 29f), startZ + 20 + rng.Range(-3f, 4f)),
+                    C = new Vector2(glenX + s * rng.Range(25f, 29f), startZ + 20 + rng.Range(-3f, 4f)),
                     Half = new Vector2(rng.Range(10f, 13f), rng.Range(13f, 17f)), Round = 4,
                     Top = bump + rng.Range(16f, 24f), Sheer = 6.5f, SideSheer = 2.2f,
                     FaceDir = new Vector2(-s, 0), Wobble = 2.2f, Dome = 3.5f, Rough = 1.2f,
@@ -1995,7 +1995,7 @@ namespace SakuraSanctuary.Gen
 
             float riverX = side * rng.Range(40f, 48f);
 
-            at = new Vector3(cleftRng, bump + 0.2f, descentZ);
+            at = new Vector3(glenX, bump + 0.2f, descentZ);
             for (int j = 0; j < n; j++)
             {
                 float gside = j % 2 == 0 ? -side : side;
@@ -2255,7 +2255,7 @@ namespace SakuraSanctuary.Gen
             P.River.Add(new Vector2(Mathf.Lerp(outX, riverX, 0.7f), riverTop - 18));
             P.River.Add(new Vector2(riverX + rng.Range(-4f, 4f), Mathf.Lerp(riverTop, riverBottom, 0.45f)));
             P.River.Add(new Vector2(riverX * 0.8f, Mathf.Lerp(riverTop, riverBottom, 0.78f)));
-            P.River.Add(new Vector2(cleftRng + side * 17, riverBottom));
+            P.River.Add(new Vector2(glenX + side * 17, riverBottom));
             P.RiverZ0 = riverBottom;
             P.RiverZ1 = riverTop;
 
@@ -2295,18 +2295,18 @@ namespace SakuraSanctuary.Gen
                     float top = float.MinValue, open = float.MinValue, lip = float.MinValue;
                     foreach (var b in P.Bodies)
                     {
-                        float h = BodyHeight(c, b, rx, rz, out float d, out float def);
+                        float h = BodyHeight(c, b, rx, rz, out float d, out float surface);
                         if (h > pocket) pocket = h;
                         if (b.Path)
                         {
                             if (h > open) open = h;
                             // The path's flat surface plus 0.25 m caps anything built over a path
                             // footprint.
-                            if (d <= 1 && def + 0.25f > top) top = def + 0.25f;
+                            if (d <= 1 && surface + 0.25f > top) top = surface + 0.25f;
                             if (d > 0 && d <= 1.8f)
                             {
                                 // A lip 1 to 1.8 m outside a path edge keeps a step up there.
-                                float lv = def - 0.15f - Math.Max(0, d - 1) * 1.5f;
+                                float lv = surface - 0.15f - Math.Max(0, d - 1) * 1.5f;
                                 if (lv > lip) lip = lv;
                             }
                         }

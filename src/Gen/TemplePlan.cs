@@ -52,7 +52,7 @@ public static class TemplePlan
         ey = Math.Min(naturalY + 0.12f, E.y + 1.5f);
         L.EndPoint = new V3(E.x, ey, E.z);
         L.Report.Add($"courtyard level {ey:F2} (campfire ground {E.y:F2}, rock peak {naturalY:F2})");
-        float Vf(float x, float z)
+        float Ground(float x, float z)
         {
             float u = inp.External(x, z);
             // Ground height is the higher of terrain and external rock, so podiums and stairs
@@ -61,13 +61,13 @@ public static class TemplePlan
         }
 
         // --- Podium: up to the rock, never drag down from under it ---
-        Podium(L, Vf, x1, x2, z1, z2, ey, "courtyard");
+        Podium(L, Ground, x1, x2, z1, z2, ey, "courtyard");
         // keep the campfire spot clear
         res.Clear.Add((new V3(E.x - 3f, ey - 1f, E.z - 3f), new V3(E.x + 3f, ey + 4f, E.z + 3f)));
 
         // --- Main hall on a raised floor, steps at its front (-z) ---
         float hallZ = E.z + 31f;
-        Podium(L, Vf, E.x - 15f, E.x + 15f, hallZ - 12f, hallZ + 12f, ey + 1.1f, "hall_podium");
+        Podium(L, Ground, E.x - 15f, E.x + 15f, hallZ - 12f, hallZ + 12f, ey + 1.1f, "hall_podium");
         L.Structures.Add(new StructPiece("steps", new V3(E.x, ey + 0.55f, z2 + 0.9f),
             new V3(7f, 1.1f, 1.8f), "stone", collide: true) { Tag = "hall_steps" });
         L.Props.Add(new Placement("temple_hall", new V3(E.x, ey + 1.1f, hallZ), 0f));
@@ -93,10 +93,10 @@ public static class TemplePlan
         }
         // the courtyard side of a corridor run is open in ONE place per side
         float westDoor = r.Chance(0.5f) ? -1f : 1f;
-        float weDoor = E.z + r.Range(-6f, 4f), evDoor = E.z - r.Range(4f, 10f);
+        float westDoorZ = E.z + r.Range(-6f, 4f), otherDoorZ = E.z - r.Range(4f, 10f);
         foreach (float s in new[] { -1f, 1f })
         {
-            float doorZ = s == westDoor ? weDoor : evDoor;
+            float doorZ = s == westDoor ? westDoorZ : otherDoorZ;
             for (int i = 0; i < 2; i++)
             {
                 // Corridor pieces are 9.6 m long, the first centred 6.6 m in from the gate line.
@@ -136,20 +136,20 @@ public static class TemplePlan
         // --- A pagoda on its own terrace beside the sacred ground, on the west door's side ---
         float dir = westDoor;
         {
-            float px = E.x + dir * 38f, pz = weDoor;
-            Podium(L, Vf, px - 9f, px + 9f, pz - 9f, pz + 9f, ey, "pagoda_terrace");
+            float px = E.x + dir * 38f, pz = westDoorZ;
+            Podium(L, Ground, px - 9f, px + 9f, pz - 9f, pz + 9f, ey, "pagoda_terrace");
             // a walkway from the sacred ground's rim out to the terrace
-            Podium(L, Vf, dir < 0 ? px + 9f : x2, dir < 0 ? x1 : px - 9f, pz - 4f, pz + 4f, ey, "pagoda_walk");
-            float py = r.Pick(new[] { 0f, 90f, 180f, 270f });
-            L.Props.Add(new Placement("temple_pagoda", new V3(px, ey, pz), py));
-            PagodaReward(L, new V3(px, ey, pz), py);
+            Podium(L, Ground, dir < 0 ? px + 9f : x2, dir < 0 ? x1 : px - 9f, pz - 4f, pz + 4f, ey, "pagoda_walk");
+            float pagodaYaw = r.Pick(new[] { 0f, 90f, 180f, 270f });
+            L.Props.Add(new Placement("temple_pagoda", new V3(px, ey, pz), pagodaYaw));
+            PagodaReward(L, new V3(px, ey, pz), pagodaYaw);
         }
 
         // --- The bell tower on the other side, facing the courtyard ---
         {
-            float bx = E.x - dir * 33f, bz = evDoor;
-            Podium(L, Vf, bx - 6f, bx + 6f, bz - 6f, bz + 6f, ey, "bell_terrace");
-            Podium(L, Vf, dir > 0 ? bx + 6f : x2, dir > 0 ? x1 : bx - 6f, bz - 3f, bz + 3f, ey, "bell_walk");
+            float bx = E.x - dir * 33f, bz = otherDoorZ;
+            Podium(L, Ground, bx - 6f, bx + 6f, bz - 6f, bz + 6f, ey, "bell_terrace");
+            Podium(L, Ground, dir > 0 ? bx + 6f : x2, dir > 0 ? x1 : bx - 6f, bz - 3f, bz + 3f, ey, "bell_walk");
             L.Props.Add(new Placement("temple_belltower", new V3(bx, ey, bz),
                 dir > 0 ? 90f : 270f));
             L.Props.Add(new Placement("offering_box", new V3(E.x, ey + 1.1f, hallZ - 10.4f), 0f));
@@ -163,7 +163,7 @@ public static class TemplePlan
         var steep = SteepFace(inp, E);
         L.Report.Add(steep ? "summit: steep rock face -> cliff galleries and stage" : "summit: laid-back rock -> pilgrims' stair to the courtyard");
         if (steep)
-            Stage(L, Vf, gapX, gap2, stageZ1, stageZ0, ey, r);
+            Stage(L, Ground, gapX, gap2, stageZ1, stageZ0, ey, r);
 
         // Two stone stairs down the back slope from the courtyard's south edge,
         // following the ground until they meet it.
@@ -174,7 +174,7 @@ public static class TemplePlan
             st.Points.Add(new V3(sx, ey, z2 - 2f));
             for (float sz = z2 + 2f; sz < E.z + 80f; sz += 2f)
             {
-                float v = Vf(sx + dir_ * 2f, sz);
+                float v = Ground(sx + dir_ * 2f, sz);
                 // A stair point sits on the ground where it is, but never more than 0.62 m drop
                 // per metre from the courtyard and never above it.
                 st.Points.Add(new V3(sx + dir_ * 2f, Mathf.Min(ey, Mathf.Max(v, ey - (sz - z2) * 0.62f)), sz));
@@ -190,13 +190,13 @@ public static class TemplePlan
 
         // --- The way up: cliff galleries on a steep face, a pilgrims' stair otherwise ---
         if (steep)
-            Tower(L, inp, Vf, res, r);
+            Tower(L, inp, Ground, res, r);
         else
-            Approach(L, inp, Vf, res, r, z1, ey);
+            Approach(L, inp, Ground, res, r, z1, ey);
 
         // --- A pagoda on a rock spur below the summit, where it shows ---
         {
-            RimPagoda(L, Vf, res, E, ey, steep);
+            RimPagoda(L, Ground, res, E, ey, steep);
         }
 
         return res;
@@ -302,15 +302,15 @@ public static class TemplePlan
                 // terrace centre along that side's normal h.
                 Vector2 m = new(at.x + h.x * 7f + h.y * w, at.z + h.y * 7f - h.x * w);
                 float lo = ext(m.x + h.x * 2f, m.y + h.y * 2f);
-                // sz is how far the terrace top stands over the ground 2 m beyond its edge; under
+                // drop is how far the terrace top stands over the ground 2 m beyond its edge; under
                 // 3 m no rock is needed there.
-                float sz = at.y - lo;
-                if (sz < 3f) continue;
-                string id = sz > 10.5f ? "rock_massive_1" : "rock_massive_0";
+                float drop = at.y - lo;
+                if (drop < 3f) continue;
+                string id = drop > 10.5f ? "rock_massive_1" : "rock_massive_0";
                 float full = id == "rock_massive_1" ? 12f : 10f;
                 // Scale to the drop: a 9 m drop with rock_massive_0 gives (9 - 0.8) / 10 = 0.82,
                 // kept between 0.45 and 1.2.
-                float scale = Mathf.Clamp((sz - 0.8f) / full, 0.45f, 1.2f);
+                float scale = Mathf.Clamp((drop - 0.8f) / full, 0.45f, 1.2f);
                 // Pulled 1.2 m back under the terrace and 0.6 m into the ground so the rock meets
                 // both.
                 V3 p = new(m.x - h.x * 1.2f, lo - 0.6f, m.y - h.y * 1.2f);
@@ -333,16 +333,16 @@ public static class TemplePlan
     static float FaceRun(GenInput inp, V3 E, float x)
     {
         // from the rock's actual foot where it is known
-        float z0 = float.IsNaN(_faceFrom) ? E.y - 100f : _faceFrom;
+        float y0 = float.IsNaN(_faceFrom) ? E.y - 100f : _faceFrom;
         float run = 0f, band = 0f, lastZ = float.NaN;
-        for (float z = z0; z < E.y - 10f; z += 5f)
+        for (float y = y0; y < E.y - 10f; y += 5f)
         {
-            float zz = inp.FaceZ(x, z);
-            if (float.IsNaN(zz)) { band = 0f; lastZ = float.NaN; continue; }
+            float faceZ = inp.FaceZ(x, y);
+            if (float.IsNaN(faceZ)) { band = 0f; lastZ = float.NaN; continue; }
             // A 5 m height step counts as steep only while the face moves less than 1.6 m outward;
             // a gap in the face or a shallower step restarts the band at zero.
-            band = (!float.IsNaN(lastZ) && zz - lastZ < 1.6f) ? band + 5f : 0f;
-            lastZ = zz;
+            band = (!float.IsNaN(lastZ) && faceZ - lastZ < 1.6f) ? band + 5f : 0f;
+            lastZ = faceZ;
             run = Math.Max(run, band);
         }
         return run;
@@ -397,7 +397,7 @@ public static class TemplePlan
         {
             z += 1f;
             // Each metre climbs at most tan 30 degrees, about 0.58 m, and never goes down.
-            float ny = Mathf.Min(Mathf.Max(ext(cx, z), y + 0f), y + gain);
+            float ny = Mathf.Min(Mathf.Max(ext(cx, z), y), y + gain);
             // Climbs at full gain once the remaining distance is too short to reach the top
             // otherwise.
             if (courtFront - z < (top - ny) / gain) ny = Mathf.Min(top, y + gain);
@@ -729,7 +729,7 @@ public static class TemplePlan
         L.Props.Add(new Placement("torii_small", new V3((x0 + x1) / 2f, podTop, podZ0 + 0.8f), 180f, 1.2f, collide: false));
 
         // one tier is broken; the tiers alternate sides
-        int cg = r.Range(2, Math.Max(3, ntier - 1));
+        int brokenTier = r.Range(2, Math.Max(3, ntier - 1));
         bool firstLeft = r.Chance(0.5f);
         float lastY = podTop;
         // Tiers are spaced again from the terrace top, 0.4 m over the floor, so the last tier
@@ -749,7 +749,7 @@ public static class TemplePlan
             float thick = tierY - lastY;
             V3 pc = new((tx0 + tx1) / 2f, lastY + thick / 2f, (zFar + zNearFace) / 2f);
             // the tier's body fills from the previous floor up to this one
-            L.Structures.Add(new StructPiece("tier", pc - new V3(0, 0.04f, 0), new V3(TierW, thick - 0.08f, zNearFace - zFar), "wood_dark") { Tag = "tier" + i, Broken = i == cg });
+            L.Structures.Add(new StructPiece("tier", pc - new V3(0, 0.04f, 0), new V3(TierW, thick - 0.08f, zNearFace - zFar), "wood_dark") { Tag = "tier" + i, Broken = i == brokenTier });
             L.Structures.Add(new StructPiece("deck", new V3(pc.x, tierY - 0.2f, pc.z - 0.33f), new V3(TierW + 0.6f, 0.4f, zNearFace - zFar + 0.54f), "wood") { Tag = "deck" + i });
             L.Structures.Add(new StructPiece("eave", new V3(pc.x, tierY - 0.9f, zFar - 0.9f), new V3(TierW + 1.2f, 0.6f, 1.6f), "roof", collide: false));
             L.Structures.Add(new StructPiece("rail", new V3(pc.x, tierY + 0.45f, zFar + 0.05f), new V3(TierW, 0.9f, 0.2f), "wood_red"));
@@ -765,7 +765,7 @@ public static class TemplePlan
             firstLeft = !firstLeft;
             lastY = tierY;
         }
-        L.Report.Add($"broken gallery: tier {cg}");
+        L.Report.Add($"broken gallery: tier {brokenTier}");
         // a last rest on the ground beyond the top tier
         V3 summit = res.Rests[^1];
         res.Clear.Add((new V3(x0 - 1f, floor - 1f, podZ0 - 2f), new V3(x1 + 1f, top + 3f, podZ1 + 6f)));

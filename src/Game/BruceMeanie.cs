@@ -83,9 +83,7 @@ public sealed class BruceMeanie : ItemAction
             // A failure to fetch the clip leaves cry null, and the title is still shown without
             // the sound.
             try { cry = Zorro.Core.Singleton<MountainProgressHandler>.Instance.tombProgressPoint.clip; } catch { }
-            // FlopSeconds doubles as the 60 m range for the title, so changing the flop length
-            // also changes who sees it.
-            if (Character.localCharacter != null && Vector3.Distance(Character.localCharacter.Center, at) < FlopSeconds)
+            if (Character.localCharacter != null && Vector3.Distance(Character.localCharacter.Center, at) < 60f)
                 GUIManager.instance.SetHeroTitle("BRUCE THE MEANIE", cry, false);
         }
         catch { }

@@ -34,10 +34,10 @@ namespace SakuraSanctuary.Game
                 System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
                 ?.GetValue(asset) as ScriptableRendererData[];
             int idx = 0;
-            var f2 = typeof(UniversalRenderPipelineAsset).GetField("m_DefaultRendererIndex",
+            var indexField = typeof(UniversalRenderPipelineAsset).GetField("m_DefaultRendererIndex",
                 System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
             // Index 0 is assumed when the default-index field can't be read.
-            if (f2 != null && f2.GetValue(asset) is int i) idx = i;
+            if (indexField != null && indexField.GetValue(asset) is int i) idx = i;
             if (list == null || idx < 0 || idx >= list.Length) return null;
             return list[idx] as UniversalRendererData;
         }

@@ -53,10 +53,10 @@ public sealed class Furin : MonoBehaviour
         // directly as the bell's localPosition.
         float centerZ = b.center.z;
 
-        foreach ((float, float) second in lanes)
+        foreach ((float, float) corner in lanes)
         {
-            float s = second.Item1;
-            float f = second.Item2;
+            float s = corner.Item1;
+            float f = corner.Item2;
             foreach (float delta in spread)
             {
                 UnityEngine.Vector2 lane = new UnityEngine.Vector2(

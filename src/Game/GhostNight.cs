@@ -135,7 +135,7 @@ namespace SakuraSanctuary.Game
                 _halo.transform.localPosition = new Vector3(0f, 0.34f, 0f);
                 _halo.transform.localScale = Vector3.one * 1.5f;
                 _haloMat = HaloMaterial();
-                var hr = (Renderer)_halo.GetComponent<MeshRenderer>();
+                var hr = _halo.GetComponent<MeshRenderer>();
                 hr.sharedMaterial = _haloMat;
                 hr.shadowCastingMode = ShadowCastingMode.Off;
 
@@ -202,28 +202,28 @@ namespace SakuraSanctuary.Game
                 float t = Time.time + _id * 1.37f;
                 _anger = Mathf.MoveTowards(_anger, Cross ? 1f : 0f, Time.deltaTime * 3f);
                 float shimmer = Mathf.Sin(t * (2.1f + 2.5f * _anger));
-                Vector3 wg = new Vector3(1f - GhostNight.Creep * shimmer, 1f + 0.05f * shimmer,
-                    1f - GhostNight.Creep * shimmer) * (1f + 0.08f * _anger * Mathf.Abs(Mathf.Sin(t * 9f)));
+                Vector3 wispScale = new Vector3(1f - 0.025f * shimmer, 1f + 0.05f * shimmer,
+                    1f - 0.025f * shimmer) * (1f + 0.08f * _anger * Mathf.Abs(Mathf.Sin(t * 9f)));
                 float tiltZ = Mathf.Sin(t * 1.3f) * 7f * (1f - _anger) + Mathf.Sin(t * 41f) * 4f * _anger;
                 float tiltX = Mathf.Sin(t * 0.9f) * 4f + 16f * _anger;
                 float turn = Mathf.Sin(t * 0.45f) * 18f * (1f - _anger);
-                Quaternion wr = Quaternion.Euler(tiltX, turn, tiltZ);
-                Vector3 wp = _anger > 0.01f
+                Quaternion wispRot = Quaternion.Euler(tiltX, turn, tiltZ);
+                Vector3 wispPos = _anger > 0.01f
                     ? new Vector3(Mathf.Sin(t * 53f), Mathf.Sin(t * 47f + 1f), 0f) * 0.018f * _anger
                     : Vector3.zero;
                 foreach (GameObject g in new[] { _calm, _angry })
                 {
                     if (g == null || !g.activeSelf) continue;
-                    g.transform.localScale = wg;
-                    g.transform.localRotation = wr;
-                    g.transform.localPosition = wp;
+                    g.transform.localScale = wispScale;
+                    g.transform.localRotation = wispRot;
+                    g.transform.localPosition = wispPos;
                 }
                 // Halo and light follow the fade and shift toward red with anger.
                 Camera cam = Camera.main;
                 // Past 45 m from the camera the point light is switched off.
                 float dist = cam != null ? Vector3.Distance(cam.transform.position, base.transform.position) : 0f;
                 float vis = show ? _vis * Mathf.Clamp01((YozakuraNight.Night - 0.35f)
-                    / GhostNight.StaminaBite) : 0f;
+                    / 0.25f) : 0f;
                 Color glowBase = Color.Lerp(CalmGlow, CrossGlow, _anger);
                 if (_haloMat != null)
                     _haloMat.SetColor("_BaseColor", new Color(glowBase.r, glowBase.g, glowBase.b,

@@ -109,7 +109,7 @@ namespace SakuraSanctuary.Game
             if (_vol != null) _vol.weight = _w * _w * (3 - 2 * _w);
             // At full weight and an ambient setting of 1 this gives 0.75 × 0.45 ≈ 0.34; the
             // setting is clamped to 0..1 first.
-            if (_cave != null) _cave.volume = _w * 0.75f * Mathf.Clamp01(Plugin.AmbientVolume.Value) * 0.45f;
+            if (_cave != null) _cave.volume = _w * 0.75f * Mathf.Clamp01(Plugin.AmbientVolume.Value) * GameSounds.Mod;
             // Beyond 80 units of the hall middle the flicker stops, but the fades above still run
             // so leaving far away still fades out.
             if (Vector3.Distance(cam.transform.position, _H.TransformPoint(GrottoShape.HallMid)) > 80f) return;

@@ -525,7 +525,7 @@ namespace SakuraSanctuary.Game
                 col.color = grad;
                 // AddComponent<ParticleSystem> also adds the renderer, so it is fetched rather
                 // than created.
-                var rend = (ParticleSystemRenderer)GetComponent<ParticleSystemRenderer>();
+                var rend = GetComponent<ParticleSystemRenderer>();
                 rend.sharedMaterial = GrottoVfx.Mat(GrottoVfx.DotTex(), true);
                 rend.shadowCastingMode = ShadowCastingMode.Off;
                 ps.Play();
@@ -547,10 +547,10 @@ namespace SakuraSanctuary.Game
                         if (_l != null) _l.intensity = 0.2f;
                         var p = GetComponent<ParticleSystem>();
                         if (p != null) p.Stop();
-                        bool grab = false;
+                        bool anyoneNear = false;
                         foreach (var c in Character.AllCharacters)
-                            if (c != null && (c.Center - Cushion).sqrMagnitude < 6f * 6f) grab = true;
-                        if (grab) GrottoCaveIn.Begin(Cushion);
+                            if (c != null && (c.Center - Cushion).sqrMagnitude < 6f * 6f) anyoneNear = true;
+                        if (anyoneNear) GrottoCaveIn.Begin(Cushion);
                         return;
                     }
                 }
@@ -582,8 +582,7 @@ namespace SakuraSanctuary.Game
                     _bruce.rig.isKinematic = true;
                 }
                 // Turn the model's up to world up.
-                var q = Quaternion.FromToRotation(model.up, Vector3.up) * _bruce.transform.rotation;
-                _bruce.transform.rotation = q;
+                _bruce.transform.rotation = Quaternion.FromToRotation(model.up, Vector3.up) * _bruce.transform.rotation;
 
                 // Now turn so his head points along Front. In his own frame his head is -Z.
                 Vector3 head = -model.forward; head.y = 0f;

@@ -165,13 +165,13 @@ namespace SakuraSanctuary.Game
             // It starts with no emission; Update sets the rate each frame from progress and
             // whether the camera is inside.
             em.rateOverTime = new ParticleSystem.MinMaxCurve(0f);
-            var col2 = ps.colorOverLifetime;
-            col2.enabled = true;
+            var colorLife = ps.colorOverLifetime;
+            colorLife.enabled = true;
             var g = new Gradient();
             g.SetKeys(
                 new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) },
                 new[] { new GradientAlphaKey(0f, 0f), new GradientAlphaKey(1f, 0.15f), new GradientAlphaKey(0f, 1f) });
-            col2.color = g;
+            colorLife.color = g;
             var r = go.GetComponent<ParticleSystemRenderer>();
             r.sharedMaterial = GrottoVfx.Mat(GrottoVfx.DotTex(), false);
             r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -230,7 +230,7 @@ namespace SakuraSanctuary.Game
                 float want = (inside ? Mathf.Lerp(0.30f, 0.65f, p) : (near ? 0.1f : 0f)) * vol;
                 // The volume is eased at 0.4 per second toward the target, scaled by 0.45, so
                 // walking in or out never jumps the level.
-                _rumble.volume = Mathf.MoveTowards(_rumble.volume, want * 0.45f, Time.deltaTime * 0.4f);
+                _rumble.volume = Mathf.MoveTowards(_rumble.volume, want * GameSounds.Mod, Time.deltaTime * 0.4f);
                 _rumble.pitch = Mathf.Lerp(0.85f, 1.05f, p);
             }
             if (!_down)
@@ -307,18 +307,18 @@ namespace SakuraSanctuary.Game
             {
                 var cc = GrottoShape.Chimney;
                 // The cap is never placed lower than 9 m above the grotto floor.
-                float ti = Mathf.Max(9f, GrottoBuilder.Plan.ChimneyTop - GrottoBuilder.Plan.Pos.y - 2.2f);
+                float capY = Mathf.Max(9f, GrottoBuilder.Plan.ChimneyTop - GrottoBuilder.Plan.Pos.y - 2.2f);
                 for (int k = 0; k < 4; k++)
                 {
                     float az = k * 90f + R(-20f, 20f);
                     // Three rocks ring the chimney axis at about 0.95 m out; the fourth sits on
                     // the centre 1 m higher.
                     var off = Quaternion.Euler(0f, az, 0f) * Vector3.forward * (k == 3 ? 0f : 1.05f * 0.9f);
-                    Rock(pile.transform, new Vector3(cc.x, ti + (k == 3 ? 1f : 0f), cc.z) + off,
+                    Rock(pile.transform, new Vector3(cc.x, capY + (k == 3 ? 1f : 0f), cc.z) + off,
                         0.75f, R(0f, 360f), 0.1f * k, rng);
                 }
                 var cap = pile.AddComponent<BoxCollider>();
-                cap.center = new Vector3(cc.x, ti + 0.6f, cc.z);
+                cap.center = new Vector3(cc.x, capY + 0.6f, cc.z);
                 cap.size = new Vector3(5.6f * 0.9f, 2.5f, 5.6f * 0.9f);
             }
         }

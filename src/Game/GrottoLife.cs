@@ -75,7 +75,6 @@ public sealed class GrottoLife : MonoBehaviour
     // water into the big chamber.
     public const string TitleCard = "THE GROTTO";
 
-    private const byte BitsChannel = 16;
     private const int KindBell = 1, KindSpore = 2, KindFlee = 3, KindCatchAsk = 4,
                       KindCaught = 5, KindGone = 6, KindState = 7;
 
@@ -126,7 +125,7 @@ public sealed class GrottoLife : MonoBehaviour
         _springAudio.rolloffMode = AudioRolloffMode.Linear;
         GameSounds.Route(_springAudio, true);
         _springAudio.volume = 0.5f * Mathf.Clamp01(Plugin.AmbientVolume.Value)
-                              * Plugin.WaterVolume.Value * 0.45f;
+                              * Plugin.WaterVolume.Value * GameSounds.Mod;
         if (_springAudio.clip != null) _springAudio.Play();
 
         // 2) the shrine: the tengu stand, ringed with candles, its bell rope
@@ -206,7 +205,7 @@ public sealed class GrottoLife : MonoBehaviour
     private static void MakeCandles(Transform shrine, MaterialLibrary mats, int layer)
     {
         var flame = PropBuilder.Template("grotto_flame", mats, layer, shrine);
-        var lits = new List<Transform>();
+        var flames = new List<Transform>();
         if (flame != null)
             foreach (var wick in CandleWicks)
             {
@@ -215,7 +214,7 @@ public sealed class GrottoLife : MonoBehaviour
                 f.transform.localPosition = wick;
                 f.SetActive(true);
                 foreach (var rr in f.GetComponentsInChildren<Renderer>(true)) rr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-                lits.Add(f.transform);
+                flames.Add(f.transform);
             }
         var lit = new GameObject("candle_light");
         lit.transform.SetParent(shrine, false);
@@ -226,7 +225,7 @@ public sealed class GrottoLife : MonoBehaviour
         l.range = 4.5f;
         l.intensity = 1.6f;
         l.shadows = LightShadows.None;
-        lit.AddComponent<CandleFlicker>().Init(l, lits);
+        lit.AddComponent<CandleFlicker>().Init(l, flames);
     }
 
     // ---------------------------------------------------------------------
@@ -302,7 +301,7 @@ public sealed class GrottoLife : MonoBehaviour
         // The handler is registered once per process through the static flag, so it forwards to
         // whichever GrottoLife was built most recently; a new run only replaces _current and never
         // registers a second handler.
-        Net.On((Net.Msg)BitsChannel, (d, sender) => { if (_current != null) _current.Apply(d, sender); });
+        Net.On(Net.Msg.Grotto, (d, sender) => { if (_current != null) _current.Apply(d, sender); });
     }
     private static void Send(int kind, params object[] rest)
     {
@@ -310,7 +309,7 @@ public sealed class GrottoLife : MonoBehaviour
         // Layout of every packet on this channel: index 0 is the channel byte, index 1 the kind,
         // and the packet's own fields follow from index 2. Apply reads them by these fixed
         // positions, so a sender and its receiver must agree on the order.
-        raw[0] = BitsChannel;
+        raw[0] = (byte)Net.Msg.Grotto;
         raw[1] = kind;
         for (int i = 0; i < rest.Length; i++) raw[2 + i] = rest[i];
         // The catch request goes to the host only, so the decision is made in one place; every
@@ -499,9 +498,9 @@ public sealed class GrottoLife : MonoBehaviour
         // away any other change made to the same movementModifier in the meantime.
         if (ch != null && ch.refs != null && ch.refs.movement != null)
         {
-            bool mossy = Time.time < _slowUntil;
-            if (mossy && !_slowed) { ch.refs.movement.movementModifier *= 0.85f; _slowed = true; }
-            else if (!mossy && _slowed) { ch.refs.movement.movementModifier /= 0.85f; _slowed = false; }
+            bool sporeSlowed = Time.time < _slowUntil;
+            if (sporeSlowed && !_slowed) { ch.refs.movement.movementModifier *= 0.85f; _slowed = true; }
+            else if (!sporeSlowed && _slowed) { ch.refs.movement.movementModifier /= 0.85f; _slowed = false; }
         }
 
         // the tsuchinoko: host-owned little movements under players' feet.
@@ -590,28 +589,28 @@ public sealed class GrottoLife : MonoBehaviour
     public sealed class CandleFlicker : MonoBehaviour
     {
         private Light _l;
-        private List<Transform> _f;
+        private List<Transform> _flames;
         private float _base;
 
         // called right after AddComponent, before any frame runs
-        public void Init(Light l, List<Transform> flames) { _l = l; _f = flames; _base = l.intensity; }
+        public void Init(Light l, List<Transform> flames) { _l = l; _flames = flames; _base = l.intensity; }
 
         private void Update()
         {
             float t = Time.time;
             float energy = 0f;
-            for (int i = 0; i < _f.Count; i++)
+            for (int i = 0; i < _flames.Count; i++)
             {
                 float a = Mathf.PerlinNoise(t * 3.1f + i * 7.3f, i * 1.9f);
                 float b = Mathf.PerlinNoise(t * 1.7f + i * 3.1f, 5f + i);
                 // Each flame's height is between 0.8 and 1.25, so the light's intensity stays
                 // roughly between 1.0 and 1.2 times its base value, plus up to 0.08 of flicker.
                 float h = 0.8f + a * 0.45f;
-                _f[i].localScale = new Vector3(1f - (a - 0.5f) * 0.25f, h, 1f - (a - 0.5f) * 0.25f);
-                _f[i].localRotation = Quaternion.Euler((b - 0.5f) * 14f, 0f, (a - 0.5f) * 14f);
+                _flames[i].localScale = new Vector3(1f - (a - 0.5f) * 0.25f, h, 1f - (a - 0.5f) * 0.25f);
+                _flames[i].localRotation = Quaternion.Euler((b - 0.5f) * 14f, 0f, (a - 0.5f) * 14f);
                 energy += h;
             }
-            float e = _f.Count > 0 ? energy / _f.Count : 1f;
+            float e = _flames.Count > 0 ? energy / _flames.Count : 1f;
             if (_l != null)
                 _l.intensity = _base * (0.75f + 0.3f * e + 0.08f * Mathf.PerlinNoise(t * 9f, 2f));
         }
@@ -646,11 +645,11 @@ public sealed class GrottoLife : MonoBehaviour
             _vz += (-k * _az - damp * _vz) * dt;
             _ax += _vx * dt;
             _az += _vz * dt;
-            float idle = Time.time;
+            float t = Time.time;
             transform.localRotation = Quaternion.Euler(
-                _ax + Mathf.Sin(idle * 0.8f) * 0.6f,
+                _ax + Mathf.Sin(t * 0.8f) * 0.6f,
                 0f,
-                _az + Mathf.Sin(idle * 0.53f + 1f) * 0.5f);
+                _az + Mathf.Sin(t * 0.53f + 1f) * 0.5f);
         }
     }
 

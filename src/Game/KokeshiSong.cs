@@ -164,7 +164,7 @@ namespace SakuraSanctuary.Game
                 // be destroyed.
                 if (_pillarMat != null) Destroy(_pillarMat); // not a shared asset
                 if (SanctuaryAudio.GhostPoof != null)
-                    GameSounds.At(SanctuaryAudio.GhostPoof, transform.position, 0.45f * Plugin.AmbientVolume.Value, Lifetime);
+                    GameSounds.At(SanctuaryAudio.GhostPoof, transform.position, 0.45f * Plugin.AmbientVolume.Value, 45f);
                 Destroy(gameObject);
                 return;
             }

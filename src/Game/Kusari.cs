@@ -77,10 +77,10 @@ public sealed class Kusari : MonoBehaviour
                     var from = top + outw * s + Vector3.up * 1.5f;
                     if (Physics.Raycast(from, Vector3.down, out var g, 3f, mask, QueryTriggerInteraction.Ignore) &&
                         g.point.y >= top.y - 1.2f) { top = new Vector3(from.x, g.point.y, from.z); continue; }
-                    var again = Trace(top, outw, bottomY, mask, out var w2);
-                    if (again.Count >= 3) { pts = again; why = w2; break; }
+                    var again = Trace(top, outw, bottomY, mask, out var againWhy);
+                    if (again.Count >= 3) { pts = again; why = againWhy; break; }
                     // The 0.25 is taken off because the rim kept is the one from the step before.
-                    why += $"; at the rim {s - 0.25f:F2} m out: {w2}";
+                    why += $"; at the rim {s - 0.25f:F2} m out: {againWhy}";
                     break;
                 }
             }

@@ -99,14 +99,14 @@ namespace SakuraSanctuary.Game
                         var wood = MaterialLibrary.Current != null ? MaterialLibrary.Current.Get("wood") : null;
                         if (wood != null) stand.GetComponent<MeshRenderer>().sharedMaterial = wood;
                     }
-                    var go2 = Object.Instantiate(reward, parent.transform, false);
-                    go2.name = $"{reward.name.Split('(')[0].Trim()}_sakura_reward_{nextId}";
-                    go2.transform.localPosition = local + Vector3.up * 0.05f;
-                    go2.transform.localRotation = Quaternion.Euler(0f, yaw, 0f);
-                    go2.transform.localScale = reward.transform.lossyScale;
-                    go2.SetActive(true);
+                    var rewardCase = Object.Instantiate(reward, parent.transform, false);
+                    rewardCase.name = $"{reward.name.Split('(')[0].Trim()}_sakura_reward_{nextId}";
+                    rewardCase.transform.localPosition = local + Vector3.up * 0.05f;
+                    rewardCase.transform.localRotation = Quaternion.Euler(0f, yaw, 0f);
+                    rewardCase.transform.localScale = reward.transform.lossyScale;
+                    rewardCase.SetActive(true);
                     {
-                        var pvs = go2.GetComponentsInChildren<PhotonView>(true);
+                        var pvs = rewardCase.GetComponentsInChildren<PhotonView>(true);
                         for (int i = 0; i < pvs.Length; i++) pvs[i].sceneViewId = (i == 0 && !s.Tfa) ? nextId : 0;
                         // Reward cases keep numbering on from the loot ids and are not held to the
                         // 47900 limit.

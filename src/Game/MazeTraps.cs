@@ -81,7 +81,7 @@ namespace SakuraSanctuary.Game
         private void Make(MaterialLibrary mats, int layer)
         {
             Material wood = mats.Get("bark");
-            Material wood2 = mats.Get("wood_red");
+            Material woodRed = mats.Get("wood_red");
             Material stone = mats.Get("stone");
             Material rope = mats.Get("rope");
             // Half a metre is taken off the path width so the parts stay clear of the walls.
@@ -94,7 +94,7 @@ namespace SakuraSanctuary.Game
                 arm.transform.localPosition = new Vector3(0f, 3.4f, 0f);
                 _swing = arm.transform;
                 // beam across the top
-                Part(PrimitiveType.Cylinder, transform, wood2, new Vector3(0f, 3.4f, 0f),
+                Part(PrimitiveType.Cylinder, transform, woodRed, new Vector3(0f, 3.4f, 0f),
                     new Vector3(0.22f, w * 0.5f + 0.4f, 0.22f), Quaternion.Euler(0f, 0f, 90f));
                 foreach (float side in new[] { -1f, 1f })
                 {
@@ -157,9 +157,8 @@ namespace SakuraSanctuary.Game
                 // Dart tube: a short tube in the wall; a dart shoots across the path.
                 Part(PrimitiveType.Cylinder, transform, wood, new Vector3(-_width * 0.5f + 0.15f, 1.35f, 0f),
                     new Vector3(0.16f, 0.2f, 0.16f), Quaternion.Euler(0f, 0f, 90f));
-                GameObject d = Part(PrimitiveType.Cylinder, transform, wood2, new Vector3(-_width * 0.5f, 1.35f, 0f),
-                    new Vector3(0.04f, 0.16f, 0.04f), Quaternion.Euler(0f, 0f, 90f));
-                _dart = d.transform;
+                _dart = Part(PrimitiveType.Cylinder, transform, woodRed, new Vector3(-_width * 0.5f, 1.35f, 0f),
+                    new Vector3(0.04f, 0.16f, 0.04f), Quaternion.Euler(0f, 0f, 90f)).transform;
             }
         }
 

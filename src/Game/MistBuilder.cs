@@ -70,16 +70,16 @@ namespace SakuraSanctuary.Game
                 }
             }
             int n = 0;
-            bool mz = L.Theme == "misty";
+            bool misty = L.Theme == "misty";
             foreach (Vector3 p in placed)
             {
                 // The cap applies in route order, so later alternate routes are the first to lose
                 // patches.
-                if (n >= (mz ? 40 : 16)) break;
+                if (n >= (misty ? 40 : 16)) break;
                 // misty: more, bigger and denser patches
                 Volume(mist.transform, puff, layer, p + Vector3.up * 1.4f, new Vector3(26f, 2.5f, 26f),
-                    mz ? 22 : 14, mz ? new Vector2(8f, 14f) : new Vector2(5f, 9f), new Vector2(30f, 45f),
-                    new Color(0.95f, 0.95f, 0.98f, mz ? 0.75f : 0.45f), "ground_mist");
+                    misty ? 22 : 14, misty ? new Vector2(8f, 14f) : new Vector2(5f, 9f), new Vector2(30f, 45f),
+                    new Color(0.95f, 0.95f, 0.98f, misty ? 0.75f : 0.45f), "ground_mist");
                 n++;
             }
 
@@ -88,7 +88,7 @@ namespace SakuraSanctuary.Game
             foreach (float frac in NoStrata ? new float[0] : new float[] { 0.28f, 0.50f, 0.72f })
             {
                 // For example, with the summit at y=200 the strata sit at 56, 100 and 144.
-                float ly = ep.y * frac;
+                float strataY = ep.y * frac;
                 int count = 0;
                 // Each stratum gets at most 10 volumes, and the grid search stops once that is
                 // reached.
@@ -98,9 +98,9 @@ namespace SakuraSanctuary.Game
                         // jittered grid positions
                         float px = x + rng.Range(-8f, 8f), pz = z + rng.Range(-8f, 8f);
                         SakuraSanctuary.Gen.HeightGrid g = L.Terrain;
-                        if (!g.Contains(px, pz) || g.Sample(px, pz) > ly - 14f) continue; // ground must sit well below this stratum
+                        if (!g.Contains(px, pz) || g.Sample(px, pz) > strataY - 14f) continue; // ground must sit well below this stratum
                         // towers around it rise above the stratum
-                        int gaps = 0;
+                        int towers = 0;
                         for (int k = 0; k < 8; k++)
                         {
                             float ang = k * Mathf.PI / 4f;
@@ -108,12 +108,12 @@ namespace SakuraSanctuary.Game
                             // Each of the 8 samples 30 m out counts when it rises more than 4 m
                             // above the layer. At least two are needed for the mist to sit between
                             // towers.
-                            if (g.Contains(ox, oz) && g.Sample(ox, oz) > ly + 4f) gaps++;
+                            if (g.Contains(ox, oz) && g.Sample(ox, oz) > strataY + 4f) towers++;
                         }
-                        if (gaps < 2 || !rng.Chance(0.55f)) continue;
-                        Volume(mist.transform, puff, layer, new Vector3(px, ly, pz), new Vector3(38f, 3.5f, 38f),
-                            mz ? 22 : 16, new Vector2(13f, 22f), new Vector2(45f, 70f),
-                            new Color(1f, 0.93f, 0.96f, mz ? 0.7f : 0.5f), "mist_stratum");
+                        if (towers < 2 || !rng.Chance(0.55f)) continue;
+                        Volume(mist.transform, puff, layer, new Vector3(px, strataY, pz), new Vector3(38f, 3.5f, 38f),
+                            misty ? 22 : 16, new Vector2(13f, 22f), new Vector2(45f, 70f),
+                            new Color(1f, 0.93f, 0.96f, misty ? 0.7f : 0.5f), "mist_stratum");
                         count++;
                         strata++;
                     }

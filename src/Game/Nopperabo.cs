@@ -476,7 +476,7 @@ namespace SakuraSanctuary.Game
             if (_light != null) _light.intensity = _vis * Mathf.Lerp(0.4f, 1.1f, Mathf.Clamp01((YozakuraNight.Night - 0.2f) / 0.5f));
             if (_mist != null) { var e = _mist.emission; e.rateOverTime = 26f * _vis; }
             // Maximum volume is about 0.25 of the ambient setting.
-            if (_drone != null) _drone.volume = _vis * 0.55f * Mathf.Clamp01(Plugin.AmbientVolume.Value) * 0.45f;
+            if (_drone != null) _drone.volume = _vis * 0.55f * Mathf.Clamp01(Plugin.AmbientVolume.Value) * GameSounds.Mod;
 
             // Only the hunted player feels fear. It starts at 26 m and is full at 3 m, scaled by
             // visibility.

@@ -164,7 +164,7 @@ namespace SakuraSanctuary.Game
                 if (inCave) { target *= 0.25f; }
                 // The volume moves at most 0.5 per second, so even abrupt changes of target fade
                 // in and out.
-                _audio.volume = Mathf.MoveTowards(_audio.volume, target * Plugin.AmbientVolume.Value * Plugin.WindVolume.Value * 0.45f, Time.deltaTime * 0.5f);
+                _audio.volume = Mathf.MoveTowards(_audio.volume, target * Plugin.AmbientVolume.Value * Plugin.WindVolume.Value * GameSounds.Mod, Time.deltaTime * 0.5f);
                 if (_audio.volume > 0.001f && !_audio.isPlaying) { _audio.Play(); }
                 else if (_audio.volume <= 0.001f && _audio.isPlaying) { _audio.Stop(); }
             }

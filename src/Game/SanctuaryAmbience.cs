@@ -90,7 +90,7 @@ public sealed class SanctuaryAmbience : MonoBehaviour
     float target = inSlot && !inside ? Mathf.Lerp(0.05f, 0.4f, high) * back * Mathf.Clamp01(z.y / 30f) : 0f;
     // the wind only eases toward its target
     _windOn = Mathf.MoveTowards(_windOn, target, Time.deltaTime * 0.08f);
-    _wind.volume = amb * Plugin.WindVolume.Value * _windOn * 0.45f;
+    _wind.volume = amb * Plugin.WindVolume.Value * _windOn * GameSounds.Mod;
 
     // the four nearest water sources, falls and streams
     if (Time.time > _nextWater)
@@ -110,7 +110,7 @@ public sealed class SanctuaryAmbience : MonoBehaviour
         if (src.clip != fClip) { src.clip = fClip; src.time = Random.value * fClip.length * 0.9f; }
         src.transform.position = world;
         src.maxDistance = fall ? 40f : 24f;
-        src.volume = amb * Plugin.WaterVolume.Value * (fall ? 0.2f : 0.18f) * 0.45f;
+        src.volume = amb * Plugin.WaterVolume.Value * (fall ? 0.2f : 0.18f) * GameSounds.Mod;
         if (!src.isPlaying && amb > 0f) src.Play();
       }
     }

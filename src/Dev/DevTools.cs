@@ -260,19 +260,19 @@ public static class Items031Test
         Shot("kokeshi_held");
         var k = me.data.currentItem;
         d.Note($"kokeshi: holding {(k != null ? k.name : "nothing")}, uses {(k != null ? k.totalUses : -1)}");
-        d.Note($"kokeshi: uses data before {Q(k)}");
+        d.Note($"kokeshi: uses data before {UsesData(k)}");
         // Each item is used by calling FinishCastPrimary directly rather than through input.
         k?.FinishCastPrimary();                            // what the game calls when the use completes
         yield return new WaitForSecondsRealtime(0.2f);
-        d.Note($"kokeshi: uses data right after {Q(k)}, item alive {k != null}");
+        d.Note($"kokeshi: uses data right after {UsesData(k)}, item alive {k != null}");
         yield return new WaitForSecondsRealtime(3f);       // song + confetti + bow
         var doll = UnityEngine.Object.FindAnyObjectByType<Game.KokeshiSong>();
         d.Note($"kokeshi: set down {doll != null}{(doll != null ? $" {Vector3.Distance(doll.transform.position, me.Center):F1} m away" : "")}, item left in hand {me.data.currentItem?.name ?? "none"}");
         if (doll != null)
         {
             // close-up of the doll, then wait out its 45 s
-            Vector3 db = doll.transform.position;
-            Shots.Take("kokeshi_set_down", db + new Vector3(0.9f, 0.6f, 0.9f), db + Vector3.up * 0.2f, 900, 600, 45f, hide: true);
+            Vector3 dollPos = doll.transform.position;
+            Shots.Take("kokeshi_set_down", dollPos + new Vector3(0.9f, 0.6f, 0.9f), dollPos + Vector3.up * 0.2f, 900, 600, 45f, hide: true);
             // One second past the doll's 45 s lifetime so its removal can be seen.
             yield return new WaitForSecondsRealtime(46f);
             // Once destroyed, the doll reads as null and Sung falls back to -1.
@@ -326,7 +326,7 @@ public static class Items031Test
         d.Note($"tsukiyotake eaten: hunger {F(h0)} -> {F(aff.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hunger))}, poison {F(p0)} -> {F(p1)} after 4 s -> {F(p2)} after 22 s");
     }
 
-    static string Q(Item it)
+    static string UsesData(Item it)
     {
         if (it == null) return "-";
         var data = it.GetData<OptionableIntItemData>(DataEntryKey.ItemUses);

@@ -166,8 +166,8 @@ public static class FixTest
             // With no current storm nothing counts as shelter, so the first spot is measured.
             if (PetalStorm.Current != null && PetalStorm.Current.IsSheltered) continue;
             var before = me.Center;
-            var tims = Time.time;
-            while (Time.time - tims < 6f) yield return null;
+            var standStart = Time.time;
+            while (Time.time - standStart < 6f) yield return null;
             // Horizontal drift and fall are reported apart, so gravity settling after the warp
             // shows as down, not as push.
             var d1 = me.Center - before;

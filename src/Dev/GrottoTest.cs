@@ -245,23 +245,23 @@ public static class GrottoTest
     var bell = H.Find("grotto_shrine_bell")?.GetComponent<ShrineBell>();
     if (bell != null)
     {
-      var shine = H.Find("grotto_shrine");
-      d.Note($"shrine model {(shine != null ? "here" : "MISSING")}, suzu {(shine != null && shine.Find("grotto_suzu") != null)}, flames {(shine != null ? shine.GetComponentsInChildren<Transform>().Count(x => x.name == "flame") : 0)}");
+      var shrine = H.Find("grotto_shrine");
+      d.Note($"shrine model {(shrine != null ? "here" : "MISSING")}, suzu {(shrine != null && shrine.Find("grotto_suzu") != null)}, flames {(shrine != null ? shrine.GetComponentsInChildren<Transform>().Count(x => x.name == "flame") : 0)}");
       bell.Interact(c0);
       d.Note("shrine bell rung");
       // The 0.35 s wait catches the suzu mid-swing; the angle is measured against its rest
       // rotation.
       yield return new WaitForSecondsRealtime(0.35f);
-      var suzu = shine != null ? shine.Find("grotto_suzu") : null;
+      var suzu = shrine != null ? shrine.Find("grotto_suzu") : null;
       if (suzu != null) d.Note($"suzu swing angle {Quaternion.Angle(suzu.localRotation, Quaternion.identity):F1} deg");
-      if (shine != null)
+      if (shrine != null)
       {
         c0.photonView.RPC(nameof(c0.WarpPlayerRPC), RpcTarget.All, H.TransformPoint(new Vector3(0f, 0.8f, 13f)) + Vector3.up, false);
         yield return new WaitForSecondsRealtime(0.8f);
         // The shrine faces away down its own forward axis, so the camera goes on the negative
         // forward side.
-        Vector3 inFront = -shine.forward;
-        Shots.Take("grotto_shrine", shine.position + inFront * 2.6f + Vector3.up * 1.5f + shine.right * 0.8f, shine.position + Vector3.up * 0.9f, 1280, 720, 50f);
+        Vector3 inFront = -shrine.forward;
+        Shots.Take("grotto_shrine", shrine.position + inFront * 2.6f + Vector3.up * 1.5f + shrine.right * 0.8f, shrine.position + Vector3.up * 0.9f, 1280, 720, 50f);
       }
     }
 

@@ -115,8 +115,8 @@ public static class LookUpProbe
             // delta is measured against the full scene.
             deltas.Add((g.Key, v[0] - bl[0]));
         }
-        foreach (var (i, delta) in deltas.OrderByDescending(x => x.Item2))
-            d.Note($"lookup probe: without {i,-28} {(delta >= 0 ? "+" : "")}{F(delta)} fps");
+        foreach (var (group, delta) in deltas.OrderByDescending(x => x.Item2))
+            d.Note($"lookup probe: without {group,-28} {(delta >= 0 ? "+" : "")}{F(delta)} fps");
 
         // Is the cost geometry?  Force every tree onto a lower LOD and re-measure.
         var trees = s.Root.GetComponentsInChildren<LODGroup>().Where(g => g.name.StartsWith("sakura_")).ToList();
@@ -189,12 +189,11 @@ public static class LookUpProbe
                 // would be of the unchanged pipeline.
                 foreach (var dp in dps) dp.enabled = false;   // our auto-disable would undo the next line
                 urp.depthPrimingMode = UnityEngine.Rendering.Universal.DepthPrimingMode.Disabled;
-                var mov = new List<float>(); yield return fps(mov, 3f, 4f);
-                d.Note($"lookup probe: depth priming OFF: {(mov[0] - bl[0] >= 0 ? "+" : "")}{F(mov[0] - bl[0])} fps vs on (was {primeMode0}) | {PerfRun.Stats()}");
+                var noPriming = new List<float>(); yield return fps(noPriming, 3f, 4f);
+                d.Note($"lookup probe: depth priming OFF: {(noPriming[0] - bl[0] >= 0 ? "+" : "")}{F(noPriming[0] - bl[0])} fps vs on (was {primeMode0}) | {PerfRun.Stats()}");
 
                 // A shot of the first three views with priming off and forced on.
-                var views = System.Linq.Enumerable.Take(spots, 3);
-                foreach (var (vn, vp) in views)
+                foreach (var (vn, vp) in System.Linq.Enumerable.Take(spots, 3))
                 {
                     aim(vp);
                     var until = Time.realtimeSinceStartup + 2.5f;
@@ -220,13 +219,11 @@ public static class LookUpProbe
                 aim(best.Item2);
                 yield return new WaitForSecondsRealtime(1f);
             }
-            // The names are swapped: rth holds the width and rtw holds the height. SetResolution
-            // gets them in the right order, width first.
-            var (rth, rtw) = (Screen.width, Screen.height);
-            Screen.SetResolution(rth / 2, rtw / 2, FullScreenMode.Windowed);
+            var (width, height) = (Screen.width, Screen.height);
+            Screen.SetResolution(width / 2, height / 2, FullScreenMode.Windowed);
             var half = new List<float>(); yield return fps(half, 3f, 4f);
-            Screen.SetResolution(rth, rtw, FullScreenMode.Windowed);
-            d.Note($"lookup probe: half resolution ({rth / 2}x{rtw / 2}): {(half[0] - bl[0] >= 0 ? "+" : "")}{F(half[0] - bl[0])} fps (big gain = GPU/pixel bound)");
+            Screen.SetResolution(width, height, FullScreenMode.Windowed);
+            d.Note($"lookup probe: half resolution ({width / 2}x{height / 2}): {(half[0] - bl[0] >= 0 ? "+" : "")}{F(half[0] - bl[0])} fps (big gain = GPU/pixel bound)");
             yield return new WaitForSecondsRealtime(2f);
         }
 

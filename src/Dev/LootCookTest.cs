@@ -57,7 +57,7 @@ namespace SakuraSanctuary.Dev
             var suitcases = Object.FindObjectsByType<Luggage>(FindObjectsSortMode.None).Where(l => l.transform.IsChildOf(s.Root.transform)).Take(14).ToList();
             int ours = 0;
             int total = 0;
-            var first = new System.Collections.Generic.List<string>();
+            var lootNames = new System.Collections.Generic.List<string>();
             foreach (var lug in suitcases)
             {
                 // Items that existed before the open are snapshotted so that only items spawned by
@@ -71,15 +71,15 @@ namespace SakuraSanctuary.Dev
                     if (!before.Contains(item) && Vector3.Distance(item.transform.position, lug.transform.position) <= 4f)
                     {
                         total++;
-                        first.Add(item.name.Replace("(Clone)", ""));
+                        lootNames.Add(item.name.Replace("(Clone)", ""));
                         if (item.name.StartsWith("Sakura")) ours++;
                     }
             }
-            d.Note($"suitcases: opened {suitcases.Count}, {total} items, {ours} of ours: {string.Join(", ", first)}");
-            var atFire = s.Layout.RoutePath;
+            d.Note($"suitcases: opened {suitcases.Count}, {total} items, {ours} of ours: {string.Join(", ", lootNames)}");
+            var path = s.Layout.RoutePath;
             // Warps to 40 % of the way along the route; with 11 route points that is index
             // round(0.4 * 10) = 4.
-            DevTools.WarpLocal(s.Frame.ToWorld(atFire[Mathf.RoundToInt(0.4f * (atFire.Count - 1))]) + Vector3.up * 0.5f);
+            DevTools.WarpLocal(s.Frame.ToWorld(path[Mathf.RoundToInt(0.4f * (path.Count - 1))]) + Vector3.up * 0.5f);
             yield return new WaitForSecondsRealtime(1.5f);
 
             ShrineItems.Give(c, "SakuraDango");

@@ -78,17 +78,17 @@ public static class NightGhostTest
         moss = Object.FindObjectsByType<SlickMoss>(FindObjectsSortMode.None).FirstOrDefault();
         if (moss != null)
         {
-            int slips0 = 0, saves0 = 0;
+            int slips = 0, saves = 0;
             // Slips and saves are counted from log messages, so the counts depend on the exact
             // texts "slick moss:", "slipped" and "waraji: saved".
             Application.LogCallback capture = (msg, st, lt) =>
             {
-                if (msg.Contains("slick moss:") && msg.Contains("slipped")) { slips0++; }
-                if (msg.Contains("waraji: saved")) { saves0++; }
+                if (msg.Contains("slick moss:") && msg.Contains("slipped")) { slips++; }
+                if (msg.Contains("waraji: saved")) { saves++; }
             };
             // Starts the run 4 m outside the patch edge on the axis at right angles to the moss's
             // forward. A 2.6 s sprint then carries the player across it.
-            IEnumerator crossWithJump(string label)
+            IEnumerator crossMoss(string label)
             {
                 var along = Vector3.Cross(Vector3.up, moss.transform.forward).normalized;
                 DevTools.WarpLocal(moss.transform.position - along * (moss.Radius + 4f) + Vector3.up * 1.5f);
@@ -97,7 +97,7 @@ public static class NightGhostTest
                 var yaw = Quaternion.LookRotation(along).eulerAngles.y;
                 // Counts taken now give this run's slips and saves as differences, since the
                 // handler keeps one running total.
-                var s0 = slips0; var v0 = saves0;
+                var s0 = slips; var v0 = saves;
                 // Crouching near moss is off during the run so the player can slip, and it is
                 // turned back on after release.
                 InputOverride.CrouchNearMoss = false;
@@ -110,16 +110,16 @@ public static class NightGhostTest
                 InputOverride.Release();
                 InputOverride.CrouchNearMoss = true;
                 yield return new WaitForSecondsRealtime(2f);
-                d.Note($"moss run {label}: slipped {slips0 - s0}x, saved by sandals {saves0 - v0}x");
+                d.Note($"moss run {label}: slipped {slips - s0}x, saved by sandals {saves - v0}x");
                 DevTools.Heal();
             }
             // The handler is attached for both runs only and removed before the direct TrySave
             // calls below.
             Application.logMessageReceived += capture;
-            yield return crossWithJump("barefoot");
+            yield return crossMoss("barefoot");
             ShrineItems.Give(me, "SakuraWaraji");
             yield return new WaitForSecondsRealtime(2f);
-            yield return crossWithJump("with waraji");
+            yield return crossMoss("with waraji");
             Application.logMessageReceived -= capture;
 
             // ...and five slips with waraji worn: still equipped, one save each.
@@ -182,9 +182,9 @@ public static class NightGhostTest
         yield return new WaitForSecondsRealtime(1.5f);
         // The ghost counts as gone when no enabled, active renderer with a "ghost" material is
         // left.
-        var fading = !ghost.GetComponentsInChildren<Renderer>(false).Any(r => r.enabled && r.gameObject.activeInHierarchy
+        var gone = !ghost.GetComponentsInChildren<Renderer>(false).Any(r => r.enabled && r.gameObject.activeInHierarchy
             && r.sharedMaterial != null && r.sharedMaterial.name.Contains("ghost"));
-        d.Note($"ghosts: shoo offered {offered}, gone after E {fading}");
+        d.Note($"ghosts: shoo offered {offered}, gone after E {gone}");
 
         // 5: lantern — lit, and a second ghost must stay asleep.
         if (ghosts.Length > 1)

@@ -54,9 +54,9 @@ public static class NightTest
             var b = state.Frame.ToWorld(layout.RoutePath[ri + 12]);
             views.Add(("way", a + Vector3.up * 1.7f, b + Vector3.up * 1.2f));
             var courtyard = state.Frame.ToWorld(layout.EndPoint);
-            var s = state.Frame.Rotation * Vector3.forward;
-            views.Add(("courtyard", courtyard - s * 14f + Vector3.up * 3f, courtyard + Vector3.up * 2f));
-            views.Add(("overview", state.Frame.ToWorld(layout.StartPoint) - s * 40f + Vector3.up * 40f,
+            var forward = state.Frame.Rotation * Vector3.forward;
+            views.Add(("courtyard", courtyard - forward * 14f + Vector3.up * 3f, courtyard + Vector3.up * 2f));
+            views.Add(("overview", state.Frame.ToWorld(layout.StartPoint) - forward * 40f + Vector3.up * 40f,
                 state.Frame.ToWorld(new Vector3(0f, 120f, 200f))));
         }
 

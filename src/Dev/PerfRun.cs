@@ -70,7 +70,7 @@ public static class PerfRun
     /// <summary>What kind of thing a renderer is *for*, by where it stands and
     /// what it reads — the same reasoning a person walking the scene uses, made
     /// explicit so the cost can be summed per kind instead of per object.</summary>
-    internal static string ql(Renderer r)
+    internal static string KindOf(Renderer r)
     {
         if (r is ParticleSystemRenderer) return "particles";
         var mats = r.sharedMaterials;
@@ -90,7 +90,7 @@ public static class PerfRun
     }
     /// <summary>
     /// Mode perf: at each of the layout's views, the frame rate and the engine's counters; unless
-    /// SkipKinds, the frame rate again with each kind of renderer (ql) hidden in turn.
+    /// SkipKinds, the frame rate again with each kind of renderer (KindOf) hidden in turn.
     /// </summary>
     public static IEnumerator Run(AutoDriver d)
     {
@@ -109,7 +109,7 @@ public static class PerfRun
             d.Note($"perf {name}: {F(fps[0])} fps; {Stats()}");
             if (SkipKinds) continue;
             var kinds = UnityEngine.Object.FindObjectsByType<Renderer>(FindObjectsSortMode.None)
-                .Where(r => r.enabled && r.transform.IsChildOf(s.Root.transform)).GroupBy(ql).ToList();
+                .Where(r => r.enabled && r.transform.IsChildOf(s.Root.transform)).GroupBy(KindOf).ToList();
             foreach (var kind in kinds)
             {
                 foreach (var r in kind) r.enabled = false;
@@ -128,7 +128,7 @@ public static class PerfRun
         d.Note("gpu: " + Stats());
         yield return new WaitForSecondsRealtime(1f);
         var all = UnityEngine.Object.FindObjectsByType<Renderer>(FindObjectsSortMode.None);
-        d.Note("gpu renderers: " + string.Join(", ", all.GroupBy(ql).Select(g => $"{g.Key} {g.Count()}")));
+        d.Note("gpu renderers: " + string.Join(", ", all.GroupBy(KindOf).Select(g => $"{g.Key} {g.Count()}")));
         d.Note("gpu: " + Stats());
     }
 

@@ -22,7 +22,7 @@ public static class RouteGizmos
             var m = new Material(shader); m.SetColor("_BaseColor", c); return m;
         }
         var walk = Mat(Color.white); var climb = Mat(Color.yellow);
-        var back = Mat(Color.cyan); var drop = Mat(new Color(1f, 0.5f, 0f));
+        var other = Mat(Color.cyan); var drop = Mat(new Color(1f, 0.5f, 0f));
 
         foreach (var n in s.Layout.Nodes)
         {
@@ -49,7 +49,7 @@ public static class RouteGizmos
             bar.transform.localScale = new Vector3(0.12f, (b - a).magnitude * 0.5f, 0.12f);
             bar.GetComponent<Renderer>().sharedMaterial =
                 l.Kind == LinkKind.Climb ? climb : l.Kind == LinkKind.Drop ? drop :
-                l.Kind == LinkKind.Walk || l.Kind == LinkKind.Stairs ? walk : back;
+                l.Kind == LinkKind.Walk || l.Kind == LinkKind.Stairs ? walk : other;
         }
     }
 }

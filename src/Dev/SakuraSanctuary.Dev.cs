@@ -97,14 +97,14 @@ namespace SakuraSanctuary.Dev
                     // Shots the route passes anyway, so nobody has to parse camera maths.
                     if (placeShots < placeIdx.Count && cur >= placeIdx[placeShots])
                     {
-                        Vector3 side = Flat(W[Mathf.Min(cur + 4, goal)] - W[cur]);
+                        Vector3 ahead = Flat(W[Mathf.Min(cur + 4, goal)] - W[cur]);
                         // Near the goal the forward direction can collapse to zero; world forward
                         // is used as a fallback.
-                        if (side.sqrMagnitude < 0.01f) side = Vector3.forward;
-                        side.Normalize();
-                        Vector3 tmp = c.Center - side * 6.5f + Vector3.up * 2.6f;
-                        Shots.Take($"41_place_{placeShots}_scout", tmp, c.Center + side * 3f, 1600, 900, 60, traits: true);
-                        Shots.Take($"41_place_{placeShots}_player", Camera.main.transform.position, Camera.main.transform.position + side * 10f, 1600, 900, 60, traits: true);
+                        if (ahead.sqrMagnitude < 0.01f) ahead = Vector3.forward;
+                        ahead.Normalize();
+                        Vector3 eye = c.Center - ahead * 6.5f + Vector3.up * 2.6f;
+                        Shots.Take($"41_place_{placeShots}_scout", eye, c.Center + ahead * 3f, 1600, 900, 60, traits: true);
+                        Shots.Take($"41_place_{placeShots}_player", Camera.main.transform.position, Camera.main.transform.position + ahead * 10f, 1600, 900, 60, traits: true);
                         placeShots++;
                     }
                     if (c.data.dead || c.data.fullyPassedOut) { result = $"scout {(c.data.dead ? "died" : "passed out")} at {feet}"; break; }

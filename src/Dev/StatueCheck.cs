@@ -35,7 +35,7 @@ namespace SakuraSanctuary.Dev
             foreach (var rc in Object.FindObjectsByType<RespawnChest>(FindObjectsInactive.Include, FindObjectsSortMode.None))
             {
                 Vector3 p = rc.transform.position;
-                string parentChain = rc.transform.root.name;
+                string rootName = rc.transform.root.name;
                 bool inCampRoot = rc.transform.IsChildOf(s.CampRoot.transform);
 
                 // Anything of ours overlapping the statue means it is standing in our geometry.
@@ -61,7 +61,7 @@ namespace SakuraSanctuary.Dev
                 // itself.
                 bool openSky = !Physics.Raycast(b.center + Vector3.up * (b.extents.y + 0.2f), Vector3.up, 30f, ~0, QueryTriggerInteraction.Ignore);
 
-                d.Note($"respawn statue {n}: '{rc.name}' under '{parentChain}' (camp root {inCampRoot}), active {rc.gameObject.activeInHierarchy}, from start fire {F(p - fire)}, from end fire {F(p - end)}, inside our geometry {ours} [{which}], open sky above {openSky}");
+                d.Note($"respawn statue {n}: '{rc.name}' under '{rootName}' (camp root {inCampRoot}), active {rc.gameObject.activeInHierarchy}, from start fire {F(p - fire)}, from end fire {F(p - end)}, inside our geometry {ours} [{which}], open sky above {openSky}");
 
                 // Only active statues within 120 m of the end fire are photographed.
                 if (rc.gameObject.activeInHierarchy && (p - end).magnitude < 120f)

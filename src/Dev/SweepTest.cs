@@ -490,7 +490,6 @@ namespace SakuraSanctuary.Dev
             }
             foreach (var s in shots) d.Note($"sweep view {s.name}: eye {s.pos} -> {s.look}");
 
-            _ = Character.localCharacter;
             foreach (var sh in shots)
             {
                 string nm = sh.name;

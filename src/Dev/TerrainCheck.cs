@@ -84,14 +84,14 @@ public static class TerrainCheck
         // This is the reference position for every root-moved figure, including the one in
         // PhysicsReport, which reads zero movement until this runs.
         RootAtStart = s.Root.transform.position;
-        int numSegments = s.Layout.WindFaces.Count;
-        for (int i = 0; i < Mathf.Min(6, numSegments); i++)
+        int faceCount = s.Layout.WindFaces.Count;
+        for (int i = 0; i < Mathf.Min(6, faceCount); i++)
         {
-            // Gust i goes to face i * numSegments / 6, spreading up to six gusts over the faces;
+            // Gust i goes to face i * faceCount / 6, spreading up to six gusts over the faces;
             // with 12 faces they hit 0, 2, 4, 6, 8 and 10. The strength rises by 40 per gust.
-            Net.ToAll(new object[] { (byte)3, i * numSegments / 6, 40f * i, 1.5f });
+            Net.ToAll(new object[] { (byte)Net.Msg.Gust, i * faceCount / 6, 40f * i, 1.5f });
             yield return new WaitForSecondsRealtime(0.5f);
-            d.Note($"gust {i} on face {i * numSegments / 6}: root moved {(s.Root.transform.position - RootAtStart).magnitude:F3} m");
+            d.Note($"gust {i} on face {i * faceCount / 6}: root moved {(s.Root.transform.position - RootAtStart).magnitude:F3} m");
         }
         Ground("after the gusts");
 

@@ -71,81 +71,80 @@ namespace SakuraSanctuary.Dev
                 Shots.Take("90_item_" + p.Model + "_a", s.Frame.ToWorld(aim + toward * dist + Vector3.up * dist * 0.3f), s.Frame.ToWorld(aim));
             }
             d.Note($"stalls built: {string.Join(", ", built)}; furin hung {Object.FindObjectsByType<Furin>(FindObjectsSortMode.None).Length}");
-            var me2 = me;
-            var af2 = me2.refs.afflictions;
+            var af = me.refs.afflictions;
             // One third along the route is used as the test spot for all drops and warps below.
             var at = s.Frame.ToWorld(layout.RoutePath[layout.RoutePath.Count / 3]);
             DevTools.WarpLocal(at + Vector3.up * 0.5f);
             yield return new WaitForSecondsRealtime(1.5f);
             // Hunger is raised first so eating has something to lower; the value before eating is
             // read after this.
-            af2.AddStatus(CharacterAfflictions.STATUSTYPE.Hunger, 0.4f, false, true, true, false, false);
+            af.AddStatus(CharacterAfflictions.STATUSTYPE.Hunger, 0.4f, false, true, true, false, false);
             // Extra stamina is cleared so any value logged after eating comes from the dango.
-            me2.data.extraStamina = 0f;
-            float hunger = af2.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hunger);
+            me.data.extraStamina = 0f;
+            float hunger = af.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hunger);
             yield return UseAtStall<DangoPlate>(d, me, "dango");
-            Shots.Take("93_dango_held", me2.Center + me2.data.lookDirection_Flat * 1.6f + Vector3.up * 0.4f, me2.Center + Vector3.up * 0.3f);
-            yield return DrinkHeld(me2);
-            d.Note($"dango eaten: hunger {F(hunger)} -> {F(af2.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hunger))}, extra stamina {F(me2.data.extraStamina)}, now holding {HeldName(me2)}");
+            Shots.Take("93_dango_held", me.Center + me.data.lookDirection_Flat * 1.6f + Vector3.up * 0.4f, me.Center + Vector3.up * 0.3f);
+            yield return DrinkHeld(me);
+            d.Note($"dango eaten: hunger {F(hunger)} -> {F(af.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hunger))}, extra stamina {F(me.data.extraStamina)}, now holding {HeldName(me)}");
             // Drowsiness is raised first so the matcha has something to lower.
-            af2.AddStatus(CharacterAfflictions.STATUSTYPE.Drowsy, 0.4f, false, true, true, false, false);
-            float drowsy = af2.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Drowsy);
+            af.AddStatus(CharacterAfflictions.STATUSTYPE.Drowsy, 0.4f, false, true, true, false, false);
+            float drowsy = af.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Drowsy);
             yield return UseAtStall<MatchaStand>(d, me, "matcha");
-            Shots.Take("93_matcha_held", me2.Center + me2.data.lookDirection_Flat * 1.6f + Vector3.up * 0.4f, me2.Center + Vector3.up * 0.3f);
-            yield return DrinkHeld(me2);
-            d.Note($"matcha drunk: drowsy {F(drowsy)} -> {F(af2.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Drowsy))}, now holding {HeldName(me2)}");
+            Shots.Take("93_matcha_held", me.Center + me.data.lookDirection_Flat * 1.6f + Vector3.up * 0.4f, me.Center + Vector3.up * 0.3f);
+            yield return DrinkHeld(me);
+            d.Note($"matcha drunk: drowsy {F(drowsy)} -> {F(af.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Drowsy))}, now holding {HeldName(me)}");
             yield return UseAtStall<CharmStand>(d, me, "omamori");
             yield return UseAtStall<FireflyJar>(d, me, "firefly cage");
-            var cage = me2.data.currentItem;
+            var cage = me.data.currentItem;
             // The cage is used once and given time, so whether its lights are on reflects the use.
             if (cage != null) { cage.FinishCastPrimary(); yield return new WaitForSecondsRealtime(1.5f); }
-            Shots.Take("94_firefly_held", me2.Center + me2.data.lookDirection_Flat * 1.6f + Vector3.up * 0.3f, me2.Center + Vector3.up * 0.2f);
+            Shots.Take("94_firefly_held", me.Center + me.data.lookDirection_Flat * 1.6f + Vector3.up * 0.3f, me.Center + Vector3.up * 0.2f);
             bool lit = cage != null && cage.GetComponentsInChildren<Light>(false).Any(l => l.enabled);
             d.Note($"firefly cage: lit {lit}");
             yield return UseAtStall<UmbrellaRack>(d, me, "umbrella");
-            yield return Shots.Screen("95_hotbar", me2.Head + Vector3.up * 0.05f, me2.Head + me2.data.lookDirection_Flat * 10f);
-            var parasol = me2.data.currentItem != null ? me2.data.currentItem.GetComponent<Parasol>() : null;
+            yield return Shots.Screen("95_hotbar", me.Head + Vector3.up * 0.05f, me.Head + me.data.lookDirection_Flat * 10f);
+            var parasol = me.data.currentItem != null ? me.data.currentItem.GetComponent<Parasol>() : null;
             if (parasol != null)
             {
                 parasol.ToggleOpen();
                 yield return new WaitForSecondsRealtime(1f);
-                Shots.Take("96_umbrella_open", me2.Center + me2.data.lookDirection_Flat * 2.4f + Vector3.up * 0.8f, me2.Center + Vector3.up * 0.6f);
-                yield return Shots.Screen("96_umbrella_view", me2.Head, me2.Head + me2.data.lookDirection_Flat * 10f);
+                Shots.Take("96_umbrella_open", me.Center + me.data.lookDirection_Flat * 2.4f + Vector3.up * 0.8f, me.Center + Vector3.up * 0.6f);
+                yield return Shots.Screen("96_umbrella_view", me.Head, me.Head + me.data.lookDirection_Flat * 10f);
                 // A 20 m drop with the parasol open; the vertical speed after 2.5 s is logged,
                 // then 5 s more lets the landing injury show.
                 DevTools.WarpLocal(at + Vector3.up * 20f);
                 yield return new WaitForSecondsRealtime(2.5f);
-                float fall = me2.data.avarageVelocity.y;
+                float fall = me.data.avarageVelocity.y;
                 yield return new WaitForSecondsRealtime(5f);
-                d.Note($"umbrella: open {parasol.isOpen} (UmbrellaUp {ShrineItems.UmbrellaUp}), fall speed {F(fall)} m/s after 2.5 s from 20 m, injury {F(af2.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury))}");
+                d.Note($"umbrella: open {parasol.isOpen} (UmbrellaUp {ShrineItems.UmbrellaUp}), fall speed {F(fall)} m/s after 2.5 s from 20 m, injury {F(af.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury))}");
                 // The storm: petals should land on it now, not on the climber's face.
                 PetalStorm.Trigger(14f);
                 yield return new WaitForSecondsRealtime(12f);
                 var face2 = Object.FindAnyObjectByType<PetalFace>();
-                d.Note($"umbrella in storm: face cover {(face2 != null ? F(face2.Amount) : "n/a")}, drowsy {F(af2.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Drowsy))}");
+                d.Note($"umbrella in storm: face cover {(face2 != null ? F(face2.Amount) : "n/a")}, drowsy {F(af.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Drowsy))}");
                 // Closed again and healed so the 14 m drop that follows tests the charm alone.
                 parasol.ToggleOpen();
                 yield return new WaitForSecondsRealtime(5f);
                 DevTools.Heal();
             }
-            else d.Note($"umbrella: not a parasol in hand ({HeldName(me2)})");
+            else d.Note($"umbrella: not a parasol in hand ({HeldName(me)})");
 
             // A 14 m drop with no parasol open; the injury logged after it is read as the charm's
             // effect.
             DevTools.WarpLocal(at + Vector3.up * 14f);
             yield return new WaitForSecondsRealtime(4f);
-            d.Note($"omamori: 14 m drop injury {F(af2.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury))}; slots after {Slots(me2)}");
+            d.Note($"omamori: 14 m drop injury {F(af.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury))}; slots after {Slots(me)}");
             DevTools.Heal();
             var tanuki = Object.FindAnyObjectByType<Tanuki>();
             if (tanuki != null)
             {
-                var before = HeldName(me2);
+                var before = HeldName(me);
                 tanuki.Interact(me);
                 yield return new WaitForSecondsRealtime(2.5f);
-                d.Note($"tanuki: {before} -> {HeldName(me2)}");
+                d.Note($"tanuki: {before} -> {HeldName(me)}");
             }
             yield return UseAtStall<DarumaShrine>(d, me, "daruma");
-            Shots.Take("97_daruma_held", me2.Center + me2.data.lookDirection_Flat * 2f + Vector3.up * 0.4f, me2.Center + Vector3.up * 0.2f);
+            Shots.Take("97_daruma_held", me.Center + me.data.lookDirection_Flat * 2f + Vector3.up * 0.4f, me.Center + Vector3.up * 0.2f);
             var daruma = Object.FindAnyObjectByType<DarumaShrine>();
             bool shrineGone = daruma != null && !daruma.transform.parent.GetComponentInChildren<Renderer>().enabled;
             // Items are counted before and after reaching the temple so any change the daruma
@@ -154,8 +153,8 @@ namespace SakuraSanctuary.Dev
             DevTools.WarpLocal(s.Frame.ToWorld(layout.EndPoint) + new Vector3(3f, 1f, 0f));
             yield return new WaitForSecondsRealtime(3f);
             int after = Object.FindObjectsByType<Item>(FindObjectsSortMode.None).Length;
-            d.Note($"daruma: shrine empty {shrineGone}, at the temple: items {before2} -> {after}, holding {HeldName(me2)}, slots {Slots(me2)}");
-            yield return Shots.Screen("98_hotbar_end", me2.Head, me2.Head + me2.data.lookDirection_Flat * 10f);
+            d.Note($"daruma: shrine empty {shrineGone}, at the temple: items {before2} -> {after}, holding {HeldName(me)}, slots {Slots(me)}");
+            yield return Shots.Screen("98_hotbar_end", me.Head, me.Head + me.data.lookDirection_Flat * 10f);
         }
 
         /// <summary>
@@ -307,7 +306,7 @@ namespace SakuraSanctuary.Dev
                 {
                     if (from != "")
                     {
-                        var src = qq(from);
+                        var src = FindMaterial(from);
                         if (src == null) continue;
                         live.CopyPropertiesFromMaterial(src);
                         // The reference materials carry their own radial mask and vertex offset;
@@ -393,7 +392,7 @@ namespace SakuraSanctuary.Dev
         }
 
         /// <summary>A shared material by name (maps own the ground/bark/stone materials; the scene has them loaded).</summary>
-        internal static Material qq(string n)
+        internal static Material FindMaterial(string n)
         {
             // Searches every loaded material including ones not in the scene; the first with an
             // exact name match wins, and null means none is loaded.
@@ -402,6 +401,6 @@ namespace SakuraSanctuary.Dev
         }
 
         /// <summary>Set one shader property if the shader has it: live tuning must never throw on a foreign shader.</summary>
-        internal static void qr(Material m, string p, float v) { if (m.HasProperty(p)) m.SetFloat(p, v); }
+        internal static void SetFloatIfPresent(Material m, string p, float v) { if (m.HasProperty(p)) m.SetFloat(p, v); }
     }
 }

@@ -32,7 +32,7 @@ namespace SakuraSanctuary.Dev
             Physics.SyncTransforms();
 
             int hidden = 0, withAir = 0;
-            var clusters = new List<Vector3>();
+            var openCells = new List<Vector3>();
             for (int j = 0; j < g.H; j++) for (int i = 0; i < g.W; i++)
             {
                 float roof = env.External[i, j];
@@ -57,12 +57,12 @@ namespace SakuraSanctuary.Dev
                 }
                 if (blocked) continue;
                 withAir++;
-                clusters.Add(probe);
+                openCells.Add(probe);
             }
             d.Note($"under: {hidden} hidden ground cells, {withAir} with open air above (no game rock right over them)");
             // Group the open ones so the real holes are what gets looked at first.
             var groups = new List<(Vector3 at, int n)>();
-            foreach (var c in clusters)
+            foreach (var c in openCells)
             {
                 // Greedy grouping: a cell joins the first group whose seed point lies within 15
                 // units, and the seed never moves, so results depend on scan order.

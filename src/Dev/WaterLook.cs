@@ -46,18 +46,18 @@ namespace SakuraSanctuary.Dev
             {
                 var (a, b, width) = L.Water.Falls[i];
                 var lip = s.Frame.ToWorld(a);
-                var off = s.Frame.ToWorld(b);
+                var foot = s.Frame.ToWorld(b);
                 // A fall with almost no horizontal run falls back to the sanctuary's backward
                 // direction so the shot axes stay defined.
-                var outward = (off - lip); outward.y = 0; outward = outward.sqrMagnitude > 0.001f ? outward.normalized : s.Frame.DirToWorld(Vector3.back);
+                var outward = (foot - lip); outward.y = 0; outward = outward.sqrMagnitude > 0.001f ? outward.normalized : s.Frame.DirToWorld(Vector3.back);
                 var across = Vector3.Cross(Vector3.up, outward);
                 // Drop height of the fall; every camera offset below scales with it, e.g. a 10
                 // unit drop puts the side shot 3 below the lip.
-                float falls = lip.y - off.y;
-                Shots.Take($"w_{i}_side", lip + across * (width + 9) + outward * 3 + Vector3.down * falls * 0.3f, lip + outward * 1 + Vector3.down * falls * 0.3f);
-                Shots.Take($"w_{i}_lip", lip - outward * 4 + Vector3.up * 2.2f, lip + outward * 3 + Vector3.down * falls * 0.6f);
-                Shots.Take($"w_{i}_below", off + outward * (falls + 6) + Vector3.up * 2, lip + Vector3.down * falls * 0.4f);
-                Shots.Take($"w_{i}_front", off + outward * (falls * 0.8f + 7) + Vector3.up * (falls * 0.5f + 2), lip + Vector3.down * falls * 0.5f);
+                float drop = lip.y - foot.y;
+                Shots.Take($"w_{i}_side", lip + across * (width + 9) + outward * 3 + Vector3.down * drop * 0.3f, lip + outward * 1 + Vector3.down * drop * 0.3f);
+                Shots.Take($"w_{i}_lip", lip - outward * 4 + Vector3.up * 2.2f, lip + outward * 3 + Vector3.down * drop * 0.6f);
+                Shots.Take($"w_{i}_below", foot + outward * (drop + 6) + Vector3.up * 2, lip + Vector3.down * drop * 0.4f);
+                Shots.Take($"w_{i}_front", foot + outward * (drop * 0.8f + 7) + Vector3.up * (drop * 0.5f + 2), lip + Vector3.down * drop * 0.5f);
                 yield return null;
             }
             d.Note($"waterlook: {Mathf.Min(L.Water.Falls.Count, 5)} falls photographed");

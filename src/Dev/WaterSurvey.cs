@@ -156,7 +156,7 @@ public static class WaterSurvey
         {
             // Jumps to each segment whose parent contains the chosen river and waits up to 30 s
             // for the game to report that segment as current.
-            for (int s = 0; s < (int)MapHandler.Instance.segments.Length; s++)
+            for (int s = 0; s < MapHandler.Instance.segments.Length; s++)
             {
                 var seg = MapHandler.Instance.segments[s];
                 if (seg.segmentParent == null || !shown.transform.IsChildOf(seg.segmentParent.transform)) continue;

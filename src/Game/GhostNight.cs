@@ -311,7 +311,7 @@ namespace SakuraSanctuary.Game
                 if (Cross)
                 {
                     Character target = Target();
-                    if (target != null && TempleCats.Near(target.Center, 8f))
+                    if (target != null && TempleCats.Near(target.Center, TempleCats.GhostShield))
                     {
                         // Reaching the cats counts as a dismissal, so the ghost poofs and hides.
                         Send(_id, 2, -1); // the target reached the temple cats
@@ -335,7 +335,7 @@ namespace SakuraSanctuary.Game
                     if (c == null || c.data.dead || c.photonView == null) continue;
                     if (Vector3.Distance(c.Center, _pos) > WakeRange) continue;
                     // Players standing within 8 m of the temple cats never wake a ghost.
-                    if (TempleCats.Near(c.Center, 8f)) continue;
+                    if (TempleCats.Near(c.Center, TempleCats.GhostShield)) continue;
                     // An actor number of 0 stands for a character with no owner. Target() maps
                     // such characters to 0 the same way, so the two must stay in step.
                     Send(_id, 1, c.photonView.Owner != null ? c.photonView.Owner.ActorNumber : 0);

@@ -129,9 +129,9 @@ namespace SakuraSanctuary.Game
             go.transform.SetParent(parent, false);
             go.AddComponent<MeshFilter>().sharedMesh = m.Lods[0].Mesh;
             var r = go.AddComponent<MeshRenderer>();
-            var mats_ = new Material[m.Lods[0].Slots.Length];
-            for (int i = 0; i < mats_.Length; i++) mats_[i] = mats != null ? mats.Get(m.Lods[0].Slots[i]) : null;
-            r.sharedMaterials = mats_;
+            var slotMats = new Material[m.Lods[0].Slots.Length];
+            for (int i = 0; i < slotMats.Length; i++) slotMats[i] = mats != null ? mats.Get(m.Lods[0].Slots[i]) : null;
+            r.sharedMaterials = slotMats;
             r.shadowCastingMode = ShadowCastingMode.On;
             return go.transform;
         }
@@ -311,7 +311,7 @@ namespace SakuraSanctuary.Game
                 if (t == null || t.data.dead || t.data.passedOut) why = "target gone";
                 else if (Now - _since > HuntTime) why = "time";
                 else if (ClosestOther(t) < Regroup) why = "regrouped";
-                else if (TempleCats.Near(t.Center, 8f)) why = "cat";
+                else if (TempleCats.Near(t.Center, TempleCats.GhostShield)) why = "cat";
                 else if (GrottoBuilder.Inside(t.Center)) why = "grotto";
                 else
                 {
@@ -351,7 +351,7 @@ namespace SakuraSanctuary.Game
                 var loc = _s.Frame.ToLocal(c.Center);
                 // Players within 25 m of the segment's start or end are skipped.
                 if (loc.z < Alone || loc.z > _s.Layout.EndPoint.z - Alone) continue;
-                if (GrottoBuilder.Inside(c.Center) || TempleCats.Near(c.Center, 8f)) continue;
+                if (GrottoBuilder.Inside(c.Center) || TempleCats.Near(c.Center, TempleCats.GhostShield)) continue;
                 float d = ClosestOther(c);
                 if (d >= best) { best = d; pick = c; }
             }

@@ -233,14 +233,14 @@ namespace SakuraSanctuary.Game
             float resin = SakuraResin.WindFactor;
             // Airborne characters are pushed hardest and climbing ones least. Example: grounded,
             // Hardness 0.5, gust 1, ramp 1, resin 1 gives 12 × 1.05 = 12.6.
-            float kg = (c.data.isClimbing ? 8f : c.data.isGrounded ? 12f : 16f) * Mathf.Lerp(0.85f, 1.25f, Hardness) * gust * ramp * resin;
+            float force = (c.data.isClimbing ? 8f : c.data.isGrounded ? 12f : 16f) * Mathf.Lerp(0.85f, 1.25f, Hardness) * gust * ramp * resin;
             if (c.data.isClimbing)
             {
                 // The floor is only raised here, never lowered, so it keeps whatever slip the game
                 // set that is already higher.
                 c.data.slippy = Mathf.Max(c.data.slippy, 0.45f * ramp * gust * resin);
             }
-            c.AddForceAtPosition(_dir * kg, c.Center, 2f);
+            c.AddForceAtPosition(_dir * force, c.Center, 2f);
         }
 
         private bool Sheltered(Character c)

@@ -61,12 +61,12 @@ namespace SakuraSanctuary.Game
                 MeshFilter mf = lg.AddComponent<MeshFilter>();
                 mf.sharedMesh = level.Mesh;
                 MeshRenderer mr = lg.AddComponent<MeshRenderer>();
-                Material[] mats4 = new Material[level.Slots.Length];
-                for (int s = 0; s < mats4.Length; s++)
+                Material[] slotMats = new Material[level.Slots.Length];
+                for (int s = 0; s < slotMats.Length; s++)
                 {
-                    mats4[s] = mats.Get(level.Slots[s]);
+                    slotMats[s] = mats.Get(level.Slots[s]);
                 }
-                mr.sharedMaterials = mats4;
+                mr.sharedMaterials = slotMats;
                 // The last level of a model with more than two levels casts no shadow
                 mr.shadowCastingMode = q == m.Lods.Count - 1 && m.Lods.Count > 2
                     ? UnityEngine.Rendering.ShadowCastingMode.Off : UnityEngine.Rendering.ShadowCastingMode.On;
@@ -88,10 +88,10 @@ namespace SakuraSanctuary.Game
                 group.RecalculateBounds();
             }
             // Colliders
-            int q2 = 0;
+            int colIndex = 0;
             foreach (SsmModel.Shape sh in m.Colliders)
             {
-                GameObject col = new GameObject("Col" + q2++) { layer = layer };
+                GameObject col = new GameObject("Col" + colIndex++) { layer = layer };
                 col.transform.SetParent(t.transform, false);
                 switch (sh.Kind)
                 {

@@ -48,13 +48,13 @@ public static class PropMerger
             // switch to LOD1 at the right distance or distant cells go no-LOD
             float baseSize = first.size * list[0].localScale.x;
             Bounds dim = default;
-            bool first1 = true;
+            bool isFirst = true;
             foreach (var t in list)
             {
                 // Each member is treated as a cube sized by the first prop's LOD size times its
                 // own x scale; y and z scale are ignored.
                 var b = new Bounds(t.localPosition, Vector3.one * first.size * t.localScale.x);
-                if (first1) { dim = b; first1 = false; } else dim.Encapsulate(b);
+                if (isFirst) { dim = b; isFirst = false; } else dim.Encapsulate(b);
             }
             // The 0.01 floor keeps a zero size or zero scale from dividing by zero.
             float factor = Mathf.Max(dim.size.x, Mathf.Max(dim.size.y, dim.size.z)) / Mathf.Max(0.01f, baseSize);

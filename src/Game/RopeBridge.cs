@@ -41,7 +41,7 @@ public static class RopeBridge
         {
             float t = (i + 0.5f) / planks;
             var center = Deck(t) - Vector3.up * 0.04f;
-            var rot2 = Quaternion.LookRotation((Deck(Mathf.Min(1, t + 0.01f)) - Deck(Mathf.Max(0, t - 0.01f))).normalized, Vector3.up)
+            var plankRot = Quaternion.LookRotation((Deck(Mathf.Min(1, t + 0.01f)) - Deck(Mathf.Max(0, t - 0.01f))).normalized, Vector3.up)
                        * Quaternion.Euler(r.Range(-2f, 2f), r.Range(-4f, 4f), r.Range(-2.5f, 2.5f));
             // Gaps never fall in the first three or last three planks, and at least five planks
             // separate them; gapAt starts at -9 so the first gap is not blocked. Hardness 0.5
@@ -50,14 +50,14 @@ public static class RopeBridge
             {
                 float pw = r.Range(1.42f, 1.56f);
                 mb.Box(Plank, center + perp * r.Range(-0.04f, 0.04f), new Vector3(pw, 0.06f, r.Range(0.25f, 0.29f)),
-                    rot2, MeshBuilder.Gray(r.Range(0.78f, 0.95f)));
+                    plankRot, MeshBuilder.Gray(r.Range(0.78f, 0.95f)));
             }
             else gapAt = i;
         }
 
         var bankA = b.From - d * PostBack;
         var bankB = b.To + d * PostBack;
-        float sag2 = sag * 0.65f;
+        float handSag = sag * 0.65f;
         foreach (var side in new[] { -1f, 1f })
         {
             // under-ropes run the full span
@@ -79,7 +79,7 @@ public static class RopeBridge
                 // across the last sixth of the span.
                 top.Add(new Vector3(p.x, y - 0.03f + hang, p.z) + perp * side * (0.72f + 0.13f * (1 - Mathf.Clamp01(Mathf.Min(t, 1 - t) * 6f))));
                 // The hand rope sags 65% as much as the deck, so it stays above it along the span.
-                float yH = Mathf.Lerp(b.From.y, b.To.y, t) + HandRopeY - sag2 * 4f * t * (1 - t);
+                float yH = Mathf.Lerp(b.From.y, b.To.y, t) + HandRopeY - handSag * 4f * t * (1 - t);
                 hand.Add(new Vector3(p.x, yH, p.z) + perp * side * PostSide);
             }
             RopeTube(mb, top, 0.035f);
@@ -155,10 +155,10 @@ public static class RopeBridge
 
     static void Shide(MeshBuilder mb, Vector3 top, Vector3 dir, Rng r)
     {
-        var perp = dir * 0.05f;
+        var stagger = dir * 0.05f;
         for (int t = 0; t < 4; t++)
         {
-            var c = top + Vector3.down * (0.06f + t * 0.11f) + (t % 2 == 0 ? perp : -perp);
+            var c = top + Vector3.down * (0.06f + t * 0.11f) + (t % 2 == 0 ? stagger : -stagger);
             mb.Quad(Paper, c - dir * 0.05f + Vector3.up * 0.05f, c + dir * 0.05f + Vector3.up * 0.05f, c + dir * 0.05f - Vector3.up * 0.05f, c - dir * 0.05f - Vector3.up * 0.05f, MeshBuilder.Gray(1f));
             // The same quad is added again with reversed winding so the paper shows from both
             // sides.

@@ -474,8 +474,8 @@ public static class SakuraItems
             case Waraji:
             {
                 Hide(Find(root, "Medallion_Turtle"));
-                var glow2 = Find(root, "AmuletGlow");
-                if (glow2 != null) UnityEngine.Object.DestroyImmediate(glow2.gameObject);
+                var glow = Find(root, "AmuletGlow");
+                if (glow != null) UnityEngine.Object.DestroyImmediate(glow.gameObject);
                 Model(root, "waraji", mats, new Vector3(0f, -0.12f, 0.12f),
                     Quaternion.Euler(-50f, 180f, 0f), 0.9f);
                 var gem = go.GetComponents<Action_StrangeGem>();
@@ -611,29 +611,29 @@ public static class SakuraItems
             case HikariGoke:
             {
                 // Like the firefly cage, with a smaller, greener and shorter light.
-                var cage2 = Find(root, "FaerieLantern");
-                Hide(Find(cage2, "Lantern"));
-                Hide(Find(cage2, "Glass"));
-                var flame2 = Find(cage2, "test-vfx-fire (2)");
-                if (flame2 != null)
-                    foreach (var r in flame2.GetComponentsInChildren<ParticleSystemRenderer>(true)) r.enabled = false;
+                var cage = Find(root, "FaerieLantern");
+                Hide(Find(cage, "Lantern"));
+                Hide(Find(cage, "Glass"));
+                var flame = Find(cage, "test-vfx-fire (2)");
+                if (flame != null)
+                    foreach (var r in flame.GetComponentsInChildren<ParticleSystemRenderer>(true)) r.enabled = false;
                 // Smaller than the firefly jar's 1.5.
-                Model(cage2, "hikarigoke_jar", mats, Vector3.zero, Quaternion.identity, 1.4f);   // firefly jar 1.5
-                var l2 = go.GetComponent<Lantern>();
-                if (l2 != null)
+                Model(cage, "hikarigoke_jar", mats, Vector3.zero, Quaternion.identity, 1.4f);   // firefly jar 1.5
+                var l = go.GetComponent<Lantern>();
+                if (l != null)
                 {
-                    l2.startingFuel = 75f; l2.lightIntensity = 2f;
-                    if (l2.lanternLight != null)
+                    l.startingFuel = 75f; l.lightIntensity = 2f;
+                    if (l.lanternLight != null)
                     {
-                        l2.lanternLight.color = new Color(0.72f, 1f, 0.42f);
+                        l.lanternLight.color = new Color(0.72f, 1f, 0.42f);
                         // The light is cut to 55 percent of its range, against 70 percent for the
                         // firefly cage.
-                        l2.lanternLight.range *= 0.55f;
+                        l.lanternLight.range *= 0.55f;
                     }
                 }
-                var glow2x = Find(cage2, "FakeLight");
-                if (glow2x != null)
-                    foreach (var p in glow2x.GetComponentsInChildren<ParticleSystem>(true))
+                var glow = Find(cage, "FakeLight");
+                if (glow != null)
+                    foreach (var p in glow.GetComponentsInChildren<ParticleSystem>(true))
                     {
                         var m = p.main; var c = m.startColor.color;
                         // The original alpha is kept at 45 percent, dimmer than the firefly cage's
@@ -647,8 +647,8 @@ public static class SakuraItems
             case Omamori:
             {
                 Hide(Find(root, "Medallion_Turtle"));
-                var glow3 = Find(root, "AmuletGlow");
-                if (glow3 != null) UnityEngine.Object.DestroyImmediate(glow3.gameObject);
+                var glow = Find(root, "AmuletGlow");
+                if (glow != null) UnityEngine.Object.DestroyImmediate(glow.gameObject);
                 Model(root, "omamori", mats, new Vector3(0f, -0.02f, 0.18f),
                     Quaternion.Euler(0f, 180f, 0f), 1.6f);
                 foreach (var e in go.GetComponents<Action_StrangeGem>())

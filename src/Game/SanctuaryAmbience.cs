@@ -10,7 +10,7 @@ public sealed class SanctuaryAmbience : MonoBehaviour
 {
   private SanctuaryState _s;
   private AudioSource _wind, _temple;
-  private readonly List<(Vector3 local, bool fall)> _water = new List<(Vector3 local, bool fall)>();
+  private readonly List<(Vector3 world, bool fall)> _water = new List<(Vector3 world, bool fall)>();
   private readonly AudioSource[] _waterSrc = new AudioSource[4];
   private AudioClip _fallClip;
   private float _nextWater, _nextChime, _nextBell, _nextMusic, _windOn;
@@ -77,17 +77,17 @@ public sealed class SanctuaryAmbience : MonoBehaviour
     }
 
     float amb = Plugin.Ambience.Value ? Plugin.AmbientVolume.Value : 0f;
-    Vector3 z = _s.Frame.ToLocal(cam.transform.position);
+    Vector3 local = _s.Frame.ToLocal(cam.transform.position);
     bool inSlot = SanctuaryRuntime.InSlot;
     bool inside = GrottoBuilder.CameraInside();
 
     // wind: strongest high and toward the back; silent indoors
-    float high = Mathf.InverseLerp(30f, 120f, z.y);
+    float high = Mathf.InverseLerp(30f, 120f, local.y);
     // The bounds run backwards, so back climbs from 0 at 20 m before the end point to 1 at 90 m
     // before it.
-    float back = Mathf.InverseLerp(_s.Layout.EndPoint.z - 20f, _s.Layout.EndPoint.z - 90f, z.z);
+    float back = Mathf.InverseLerp(_s.Layout.EndPoint.z - 20f, _s.Layout.EndPoint.z - 90f, local.z);
     // Scaled down again below 30 m height, so the wind fades to zero at ground level.
-    float target = inSlot && !inside ? Mathf.Lerp(0.05f, 0.4f, high) * back * Mathf.Clamp01(z.y / 30f) : 0f;
+    float target = inSlot && !inside ? Mathf.Lerp(0.05f, 0.4f, high) * back * Mathf.Clamp01(local.y / 30f) : 0f;
     // the wind only eases toward its target
     _windOn = Mathf.MoveTowards(_windOn, target, Time.deltaTime * 0.08f);
     _wind.volume = amb * Plugin.WindVolume.Value * _windOn * GameSounds.Mod;
@@ -98,7 +98,7 @@ public sealed class SanctuaryAmbience : MonoBehaviour
       _nextWater = Time.time + 1f;
       Vector3 pos = cam.transform.position;
       // Sorts in place once a second; the four nearest then take the four sources.
-      _water.Sort((a, b) => (a.local - pos).sqrMagnitude.CompareTo((b.local - pos).sqrMagnitude));
+      _water.Sort((a, b) => (a.world - pos).sqrMagnitude.CompareTo((b.world - pos).sqrMagnitude));
       for (int i = 0; i < _waterSrc.Length; i++)
       {
         var src = _waterSrc[i];
@@ -129,7 +129,7 @@ public sealed class SanctuaryAmbience : MonoBehaviour
         _temple.transform.position = temple + Random.insideUnitSphere * 8f;
         GameSounds.OneShot(_temple, SanctuaryAudio.Chimes, amb * Plugin.TempleVolume.Value * 0.18f);
       }
-      else if (_s.Layout.Theme == "lanterns" && z.z > 20f && z.y < 200f && !inside)
+      else if (_s.Layout.Theme == "lanterns" && local.z > 20f && local.y < 200f && !inside)
       {
         _nextChime = Time.time + Random.Range(70f, 140f);
         // near the listener, fainter
@@ -191,10 +191,10 @@ public sealed class SanctuaryAmbience : MonoBehaviour
                                   : v.stormType != StormVisual.StormType.Sandstorm))
           _rain.Add(v);
     }
-    var z = _s.Frame.ToLocal((Camera.main != null ? Camera.main.transform : null)
+    var local = _s.Frame.ToLocal((Camera.main != null ? Camera.main.transform : null)
       ? Camera.main.transform.position : Vector3.zero);
     // hidden in the slot with its own weather, short of the grotto's end
-    bool hide = SanctuaryRuntime.InSlot && SanctuaryRuntime.OwnWeather && z.z < _s.Layout.EndPoint.z - 8f;
+    bool hide = SanctuaryRuntime.InSlot && SanctuaryRuntime.OwnWeather && local.z < _s.Layout.EndPoint.z - 8f;
     // Reapplied every pass while hidden, in case something re-enables the renderers.
     if (hide != _rainHidden || hide)
     {

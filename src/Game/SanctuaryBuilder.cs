@@ -289,13 +289,13 @@ namespace SakuraSanctuary.Game
             // Logs on the layout's pool, anchored at the top of a fall that lands at the pool's far end.
             if (L.Pool != null)
             {
-                var mid = L.Pool.Center + new Vector3(0, 20, L.Pool.HalfLength + 1.5f);
+                var fallTop = L.Pool.Center + new Vector3(0, 20, L.Pool.HalfLength + 1.5f);
                 // When several falls match, the last one sets the anchor; with none, the anchor
                 // stays 20 above the pool's far end.
                 foreach ((Vector3 top, Vector3 bottom, _) in L.Water.Falls)
                     if (Mathf.Abs(bottom.y - L.Pool.Water) < 0.2f && Mathf.Abs(bottom.z - (L.Pool.Center.z + L.Pool.HalfLength)) < 2f)
-                        mid = top;
-                LogRiver.Build(s, L.Pool, mid, mats, layer, report);
+                        fallTop = top;
+                LogRiver.Build(s, L.Pool, fallTop, mats, layer, report);
             }
 
             // Runs after the water, grotto and structures are built, so its raycasts see them.

@@ -142,7 +142,7 @@ namespace SakuraSanctuary.Game
                     w.Write(v);
             }
             // The rules travel as the second line, so every player builds from the host's rules.
-            string payload = "sakura2\n" + rules + "\n" + Convert.ToBase64String(ms.ToArray());
+            string payload = Magic + "\n" + rules + "\n" + Convert.ToBase64String(ms.ToArray());
             Plugin.Log.LogInfo($"FINAL ASCENT: Sakura stage measured in {sw.ElapsedMilliseconds} ms (frame length {frame.Length:F1}, height {frame.Height:F1}, " +
                                $"{env.ExternalSamples} rock samples, summit face {samples}/{faces.Q.Length}), {payload.Length} chars for every player.");
             return payload;

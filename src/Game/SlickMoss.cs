@@ -41,8 +41,8 @@ public sealed class SlickMoss : MonoBehaviour
     /// </remarks>
     private void Start()
     {
-        Material inst = MaterialLibrary.Current?.Get("water_pool");
-        if (inst == null) return;
+        Material waterMat = MaterialLibrary.Current?.Get("water_pool");
+        if (waterMat == null) return;
 
         // Radius is in world units while the film is built in local space, so undo
         // the x scale.
@@ -72,9 +72,9 @@ public sealed class SlickMoss : MonoBehaviour
         GameObject film = new GameObject("wet_film") { layer = gameObject.layer };
         film.transform.SetParent(transform, false);
         film.AddComponent<MeshFilter>().sharedMesh = m;
-        Renderer r2 = film.AddComponent<MeshRenderer>();
-        r2.sharedMaterial = inst;          // shared: must never be destroyed
-        r2.shadowCastingMode = ShadowCastingMode.Off;
+        Renderer filmRenderer = film.AddComponent<MeshRenderer>();
+        filmRenderer.sharedMaterial = waterMat;          // shared: must never be destroyed
+        filmRenderer.shadowCastingMode = ShadowCastingMode.Off;
     }
 
     private void Update()
@@ -101,15 +101,15 @@ public sealed class SlickMoss : MonoBehaviour
         _lastSlip = Time.time;
         if (WarajiGrip.TrySave(c)) return;
         Vector3 dir = transform.forward; dir.y = 0f; dir.Normalize();
-        Vector3 lat = c.data.lookDirection_Flat;
+        Vector3 flatLook = c.data.lookDirection_Flat;
 
         c.RPCA_Fall(2.5f, 0f);
         // Kick the feet up and throw the body along the patch.
-        c.GetBodypartRig(BodypartType.Foot_L).AddForce((lat + Vector3.up) * 200f, ForceMode.Impulse);
-        c.GetBodypartRig(BodypartType.Foot_R).AddForce((lat + Vector3.up) * 200f, ForceMode.Impulse);
+        c.GetBodypartRig(BodypartType.Foot_L).AddForce((flatLook + Vector3.up) * 200f, ForceMode.Impulse);
+        c.GetBodypartRig(BodypartType.Foot_R).AddForce((flatLook + Vector3.up) * 200f, ForceMode.Impulse);
         c.GetBodypartRig(BodypartType.Hip).AddForce(Vector3.up * 900f + dir * 1800f, ForceMode.Impulse);
         c.GetBodypartRig(BodypartType.Torso).AddForce(dir * 1200f, ForceMode.Impulse);
-        c.GetBodypartRig(BodypartType.Arm_R).AddForce(lat * -300f, ForceMode.Impulse);
+        c.GetBodypartRig(BodypartType.Arm_R).AddForce(flatLook * -300f, ForceMode.Impulse);
         Interactives.Ring(c.Center, 2);
         Plugin.Log.LogInfo($"slick moss: {c.characterName} slipped at {transform.position}");
     }

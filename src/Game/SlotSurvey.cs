@@ -159,7 +159,7 @@ public static class SlotSurvey
             {
                 // Only walls and round rocks under a kept root count as stone;
                 // anything under Rocks, Props or a Campfire does not.
-                bool landing = false;
+                bool stone = false;
                 // The walk up from the collider stops at the kept root. An excluded ancestor
                 // anywhere on the way wins over a Wall or Rock name found on the same path.
                 for (Transform p = t; p != null && p != r; p = p.parent)
@@ -167,9 +167,9 @@ public static class SlotSurvey
                     if (p.name == "Rocks" || p.name == "Props"
                         || p.GetComponent<Campfire>() != null) return false;
                     if (p.name.StartsWith("Wall") || p.name.Contains("Rock_Round")
-                        || p.name.Contains("RockFinal")) landing = true;
+                        || p.name.Contains("RockFinal")) stone = true;
                 }
-                return landing;
+                return stone;
             }
             return false;
         };
@@ -233,7 +233,7 @@ public static class SlotSurvey
 
     private static void EdgeWalls(Scene scene, SlotFrame f, SlotEnvironment env)
     {
-        double outer = double.MinValue, inner = double.MaxValue;
+        double left = double.MinValue, right = double.MaxValue;
         foreach (GameObject root in scene.GetRootGameObjects())
         {
             if (root.name != "Misc") continue;
@@ -246,13 +246,13 @@ public static class SlotSurvey
                 if (b.size.z < b.size.x) continue;     // only walls that run along Z
                 // Walls are sorted by side using world x against Start.x. The nearest wall on each
                 // side is kept: the largest max.x on the left, the smallest min.x on the right.
-                if (b.center.x < f.Start.x) outer = Math.Max(outer, b.max.x);
-                else inner = Math.Min(inner, b.min.x);
+                if (b.center.x < f.Start.x) left = Math.Max(left, b.max.x);
+                else right = Math.Min(right, b.min.x);
             }
         }
         // A side with no wall found keeps its default.
-        if (outer > double.MinValue) env.XMin = f.ToLocal(new Vector3((float)outer, f.Start.y, f.Start.z)).x;
-        if (inner < double.MaxValue) env.XMax = f.ToLocal(new Vector3((float)inner, f.Start.y, f.Start.z)).x;
+        if (left > double.MinValue) env.XMin = f.ToLocal(new Vector3((float)left, f.Start.y, f.Start.z)).x;
+        if (right < double.MaxValue) env.XMax = f.ToLocal(new Vector3((float)right, f.Start.y, f.Start.z)).x;
     }
 
     /// <summary>The whole input bundle for the generator; no decision is made here.</summary>

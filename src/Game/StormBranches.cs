@@ -205,7 +205,7 @@ namespace SakuraSanctuary.Game
             go.name = "storm_branch";
             go.SetActive(true);
 
-            var from_q = Quaternion.Euler(0f, yaw, Random.Range(-6f, 6f));
+            var restRot = Quaternion.Euler(0f, yaw, Random.Range(-6f, 6f));
             var start = Quaternion.Euler(Random.Range(-35f, 35f), yaw + Random.Range(-40f, 40f), Random.Range(25f, 60f));
 
             float y = from.y;
@@ -223,9 +223,9 @@ namespace SakuraSanctuary.Game
                 // resting pose as it nears the ground, not on a timer.
                 float t = Mathf.Clamp01(1f - (y - land.y) / h); // 0 at top → 1 at landing
                 float eased = t * t; // settle late
-                var r = Quaternion.Slerp(start, from_q, eased);
+                var r = Quaternion.Slerp(start, restRot, eased);
                 var pos = new Vector3(land.x, Mathf.Max(y, land.y + 0.12f), land.z);
-                go.transform.SetPositionAndRotation(pq(r, pos), r);
+                go.transform.SetPositionAndRotation(BoleEnd(r, pos), r);
 
                 if (!hit && me != null && !me.data.dead)
                 {
@@ -233,7 +233,7 @@ namespace SakuraSanctuary.Game
                     if (pos.y < me.Center.y + 1f && pos.y > me.Center.y - 0.9f)
                     {
                         // distance from the scout to the branch's segment (bole end .. tip)
-                        var segA = pq(r, pos);
+                        var segA = BoleEnd(r, pos);
                         // The segment runs from the bole end, 1.2 behind the centre, to 2.4 along
                         // the local right. It is tested in the XZ plane against a 0.7 m reach.
                         var segB = segA + r * Vector3.right * 2.4f;
@@ -247,7 +247,7 @@ namespace SakuraSanctuary.Game
                 yield return null;
             }
 
-            go.transform.SetPositionAndRotation(pq(from_q, land + Vector3.up * 0.12f), from_q);
+            go.transform.SetPositionAndRotation(BoleEnd(restRot, land + Vector3.up * 0.12f), restRot);
             // The branch lies on the ground for 30 s, then sinks 0.6 m over 1.5 s before it is
             // destroyed.
             yield return new WaitForSeconds(30f);
@@ -285,7 +285,7 @@ namespace SakuraSanctuary.Game
         }
 
         // bole end: centre offset back along the branch's local right by 1.2
-        internal static Vector3 pq(Quaternion r, Vector3 centre) => centre - r * Vector3.right * 1.2f;
+        internal static Vector3 BoleEnd(Quaternion r, Vector3 centre) => centre - r * Vector3.right * 1.2f;
 
         private sealed class Crown
         {

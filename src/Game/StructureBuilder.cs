@@ -104,11 +104,11 @@ namespace SakuraSanctuary.Game
             var mesh = mb.ToMesh("Sakura_" + name);
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
             var mr = go.AddComponent<MeshRenderer>();
-            var mats2 = new Material[mb.Slots.Count];
+            var slotMats = new Material[mb.Slots.Count];
             // Material order must match the submesh slot order in the builder, one material per
             // slot.
-            for (int i = 0; i < mats2.Length; i++) mats2[i] = mats.Get(mb.Slots[i]);
-            mr.sharedMaterials = mats2;
+            for (int i = 0; i < slotMats.Length; i++) slotMats[i] = mats.Get(mb.Slots[i]);
+            mr.sharedMaterials = slotMats;
             return go;
         }
 
@@ -119,12 +119,12 @@ namespace SakuraSanctuary.Game
             float band = 0.85f;
             // Number of stone courses below the 0.45 m deck trim, at least one. For example, a 3 m
             // high podium gives floor(2.55 / 0.85) = 3 rows.
-            int cols = Mathf.Max(1, Mathf.FloorToInt((mx.y - 0.45f - mn.y) / band));
+            int rows = Mathf.Max(1, Mathf.FloorToInt((mx.y - 0.45f - mn.y) / band));
             for (int face = 0; face < 4; face++)
             {
                 bool xAxis = face < 2;
                 float along = xAxis ? P.Size.x : P.Size.z;
-                for (int row = 0; row < cols; row++)
+                for (int row = 0; row < rows; row++)
                 {
                     float y0 = mx.y - 0.45f - (row + 1) * band;
                     // Every second row starts 0.7 m early so the vertical joints are staggered
@@ -139,19 +139,19 @@ namespace SakuraSanctuary.Game
                         // random width is still consumed, so the stream advances either way.
                         if (a1 - a0 < 0.2f) continue;
                         float mid = (a0 + a1) * 0.5f;
-                        float h = a1 - a0 - 0.07f;
+                        float len = a1 - a0 - 0.07f;
                         Vector3 pos, size;
                         if (xAxis)
                         {
                             float z = face == 0 ? mn.z + 0.06f : mx.z - 0.06f;
                             pos = new Vector3(mn.x + mid, y0 + band * 0.5f, z);
-                            size = new Vector3(h, band - 0.07f, 0.16f);
+                            size = new Vector3(len, band - 0.07f, 0.16f);
                         }
                         else
                         {
                             float x = face == 2 ? mn.x + 0.06f : mx.x - 0.06f;
                             pos = new Vector3(x, y0 + band * 0.5f, mn.z + mid);
-                            size = new Vector3(0.16f, band - 0.07f, h);
+                            size = new Vector3(0.16f, band - 0.07f, len);
                         }
                         mb.Box("stone", pos, size, Quaternion.identity, MeshBuilder.Gray(_r.Range(0.78f, 1f)), false, false);
                     }
@@ -275,13 +275,13 @@ namespace SakuraSanctuary.Game
             var gA = new Vector3(mn.x, mx.y, mx.z); var gB = new Vector3(mx.x, mx.y, mx.z);
             // The roof slopes from the back top edge down by Size.y to the front edge. The second
             // quad uses the reverse winding so the underside is visible too.
-            var up = new Vector3(mn.x, mx.y - depth, mn.z); var uB = new Vector3(mx.x, mx.y - depth, mn.z);
-            mb.Quad("roof", up, uB, gB, gA, MeshBuilder.Gray(0.95f), 1f, null);
-            mb.Quad("roof", gA, gB, uB, up, MeshBuilder.Gray(0.6f), 1f, null);
+            var uA = new Vector3(mn.x, mx.y - depth, mn.z); var uB = new Vector3(mx.x, mx.y - depth, mn.z);
+            mb.Quad("roof", uA, uB, gB, gA, MeshBuilder.Gray(0.95f), 1f, null);
+            mb.Quad("roof", gA, gB, uB, uA, MeshBuilder.Gray(0.6f), 1f, null);
             // tile ridges: thin boxes along the slope
             for (float x = mn.x + 0.15f; x < mx.x; x += 0.3f)
                 mb.Box("roof", new Vector3(x, mx.y - depth * 0.5f + 0.06f, (mn.z + mx.z) * 0.5f),
-                    new Vector3(0.12f, 0.1f, (Vector3.Distance(up, gA))), Quaternion.Euler(-Mathf.Atan2(depth, P.Size.z) * Mathf.Rad2Deg, 0, 0), MeshBuilder.Gray(0.8f), true, false);
+                    new Vector3(0.12f, 0.1f, (Vector3.Distance(uA, gA))), Quaternion.Euler(-Mathf.Atan2(depth, P.Size.z) * Mathf.Rad2Deg, 0, 0), MeshBuilder.Gray(0.8f), true, false);
             // bargeboard under the front
             mb.Box("roof", new Vector3(P.Center.x, mx.y - depth - 0.05f, mn.z), new Vector3(P.Size.x + 0.2f, 0.16f, 0.22f),
                 Quaternion.identity, MeshBuilder.Gray(0.75f), true, true);
@@ -306,8 +306,8 @@ namespace SakuraSanctuary.Game
         {
             mb.Box("stone_moss", P.Center, P.Size, Q(P), MeshBuilder.Gray(0.9f), true, true);
             // wooden cap on top
-            var corner = new Vector3(P.Center.x, P.Max.y + 0.06f, P.Center.z);
-            mb.Box("wood", corner, new Vector3(P.Size.x * 0.9f, 0.12f, P.Size.z * 0.9f), Q(P), Wood(0.9f), true, false);
+            var capCenter = new Vector3(P.Center.x, P.Max.y + 0.06f, P.Center.z);
+            mb.Box("wood", capCenter, new Vector3(P.Size.x * 0.9f, 0.12f, P.Size.z * 0.9f), Q(P), Wood(0.9f), true, false);
         }
 
         // Stone stairway: run of treads following the polyline, with side rails and a

@@ -88,8 +88,8 @@ namespace SakuraSanctuary.Game
                     new[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(0f, 1f) });
                 cl.color = hg;
                 var ht = Embedded.Texture("petal", false, TextureWrapMode.Clamp);
-                var hm2 = ht != null ? WaterBuilder.SpriteMaterial("Sakura_cat_hearts", ht) : WaterBuilder.SprayMaterial();
-                if (hm2 != null) hv.GetComponent<ParticleSystemRenderer>().sharedMaterial = hm2;
+                var heartMat = ht != null ? WaterBuilder.SpriteMaterial("Sakura_cat_hearts", ht) : WaterBuilder.SprayMaterial();
+                if (heartMat != null) hv.GetComponent<ParticleSystemRenderer>().sharedMaterial = heartMat;
 
                 // Cats are placed in frame space, so the spot is converted to world space before
                 // the ground search.
@@ -289,14 +289,13 @@ namespace SakuraSanctuary.Game
             var near = new System.Collections.Generic.List<(Vector3 pos, float yaw)>();
             foreach (var pm in L.Props)
             {
-                var pp = pm;
-                if (!NearModels.Contains(pp.Model)) continue;
+                if (!NearModels.Contains(pm.Model)) continue;
                 bool onPath = false;
                 foreach (var rpt in L.RoutePath)
-                    if (new Vector2(rpt.x - pp.Pos.x, rpt.z - pp.Pos.z).sqrMagnitude < 10f * 10f) { onPath = true; break; }
+                    if (new Vector2(rpt.x - pm.Pos.x, rpt.z - pm.Pos.z).sqrMagnitude < 10f * 10f) { onPath = true; break; }
                 if (!onPath) continue;
                 float ang = rng.Range(0f, Mathf.PI * 2f);
-                near.Add((pp.Pos + new Vector3(Mathf.Cos(ang), 0, Mathf.Sin(ang)) * 1.3f, rng.Range(0f, 360f)));
+                near.Add((pm.Pos + new Vector3(Mathf.Cos(ang), 0, Mathf.Sin(ang)) * 1.3f, rng.Range(0f, 360f)));
             }
             // This is a Fisher–Yates shuffle driven by the seeded RNG. The same seed gives the
             // same cats on every client.

@@ -27,7 +27,7 @@ public static class TerrainBuilder
     {
         var g = L.Terrain;
         var mount = new GameObject("Terrain"); mount.layer = layer; mount.transform.SetParent(parent, false);
-        var petal = mats.Get("ground");
+        var ground = mats.Get("ground");
         var floor = mats.Get("ground_floor");
         var facet = FacetNoise(L);
         // A cell counts as flat only when all four corner normals have y above 0.78, so one steep
@@ -122,9 +122,9 @@ public static class TerrainBuilder
                         if (covered) hidden++;
                         // The quad is split along the diagonal with the smaller height difference,
                         // so the fold follows the ground rather than cutting across a ridge.
-                        float d2 = System.Math.Abs(g[i, j] - g[i + 1, j + 1]), d3 = System.Math.Abs(g[i + 1, j] - g[i, j + 1]);
+                        float diagA = System.Math.Abs(g[i, j] - g[i + 1, j + 1]), diagB = System.Math.Abs(g[i + 1, j] - g[i, j + 1]);
                         var target = Flat(i, j) ? t1 : t0;
-                        if (d2 <= d3)
+                        if (diagA <= diagB)
                         {
                             target.Add(v00); target.Add(v01); target.Add(v11);
                             target.Add(v00); target.Add(v11); target.Add(v10);
@@ -183,7 +183,7 @@ public static class TerrainBuilder
                 var mr = go2.AddComponent<MeshRenderer>();
                 // Material order follows submesh order: submesh 0 (steep) uses ground, submesh 1
                 // (flat) uses ground_floor.
-                mr.sharedMaterials = new Material[] { petal, floor };
+                mr.sharedMaterials = new Material[] { ground, floor };
                 mr.shadowCastingMode = ShadowCastingMode.On;
                 var mcn = go2.AddComponent<MeshCollider>(); mcn.sharedMesh = m;
                 go2.AddComponent<GroundWatch>().Label = m.name;
@@ -317,7 +317,7 @@ public static class TerrainBuilder
         if (L.Petals != null) ao *= 1f - L.Petals[i, j] * 0.12f;
         // 1 = lit; never darker than 0.55.
         float bloom = Mathf.Lerp(0.55f, 1f, ao);
-        float uy = 1f - flat;
+        float steep = 1f - flat;
         float bx = L.Terrain.Xof(i), bz = L.Terrain.Zof(j), by = self;
         // Trough mask: along each waterfall line and around its foot.
         float trough = 0;
@@ -336,12 +336,12 @@ public static class TerrainBuilder
                       * (1 - Mathf.InverseLerp(b.y + 3, b.y + 9, by));
             trough = Mathf.Max(trough, Mathf.Max(band * depth, cap * 0.7f));
         }
-        trough *= uy;
-        float hp = Mathf.PerlinNoise(bx * 0.35f + 11, by * 0.05f + bz * 0.02f);
-        float detail = Mathf.Clamp01(Mathf.Clamp(dip, 0f, 3f) * 0.18f * Mathf.InverseLerp(0.45f, 0.75f, hp)) * uy;
+        trough *= steep;
+        float noise = Mathf.PerlinNoise(bx * 0.35f + 11, by * 0.05f + bz * 0.02f);
+        float detail = Mathf.Clamp01(Mathf.Clamp(dip, 0f, 3f) * 0.18f * Mathf.InverseLerp(0.45f, 0.75f, noise)) * steep;
         // trough * (1 - trough) peaks at 0.25 when trough is 0.5, which puts detail at 0.6 at the
         // trough's edges.
-        detail = Mathf.Max(detail, trough * (1 - trough) * 2.4f * Mathf.InverseLerp(0.3f, 0.6f, hp));
+        detail = Mathf.Max(detail, trough * (1 - trough) * 2.4f * Mathf.InverseLerp(0.3f, 0.6f, noise));
         detail = Mathf.Min(detail, 0.6f);
         float red = bloom * Mathf.Lerp(1f, 0.64f, trough) * Mathf.Lerp(1f, 0.8f, detail);
         float green = bloom * Mathf.Lerp(1f, 0.61f, trough) * Mathf.Lerp(1f, 0.93f, detail);

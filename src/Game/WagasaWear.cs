@@ -68,7 +68,7 @@ public sealed class WagasaWear : MonoBehaviour
     _open ??= Embedded.Icon("wagasa_open");
     _closed ??= Embedded.Icon("wagasa_closed");
     ItemDatabase db = SingletonAsset<ItemDatabase>.Instance;
-    if (db == null || !db.itemLookup.TryGetValue(SakuraItems.IdOf("SakuraWagasa"), out Item item) || item == null) return;
+    if (db == null || !db.itemLookup.TryGetValue(SakuraItems.IdOf(SakuraItems.Wagasa), out Item item) || item == null) return;
     Texture2D want = open ? _open : _closed;
     // Icons are swapped only when they differ, so the every-30-frames refresh costs little.
     if (want == null || item.UIData.icon == want) return;
@@ -78,7 +78,7 @@ public sealed class WagasaWear : MonoBehaviour
     // theirs.
     foreach (InventoryItemUI ii in Object.FindObjectsByType<InventoryItemUI>(FindObjectsSortMode.None))
       if (ii.icon != null &&
-          (ii.icon.texture == (Texture)_open || ii.icon.texture == (Texture)_closed))
+          (ii.icon.texture == _open || ii.icon.texture == _closed))
         ii.icon.texture = want;
   }
 }

@@ -22,8 +22,8 @@ public static class WarajiGrip
     {
         wear = null;
         var p = c?.player;
-        if (p == null || !SakuraItems.Ready("SakuraWaraji")) return -1;
-        ushort id = SakuraItems.IdOf("SakuraWaraji");
+        if (p == null || !SakuraItems.Ready(SakuraItems.Waraji)) return -1;
+        ushort id = SakuraItems.IdOf(SakuraItems.Waraji);
         for (byte i = 0; i < p.itemSlots.Length; i++)
         {
             var slot = p.itemSlots[i];
@@ -71,7 +71,7 @@ public static class WarajiGrip
         var held = c.data.currentItem;
         // Only the held pair at the selected slot takes the consume path; a pair held from another
         // slot is emptied from its slot.
-        if (SakuraItems.Is(held, "SakuraWaraji") && c.refs.items.currentSelectedSlot.IsSome && c.refs.items.currentSelectedSlot.Value == slot)
+        if (SakuraItems.Is(held, SakuraItems.Waraji) && c.refs.items.currentSelectedSlot.IsSome && c.refs.items.currentSelectedSlot.Value == slot)
             held.StartCoroutine(held.ConsumeDelayed(true));
         else
             c.player.EmptySlot(Optionable<byte>.Some((byte)slot), true);
